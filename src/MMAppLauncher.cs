@@ -1,0 +1,1637 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Diagnostics;
+using Microsoft.Win32;
+using Microsoft.WindowsMobile.Forms;
+using Microsoft.WindowsCE.Forms;
+
+internal class ค<TItem, TFolder> : ฃ
+	where TItem : ณ, new ()
+	where TFolder : ณ, new ()
+{
+	// Menu and dialog texts
+	private const string AddToFavoriteText = "Add to favorite";
+	private const string ModifyNameText = "Modify Name";
+	private const string EnterNewNameText = "Please enter a new name";
+	private const string ModifyIconText = "Modify Icon";
+	private const string RemoveFromFavoriteText = "Remove from favorite";
+	private const string HideSettingText = "Hide Setting";
+	private const string RunText = "Run";
+	private const string SelectIconTitle = "Select a new icon";
+	private const string BackText = "Back";
+	private const string LockText = "Lock";
+	private const string RemoveItemText = "Remove Item";
+	private const string ConfirmRemoveText = "Are you sure you want to remove the selected item?";
+	private const string ErrorTitle = "Error";
+	private const string FolderNotEmptyText = "The selected folder is not empty.";
+	private const string NewFolderText = "New Folder";
+	private const string EnterFolderNameText = "Please enter a new folder name";
+	private const string MoveItemText = "Move Item";
+
+	//--------------------
+
+	private static List<ด> panels;
+
+	private น mainForm;
+
+	private ณ selectedItem;
+
+	private ขซ selectedBlock;
+
+	private List<ณ> rootItems;
+
+	private List<ณ> currentItems;
+
+	private ด currentPanel;
+
+	private TextBox commandTextBox;
+
+	private ListBox programListBox;
+
+	private Button runButton;
+
+	private InputPanel inputPanel;
+
+	private String currentPanelName;
+
+	private String lastIconDirectory;
+
+	private StringBuilder folderPath;
+
+	protected override void Dispose (
+		Boolean disposing)
+	{
+		if (disposing) {
+
+			// Make sure that the input panel is not enabled and dispose of it
+			this.inputPanel.EnabledChanged -= new EventHandler (this.OnInputPanelEnabledChanged);
+			this.inputPanel.Enabled = false;
+			this.inputPanel.Dispose ();
+
+			// Dispose of the items
+			foreach (ด panel in ค<TItem, TFolder>.panels) {
+				foreach (ขซ block in panel.จ ()) {
+					block.Dispose ();
+				}
+				foreach (ณ item in panel.ฆ ()) {
+					item.Dispose ();
+				}
+				panel.จ ().Clear ();
+				panel.ฆ ().Clear ();
+			}
+			ค<TItem, TFolder>.panels.Clear ();
+
+			// Dispose of the TextBox
+			if (this.commandTextBox != null) {
+				this.commandTextBox.Dispose ();
+			}
+
+			// Dispose of the ListBox
+			if (this.programListBox != null) {
+				this.programListBox.Dispose ();
+			}
+
+			// Dispose of the Button
+			if (this.runButton != null) {
+				this.runButton.Dispose ();
+			}
+
+		}
+		base.Dispose (disposing);
+	}
+
+	// Construct all objects and variables
+	public ค (
+		น mainForm
+		, Color backColor)
+		: base (backColor)
+	{
+		// Object to main program
+		this.mainForm = mainForm;
+
+		// The panel size
+		base.Size = new Size (mainForm.Width, mainForm.Height - global::ข.ฃซ);
+
+		// Initialized the first panel's name
+		this.currentPanelName = "All Programs";
+
+		// Temporary variables
+		this.folderPath = new StringBuilder ();
+
+		// All Panels
+		ค<TItem, TFolder>.panels = new List<ด> ();
+
+		// Software keyboard
+		this.inputPanel = new InputPanel ();
+		this.inputPanel.EnabledChanged += new EventHandler (this.OnInputPanelEnabledChanged);
+
+		this.ก (new System.Action<ขซ, ขช>(this.OnItemClick));
+		this.ฅ (new System.Action<ขซ>(this.OnItemContextMenu));
+		this.StartDisplayApps ();
+	}
+
+	// 更新除了設定以外的項目
+	public void ก () {
+		( new Thread(new ThreadStart(this.RefreshHomeWork)) {
+			IsBackground = true,
+		} ).Start ();
+	}
+
+	// 新增資料夾
+	public void ข () {
+		try {
+			if (this.currentPanelName != "All Programs") {
+				return;
+			}
+			this.mainForm.fw = true;
+			using (บ dialog = new บ (
+				NewFolderText
+				, EnterFolderNameText
+				, string.Empty
+				, false
+				, this.mainForm)) {
+				if (dialog.ShowDialog () == DialogResult.Cancel) {
+					throw new System.Exception ();
+				}
+				String folderName = dialog.ก ().Trim ();
+				if (string.IsNullOrEmpty (folderName)) {
+					throw new System.Exception ();
+				}
+				String path = Path.Combine (Path.Combine (global::ข.ฃฌ, this.folderPath.ToString ()), folderName);
+				if (Directory.Exists (path)) {
+					throw new System.Exception ();
+				}
+				DirectoryInfo directory = Directory.CreateDirectory (path);
+				TFolder folder = new TFolder ();
+				folder.ก (new Object[] {
+					directory.FullName });
+				Int32 index = this.currentItems.BinarySearch (folder, new ขค ());
+				if (index < 0) {
+					this.currentItems.Insert (~index, folder);
+					Int32 scrollY = base.บ () [0].ฒ ().Y;
+					this.ClearBlocks (base.บ ());
+					this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
+					base.บ () [0].ถ (scrollY);
+					this.Invalidate ();
+				}
+			}
+		} catch (System.Exception exception) {
+			global::ข.ao (ErrorTitle, exception.Message, true, this.mainForm);
+		} finally {
+			this.mainForm.fw = false;
+			System.GC.Collect ();
+		}
+	}
+
+	// 切換畫面
+	public void ฃ (String panelName) {
+		if (this.currentPanelName != panelName) {
+			this.currentPanelName = panelName;
+
+			// Remove the items if they already exist.
+			if (this.runButton != null) {
+				this.runButton.Enabled = false;
+				this.runButton.Hide ();
+				this.Controls.Remove (this.runButton);
+			}
+			if (this.commandTextBox != null) {
+				this.commandTextBox.Enabled = false;
+				this.commandTextBox.Hide ();
+				this.Controls.Remove (this.commandTextBox);
+			}
+			if (this.programListBox != null) {
+				this.programListBox.Enabled = false;
+				this.programListBox.Hide ();
+				this.Controls.Remove (this.programListBox);
+			}
+
+			this.StartDisplayApps ();
+		}
+	}
+
+	// Get the target panel item list
+	private void StartDisplayApps () {
+		( new Thread(new ThreadStart(this.DisplayAppsWork)) {
+			IsBackground = true,
+		} ).Start ();
+	}
+
+	// Get the target panel item list
+	private void DisplayAppsWork () {
+		try {
+			lock ("MMDisplayAppsWork()") {
+				String panelName = (String)this.currentPanelName.Clone ();
+
+				// Save the folder path of the previous panel
+				if (this.currentPanel != null) {
+					this.currentPanel.ฃ (this.folderPath.ToString ());
+					this.folderPath.Remove (0, this.folderPath.Length);
+				}
+
+				// Search panel
+				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == panelName);
+				if (panel != null) {
+					this.rootItems = panel.ฆ ();
+					this.currentItems = this.rootItems;
+					this.ขก (panel.จ (), false);
+					this.folderPath.Append (panel.ค ());
+					this.currentPanel = panel;
+					base.Invoke (new Action (this.Invalidate));
+					if (panelName == "Run") {
+						this.ShowRunPanel (false);
+					}
+				} else {
+					// Create new panel
+					this.rootItems = new List<ณ> ();
+					this.currentItems = this.rootItems;
+
+					// Hide box
+					if (this.currentPanel != null) {
+						this.ขข (false);
+					}
+
+					switch (panelName) {
+					case "All Programs":
+						this.LoadAllPrograms (new DirectoryInfo (global::ข.ฃฌ), new TFolder ());
+						break;
+					case "Settings":
+						this.LoadSettings (@"Security\Shell\StartInfo\Start\Settings");
+						break;
+					case "Recent":
+						global::ขฆ.ฆ ("recent", out this.rootItems);
+						break;
+					case "Favorites":
+						global::ขฆ.ฆ ("favorite", out this.rootItems);
+						break;
+					case "Run":
+						this.ShowRunPanel (false);
+						break;
+					}
+
+					// Sort
+
+					global::ขค.ha = (this.currentPanelName == "Recent");
+					this.rootItems.Sort (new Comparison<ณ> (global::ขค.ก));
+					global::ขค.ha = false;
+
+					// Delete any additional items
+
+					if (panelName == "Recent" && this.rootItems.Count > 20) {
+						while (this.rootItems.Count > 20) {
+							ณ item = this.rootItems [20];
+							this.rootItems.Remove (item);
+							global::ขฆ.ค ("recent", item as ขฑ);
+							if (ค<TItem, TFolder>.ขช (item) == null) {
+								item.Dispose ();
+							}
+						}
+					}
+
+					if (panelName != "Run") {
+						this.BuildBlocks (base.บ (), this.rootItems, this.currentPanelName);
+					}
+
+					panel = new ด ();
+					panel.ก (panelName);
+					panel.ฅ (this.rootItems);
+					panel.ง (base.บ ());
+					ค<TItem, TFolder>.panels.Add (panel);
+					this.currentPanel = panel;
+					base.Invoke (new Action (this.Invalidate));
+				}
+
+				base.Invoke (new Action (this.UpdateMenuText));
+			}
+		} catch (System.Exception exception) {
+			global::ข.ก (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
+		} finally {
+			System.GC.Collect ();
+		}
+	}
+
+	// Display all items
+	private void LoadAllPrograms (
+		DirectoryInfo directory
+		, TFolder parent) {
+		FileInfo[] files = directory.GetFiles ("*" + ".lnk");
+		DirectoryInfo[] subDirectories = directory.GetDirectories ();
+
+		foreach (FileInfo file in files) {
+			if (! file.Name.Equals ("icon.lnk")) {
+				try {
+					TItem item = new TItem ();
+					item.ก (new Object[] {
+						file.FullName });
+					if (String.IsNullOrEmpty (parent.ฃ ())) {
+						this.rootItems.Add (item);
+					} else {
+						parent.ณ (item);
+					}
+				} catch {
+				}
+			}
+		}
+
+		foreach (DirectoryInfo subDirectory in subDirectories) {
+			TFolder folder = new TFolder ();
+			try {
+
+				folder.ก (new Object[] {
+					subDirectory.FullName });
+				if (String.IsNullOrEmpty (parent.ฃ ())) {
+					this.rootItems.Add (folder);
+				} else {
+					parent.ณ (folder);
+				}
+			} catch {
+			}
+			this.LoadAllPrograms (subDirectory, folder);
+		}
+	}
+
+	// Display the control panel applets
+	private void LoadSettings (String registryPath) {
+		DirectoryInfo windowsDirectory = new DirectoryInfo (global::ข.ฃฉ);
+		FileInfo[] applets = null;
+		try {
+			applets = windowsDirectory.GetFiles ("*" + ".cpl");
+		} catch (System.Exception) {
+			applets = new FileInfo [] {
+			};
+		}
+		foreach (FileInfo applet in applets) {
+			IntPtr library = IntPtr.Zero;
+			try {
+				// Display the item as an icon
+				library = global::ขญ.MMLoadCplApplet (applet.FullName);
+				if (library == IntPtr.Zero) {
+					continue;
+				}
+				if (global::ขญ.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
+					throw new System.Exception ();
+				}
+
+				Int32 count = global::ขญ.MMGetAppletInfo (library, 2, IntPtr.Zero, IntPtr.Zero).ToInt32 ();
+				for (Int32 index = 0; index < count; index ++) {
+					TItem item = new TItem ();
+					try {
+						item.ก (new Object[] {
+							String.Format ("{0},{1}", applet.Name, index),
+							library });
+						// Must release this variable's resources if it shouldn't be displayed
+						if (String.IsNullOrEmpty (item.ฃ ())) {
+							item.Dispose ();
+						} else {
+							this.rootItems.Add (item);
+						}
+						global::ขญ.MMGetAppletInfo (library, 6, new IntPtr (index), item.ฏ ().ค);
+					} catch {
+					}
+				}
+			} catch {
+			} finally {
+				global::ขญ.FreeLibrary (library);
+			}
+		}
+	}
+
+	// Runs once to get a new list of items
+	private void RefreshHomeWork () {
+		try {
+			lock ("MMRefreshHomeWork()") {
+				ด panel = ค<TItem, TFolder>.panels.Find (p => "All Programs" == p.ข ());
+				if (panel != null) {
+					if (this.SyncFolder (new DirectoryInfo (global::ข.ฃฌ), panel.ฆ ())) {
+						Int32 scrollY = panel.จ () [0].ฒ ().Y;
+						this.ClearBlocks (panel.จ ());
+						this.BuildBlocks (panel.จ (), panel.ฆ (), panel.ข ());
+						panel.จ () [0].ถ (scrollY);
+						if ("All Programs" == this.currentPanelName) {
+							base.Invoke (new Action (this.Invalidate));
+						}
+					}
+				}
+			}
+		} catch {
+		} finally {
+			System.GC.Collect ();
+		}
+	}
+
+	// Add the items that have not been added yet and remove the missing ones
+	private Boolean SyncFolder (
+		DirectoryInfo directory
+		, List<ณ> items) {
+		Boolean changed = false;
+		List<FileInfo> files = null;
+		try {
+			files = directory.GetFiles ("*" + ".lnk").ToList ();
+		} catch (System.Exception) {
+			files = new List<FileInfo> ();
+		}
+		List<DirectoryInfo> directories = directory.GetDirectories ().ToList ();
+		files.RemoveAll (f => f.Name.Equals ("icon.lnk"));
+
+		// Process the appended files and folders
+		List<FileInfo> addedFiles = files.FindAll (f =>
+			items.Find (i => {
+				return ! i.ฐ () && i.ฅ () == f.FullName;
+			}) == null);
+		List<ณ> removedFiles = items.FindAll (i => {
+			if (i.ฐ ()) {
+				return false;
+			}
+			return files.Find (f => {
+				return i.ฅ () == f.FullName;
+			}) == null;
+		});
+		List<DirectoryInfo> addedFolders = directories.FindAll (d =>
+			items.Find (i => {
+				return i.ฐ () && i.ฃ () == d.Name;
+			}) == null);
+		List<ณ> removedFolders = items.FindAll (i => {
+			if (! i.ฐ ()) {
+				return false;
+			}
+			return directories.Find (d => {
+				return i.ฐ () && i.ฃ () == d.Name;
+			}) == null;
+		});
+		String currentPath = Path.Combine (global::ข.ฃฌ, this.folderPath.ToString ());
+		if (currentPath [currentPath.Length - 1] == Path.DirectorySeparatorChar) {
+			currentPath = currentPath.Substring (0, currentPath.Length - 1);
+		}
+		ขค comparer = new ขค ();
+
+		// Process the appended files
+		foreach (FileInfo file in addedFiles) {
+			TItem item = new TItem ();
+			item.ก (new Object[] {
+				file.FullName });
+			Int32 index = items.BinarySearch (item, comparer);
+			if (index < 0) {
+				items.Insert (~index, item);
+				changed = currentPath == directory.FullName;
+			} else {
+				item.Dispose ();
+			}
+		}
+
+		// Process the removed files
+		foreach (ณ removed in removedFiles) {
+			items.Remove (removed);
+			if (ค<TItem, TFolder>.ขช (removed) == null) {
+				removed.Dispose ();
+			}
+			changed = currentPath == directory.FullName;
+		}
+
+		// Process the new appended folders
+		foreach (DirectoryInfo addedDirectory in addedFolders) {
+			TFolder folder = new TFolder ();
+			folder.ก (new Object[] {
+				addedDirectory.FullName });
+			Int32 index = items.BinarySearch (folder, comparer);
+			if (index < 0) {
+				items.Insert (~index, folder);
+				changed = currentPath == directory.FullName;
+			} else {
+				folder.Dispose ();
+			}
+		}
+
+		// Process the removed folders
+		foreach (ณ removedFolder in removedFolders) {
+			items.Remove (removedFolder);
+			if (ค<TItem, TFolder>.ขช (removedFolder) == null) {
+				removedFolder.Dispose ();
+			}
+			foreach (ณ child in removedFolder.ฒ ()) {
+				if (ค<TItem, TFolder>.ขช (child) == null) {
+					child.Dispose ();
+				}
+			}
+			changed = currentPath == directory.FullName;
+		}
+
+		foreach (DirectoryInfo subDirectory in directories) {
+			ณ folderItem = items.Find (i =>
+				i.ฐ () && i.ฃ () == subDirectory.Name);
+			if (folderItem != null) {
+				Boolean subChanged = this.SyncFolder (subDirectory, folderItem.ฒ ());
+				changed = changed || subChanged;
+			}
+		}
+
+		return changed;
+	}
+
+	// Go back to the parent folder
+	public void ช () {
+		try {
+			String [] parts = this.folderPath.ToString ().Split (Path.DirectorySeparatorChar);
+			List<String> folders = parts.Where (p => ! string.IsNullOrEmpty (p)).ToList ();
+			folders.RemoveAt (folders.Count - 1);
+			this.folderPath.Remove (0, this.folderPath.Length);
+			this.ClearBlocks (base.บ ());
+			if (folders.Count == 0) {
+				this.currentItems = this.rootItems;
+				this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
+				this.mainForm.Menu.MenuItems [0].Text = LockText;
+				base.Invalidate ();
+				return;
+			}
+			List<ณ> items = this.rootItems;
+			ณ folderItem = null;
+			for (Int32 index = 0; index < folders.Count; index ++) {
+				String folder = folders [index];
+				folderItem = items.Find (i => i.ฐ () ? i.ฃ () == folder : false);
+				if (folderItem == null) {
+					items = null;
+					break;
+				}
+				items = folderItem.ฒ ();
+			}
+
+			if (items == null) {
+				this.currentItems = this.rootItems;
+				this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
+				this.mainForm.Menu.MenuItems [0].Text = LockText;
+				base.Invalidate ();
+				return;
+			}
+			this.currentItems = items;
+			this.BuildBlocks (base.บ (), this.currentItems, folderItem.ฃ ());
+			foreach (String name in folders) {
+				this.folderPath.AppendFormat ("{0}{1}", new Object [] { name, Path.DirectorySeparatorChar });
+			}
+			base.Invalidate ();
+		} catch {
+		}
+	}
+
+	// Open the folder or run the application
+	private void OnItemClick (
+		ขซ block
+		, ขช cell) {
+		// If the underlying object is null or it's not a ณ object, do nothing
+		if (cell.ฌ () == null || ! (cell.ฌ () is ณ)) {
+			return;
+		}
+		ณ item = (ณ)cell.ฌ ();
+		if (item.ฐ ()) {
+			this.folderPath.AppendFormat ("{0}{1}", new Object [] { item.ฃ (), Path.DirectorySeparatorChar });
+			this.ClearBlocks (base.บ ());
+			this.currentItems = item.ฒ ();
+			this.BuildBlocks (base.บ (), this.currentItems, item.ฃ ());
+			this.mainForm.Menu.MenuItems [0].Text = BackText;
+			base.Invalidate ();
+		} else {
+			Process.Start (item.ฅ (), item.ง ());
+			Thread.Sleep (1000);
+			this.selectedItem = item;
+			( new Thread(new ThreadStart(this.AddRecentAppWork)) {
+				IsBackground = true,
+				Priority = ThreadPriority.BelowNormal,
+			} ).Start ();
+		}
+	}
+
+	// Context Menu
+	private void OnItemContextMenu (
+		ขซ block) {
+		// If the underlying object is null or it's not a ก object, do nothing
+		if (block.ค () == null || ! (block.ค () is global::ก)) {
+			return;
+		}
+
+		ขช cell = block.ฉ ();
+		if (cell == null) {
+			return;
+		}
+		this.selectedBlock = block;
+		this.selectedItem = (ณ)cell.ฌ ();
+		ContextMenu menu = new ContextMenu ();
+		switch (this.currentPanelName) {
+		case "All Programs":
+			if (this.selectedItem is ขฑ) {
+				MenuItem addToFavorite = new MenuItem {
+					Text = AddToFavoriteText,
+				};
+				addToFavorite.Click += delegate {
+					( new Thread(new ThreadStart(this.AddToFavoriteWork)) {
+						IsBackground = true,
+					} ).Start ();
+				};
+				menu.MenuItems.Add (addToFavorite);
+			}
+			MenuItem modifyName = new MenuItem {
+				Text = ModifyNameText,
+			};
+			modifyName.Click += this.OnModifyName;
+			MenuItem modifyIcon = new MenuItem {
+				Text = ModifyIconText,
+			};
+			modifyIcon.Click += this.OnModifyIcon;
+			MenuItem removeItem = new MenuItem {
+				Text = RemoveItemText,
+			};
+			removeItem.Click += this.OnRemoveItem;
+			MenuItem moveItem = new MenuItem {
+				Text = MoveItemText,
+			};
+			moveItem.Click += this.OnMoveItem;
+			menu.MenuItems.Add (modifyName);
+			menu.MenuItems.Add (modifyIcon);
+			menu.MenuItems.Add (moveItem);
+			menu.MenuItems.Add (removeItem);
+			break;
+		case "Favorites":
+			MenuItem removeFromFavorite = new MenuItem {
+				Text = RemoveFromFavoriteText,
+			};
+			removeFromFavorite.Click += delegate {
+				( new Thread(new ThreadStart(this.RemoveFromFavoriteWork)) {
+					IsBackground = true,
+				} ).Start ();
+			};
+			menu.MenuItems.Add (removeFromFavorite);
+			break;
+		case "Settings":
+			MenuItem hideSetting = new MenuItem {
+				Text = HideSettingText,
+			};
+			hideSetting.Click += delegate {
+				( new Thread(new ThreadStart(this.HideSettingWork)) {
+					IsBackground = true,
+				} ).Start ();
+			};
+			MenuItem addSettingToFavorite = new MenuItem {
+				Text = AddToFavoriteText,
+			};
+			addSettingToFavorite.Click += delegate {
+				( new Thread(new ThreadStart(this.AddToFavoriteWork)) {
+					IsBackground = true,
+				} ).Start ();
+			};
+			MenuItem modifySettingIcon = new MenuItem {
+				Text = ModifyIconText,
+			};
+			modifySettingIcon.Click += this.OnModifyIcon;
+			menu.MenuItems.Add (hideSetting);
+			menu.MenuItems.Add (addSettingToFavorite);
+			menu.MenuItems.Add (modifySettingIcon);
+			break;
+		}
+		menu.Show (this.mainForm, new Point (block.ฒ ().X, block.ฒ ().Y));
+		menu.Dispose ();
+		System.GC.Collect ();
+	}
+
+	// 尋找現在路徑的清單
+	private List<ณ> FindFolderItems (String path) {
+		List<ณ> items = this.rootItems;
+		try {
+			String[] parts = path.Substring (global::ข.ฃฌ.Length).Split (Path.DirectorySeparatorChar);
+			List<String> folders = parts.Where (p => ! string.IsNullOrEmpty (p)).ToList ();
+			ณ folderItem = null;
+			for (Int32 index = 0; index < folders.Count; index ++) {
+				String currentFolderName = folders [index];
+				folderItem = items.Find (p => p.ฐ () ? p.ฃ ().ToLower () == currentFolderName.ToLower () : false);
+				if (folderItem == null) {
+					throw new System.Exception ();
+				}
+				items = folderItem.ฒ ();
+			}
+		} catch {
+			items = null;
+		}
+		return items;
+	}
+
+	// 將程式或資料夾移動到其他位置
+	private void OnMoveItem (object sender, EventArgs e) {
+		if (this.selectedItem == null || this.selectedBlock == null) {
+			return;
+		}
+		try {
+			this.mainForm.fw = true;
+			String path = Path.Combine (global::ข.ฃฌ, this.folderPath.ToString ());
+			using (ขง dialog = new ขง (this.mainForm, path)) {
+				if (dialog.ShowDialog () == DialogResult.Cancel) {
+					throw new System.Exception ();
+				}
+				DirectoryInfo target = new DirectoryInfo (dialog.ก ()); // selected folder
+				FileInfo source = new FileInfo (this.selectedItem.ฅ ());
+				if (
+					(! this.selectedItem.ฐ () && target.FullName == source.DirectoryName)
+					||
+					(this.selectedItem.ฐ () && target.FullName == source.ToString ()))
+				{
+					throw new System.Exception ();
+				}
+				List<ณ> targetItems = this.FindFolderItems (target.FullName);
+				if (targetItems == null) {
+					throw new System.Exception ();
+				}
+				String title = String.Empty;
+				if (this.selectedItem is ขฑ) {
+					this.RenameShortcut (this.selectedItem, target.FullName, Path.GetFileNameWithoutExtension (this.selectedItem.ฅ ()));
+					if (source.DirectoryName == global::ข.ฃฌ) {
+						title = "All Programs";
+					} else {
+						title = source.Directory.Name;
+					}
+				} else {
+					this.MoveFolder (
+						this.selectedItem,
+						source.ToString (),
+						Path.Combine (target.FullName, source.Name),
+						source.Name);
+					if (source.DirectoryName == global::ข.ฃฌ) {
+						title = "All Programs";
+					} else {
+						title = source.Directory.Name;
+					}
+				}
+				Int32 index = targetItems.BinarySearch (this.selectedItem, new ขค ());
+				if (index < 0) {
+					this.currentItems.Remove (this.selectedItem);
+					targetItems.Insert (~index, this.selectedItem);
+					Int32 scrollY = base.บ () [0].ฒ ().Y;
+					this.ClearBlocks (base.บ ());
+					this.BuildBlocks (base.บ (), this.currentItems, title);
+					base.บ () [0].ถ (scrollY);
+					base.Invalidate ();
+				}
+				System.GC.Collect ();
+			}
+		} catch {
+		} finally {
+			this.selectedItem = null;
+			this.selectedBlock = null;
+			this.mainForm.fw = false;
+		}
+	}
+
+	// Modify File Name or Folder Name
+	private void OnModifyName (object sender, EventArgs e) {
+		if (this.selectedItem == null || this.selectedBlock == null) {
+			return;
+		}
+		try {
+			this.mainForm.fw = true;
+			using (บ dialog = new บ (
+				ModifyNameText
+				, EnterNewNameText
+				, this.selectedItem.ฃ ()
+				, false
+				, this.mainForm)) {
+				if (dialog.ShowDialog () == DialogResult.Cancel) {
+					throw new System.Exception ();
+				}
+				String name = dialog.ก ().Trim ();
+				if (String.IsNullOrEmpty (name) || this.selectedItem.ฃ ().ToLower () == name.ToLower ()) {
+					throw new System.Exception ();
+				}
+
+				if (this.selectedItem is ขฑ) {
+					this.RenameShortcut (this.selectedItem, Path.GetDirectoryName (this.selectedItem.ฅ ()), name);
+				} else {
+					this.MoveFolder (
+						this.selectedItem,
+						this.selectedItem.ฅ (),
+						Path.Combine (Path.GetDirectoryName (this.selectedItem.ฅ ()), name),
+						name);
+				}
+				this.selectedBlock.ท (this.selectedBlock.ฒ ().Width, this.selectedBlock.ง (), true, true);
+			}
+		} catch {
+		} finally {
+			this.selectedItem = null;
+			this.selectedBlock = null;
+			this.mainForm.fw = false;
+		}
+	}
+
+	// Move or rename a shortcut file
+	private void RenameShortcut (ณ srcItem, String directory, String name) {
+		FileInfo oldFile = new FileInfo (srcItem.ฅ ());
+		FileInfo newFile = new FileInfo (Path.Combine (directory, String.Format ("{0}.lnk", name)));
+		oldFile.MoveTo (newFile.FullName);
+		ณ oldItem = srcItem.ต ();
+		srcItem.ข (name);
+		srcItem.ค (newFile.FullName);
+		srcItem.ญ (
+			String.Format (
+				@"{0}{1}{2}",
+				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
+				Path.DirectorySeparatorChar,
+				newFile.FullName.Substring (global::ข.ฃฌ.Length + 1)));
+		if (oldItem.ฉ () == oldFile.ToString ()) {
+			srcItem.จ (newFile.FullName);
+		}
+		// Update the recent and favorite lists and the registry value
+		( new Thread(new ThreadStart(() => {
+			global::ขฆ.ฃ ("recent", oldItem as ขฑ, srcItem as ขฑ);
+			global::ขฆ.ฃ ("favorite", oldItem as ขฑ, srcItem as ขฑ);
+			try {
+				Registry.SetValue (srcItem.ฎ (), "Icon", srcItem.ฉ ());
+			} catch {
+			}
+		})) {
+			IsBackground = true,
+		} ).Start ();
+	}
+
+	// Move or rename a folder
+	private void MoveFolder (
+		ณ srcItem
+		, String sourcePath
+		, String destinationPath
+		, String name) {
+		DirectoryInfo oldDirectory = new DirectoryInfo (sourcePath);
+		oldDirectory.MoveTo (destinationPath);
+		srcItem.ข (name);
+		srcItem.ค (oldDirectory.FullName);
+		srcItem.ญ (
+			String.Format (
+				@"{0}{1}",
+				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
+				oldDirectory.FullName.Substring (global::ข.ฃฌ.Length)));
+		FileInfo fileInfoIconPath = new FileInfo (srcItem.ฉ ());
+		if (String.IsNullOrEmpty (fileInfoIconPath.Extension)) {
+			srcItem.จ (oldDirectory.FullName);
+		}
+		// If the icon is a file, update the registry value
+		// Modify the paths of its child items
+		( new Thread(new ThreadStart(() => {
+			try {
+				if (! String.IsNullOrEmpty (fileInfoIconPath.Extension)) {
+					Registry.SetValue (srcItem.ฎ (), "Icon", srcItem.ฉ ());
+				}
+			} catch {
+			}
+			this.UpdateChildPaths (oldDirectory, srcItem.ฒ ());
+		})) {
+			IsBackground = true,
+		} ).Start ();
+	}
+
+	// Modify the paths of its child items
+	private void UpdateChildPaths (
+		DirectoryInfo directory
+		, List<ณ> items) {
+		foreach (ณ item in items) {
+			if (item is ขฃ) {
+				this.UpdateChildPaths (new DirectoryInfo (Path.Combine (directory.FullName, item.ฃ ())), item.ฒ ());
+			} else {
+				FileInfo file = new FileInfo (item.ฅ ());
+				ณ oldItem = item.ต ();
+				item.ค (Path.Combine (directory.FullName, file.Name));
+				item.ญ (
+					Path.Combine (
+						String.Format (@"{0}{1}",
+							@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
+							directory.FullName.Substring (global::ข.ฃฌ.Length)),
+						file.Name));
+				if (item.ฉ () == file.FullName) {
+					item.จ (Path.Combine (directory.FullName, file.Name));
+				}
+				// Change the registry value
+				global::ขฆ.ฃ ("recent", oldItem as ขฑ, item as ขฑ);
+				global::ขฆ.ฃ ("favorite", oldItem as ขฑ, item as ขฑ);
+				try {
+					Registry.SetValue (item.ฎ (), "Icon", item.ฉ ());
+				} catch {
+				}
+			}
+		}
+	}
+
+	// Delete file/folder
+	private void OnRemoveItem (object sender, EventArgs e) {
+		if (this.selectedItem == null || this.selectedBlock == null) {
+			return;
+		}
+		try {
+			this.mainForm.fw = true;
+			if (this.selectedItem.ฐ () && this.selectedItem.ฒ ().Count != 0) {
+				global::ข.ก (ErrorTitle, FolderNotEmptyText, global::ต.ถ.ก, true, this.mainForm);
+				throw new System.Exception ();
+			}
+			DialogResult result = global::ข.ก (RemoveItemText, ConfirmRemoveText, global::ต.ถ.ข, false, this.mainForm);
+			if (result == DialogResult.Cancel) {
+				throw new System.Exception ();
+			}
+			// Clear the read-only attribute so that the item can be deleted
+			if (this.selectedItem.ฐ ()) {
+				DirectoryInfo directory = new DirectoryInfo (this.selectedItem.ฅ ());
+				if ((directory.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
+					directory.Attributes = FileAttributes.Normal;
+				}
+				directory.Delete ();
+			} else {
+				FileInfo file = new FileInfo (this.selectedItem.ฅ ());
+				if ((file.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
+					file.Attributes = FileAttributes.Normal;
+				}
+				file.Delete ();
+			}
+			this.currentItems.Remove (this.selectedItem);
+			if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
+				this.selectedItem.Dispose ();
+			}
+			Int32 scrollY = base.บ () [0].ฒ ().Y;
+			this.ClearBlocks (base.บ ());
+			this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
+			base.บ () [0].ถ (scrollY);
+			base.Invalidate ();
+			System.GC.Collect ();
+		} catch {
+		} finally {
+			this.selectedItem = null;
+			this.selectedBlock = null;
+			this.mainForm.fw = false;
+		}
+	}
+
+	// Modify the icon's path
+	private void OnModifyIcon (object sender, EventArgs e) {
+		if (this.selectedItem == null || this.selectedBlock == null) {
+			return;
+		}
+		try {
+			this.mainForm.fw = true;
+			if (this.SelectIcon (this.selectedItem)) {
+				this.selectedBlock.ท (this.selectedBlock.ฒ ().Width, this.selectedBlock.ง (), true, true);
+			}
+		} catch {
+		} finally {
+			this.selectedItem = null;
+			this.selectedBlock = null;
+			this.mainForm.fw = false;
+		}
+	}
+
+	// Modify the icon
+	private Boolean SelectIcon (ณ item) {
+		using (SelectPictureDialog dialog = new SelectPictureDialog ()) {
+			dialog.Owner = this.mainForm;
+			dialog.CameraAccess = false;
+			dialog.Filter = "Image Files(*.bmp;*.jpg;*.png)|*.bmp;*.jpg;*.png";
+			dialog.Title = SelectIconTitle;
+			if (! string.IsNullOrEmpty (this.lastIconDirectory)) {
+				dialog.InitialDirectory = this.lastIconDirectory;
+			}
+			if (dialog.ShowDialog () == DialogResult.Cancel) {
+				this.mainForm.fw = false;
+				return false;
+			}
+			item.จ (dialog.FileName);
+			try {
+				Registry.SetValue (item.ฎ (), "Icon", dialog.FileName);
+			} catch {
+			}
+			FileInfo iconFile = new FileInfo (dialog.FileName);
+			this.lastIconDirectory = iconFile.DirectoryName;
+		}
+		return true;
+	}
+
+	// Update files or folders
+	private void BuildBlocks (
+		List<ขซ> blocks
+		, List<ณ> items
+		, String title) {
+		Cursor.Current = Cursors.WaitCursor;
+		try {
+			ขซ titleBlock = new ขซ (title, null);
+			titleBlock.ก (new ขซ.ขฌ(this.DrawTitleBlock));
+			this.ฎ (titleBlock, blocks, true, false);
+			Int32 index = 0;
+			ก group = null;
+			Boolean added = false;
+			ขซ itemBlock = null;
+
+			if (items.Count > 0) {
+				do {
+					ณ item = items [index];
+					if (! added) {
+						group = new ก ();
+						itemBlock = new ขซ (group, group);
+						itemBlock.ก (new ขซ.ขฌ(this.DrawItemBlock));
+						this.ฎ (itemBlock, blocks, false, false);
+					}
+					added = group.af (item);
+					if (added) {
+						index ++;
+					} else {
+						itemBlock.ท (itemBlock.ฒ ().Width, itemBlock.ง (), true, true);
+					}
+				} while (index < items.Count);
+				itemBlock.ท (itemBlock.ฒ ().Width, itemBlock.ง (), true, true);
+			}
+		} catch {
+		} finally {
+			Cursor.Current = Cursors.Default;
+		}
+	}
+
+	// Add the recent run application item
+	private void AddRecentAppWork () {
+		lock ("MMAddRecentAppWork()") {
+			if (this.selectedItem == null) {
+				return;
+			}
+			try {
+				// Returns the message "ADD NEW" or "MODIFY OLD"
+				Exception result = global::ขฆ.ข ("recent", this.selectedItem as ขฑ);
+				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == "Recent");
+				if (panel == null) {
+					return;
+				}
+				this.ClearBlocks (panel.จ ());
+				if (result.Message == "ADD NEW") {
+					global::ขค.ha = true;
+					Int32 index = panel.ฆ ().BinarySearch (
+						this.selectedItem,
+						new ขค ());
+					global::ขค.ha = false;
+					if (index < 0) {
+						panel.ฆ ().Insert (~index, this.selectedItem);
+					}
+				} else if (result.Message == "MODIFY OLD") {
+					global::ขค.ha = true;
+					panel.ฆ ().Sort (new Comparison<ณ> (global::ขค.ก));
+					global::ขค.ha = false;
+				}
+
+				// Delete any additional items
+				if (panel.ฆ ().Count > 20) {
+					while (panel.ฆ ().Count > 20) {
+						ณ item = panel.ฆ () [20];
+						panel.ฆ ().Remove (item);
+						global::ขฆ.ค ("recent", item as ขฑ);
+						if (ค<TItem, TFolder>.ขช (item) == null) {
+							item.Dispose ();
+						}
+					}
+				}
+
+				this.BuildBlocks (panel.จ (), panel.ฆ (), panel.ข ());
+				base.Invoke (new Action (this.Invalidate));
+				GC.Collect ();
+			} catch {
+			} finally {
+				this.selectedItem = null;
+			}
+		}
+	}
+
+	// Add the favorite application item
+	private void AddToFavoriteWork () {
+		lock ("MMAddToFavoriteWork()") {
+			if (this.selectedItem == null) {
+				return;
+			}
+			try {
+				// Returns the message "NOT MODIFY" if the item is already a favorite
+				Exception result = global::ขฆ.ข ("favorite", this.selectedItem as ขฑ);
+				if (result != null && result.Message == "NOT MODIFY") {
+					return;
+				}
+				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == "Favorites");
+				if (panel == null) {
+					return;
+				}
+				this.ClearBlocks (panel.จ ());
+				Int32 index = panel.ฆ ().BinarySearch (this.selectedItem, new ขค ());
+				if (index < 0) {
+					panel.ฆ ().Insert (~index, this.selectedItem);
+					this.BuildBlocks (panel.จ (), panel.ฆ (), panel.ข ());
+				}
+				GC.Collect ();
+			} catch {
+			} finally {
+				this.selectedItem = null;
+				this.selectedBlock = null;
+			}
+		}
+	}
+
+	// Remove the favorite application item
+	private void RemoveFromFavoriteWork () {
+		lock ("MMRemoveFromFavoriteWork()") {
+			if (this.selectedItem == null) {
+				return;
+			}
+			try {
+				Exception result = global::ขฆ.ค ("favorite", this.selectedItem as ขฑ);
+				if (result != null) {
+					return;
+				}
+				this.rootItems.Remove (this.selectedItem);
+				Int32 scrollY = base.บ () [0].ฒ ().Y;
+				this.ClearBlocks (base.บ ());
+				this.BuildBlocks (base.บ (), this.rootItems, "Favorites");
+				base.บ () [0].ถ (scrollY);
+				base.Invoke (new Action (this.Invalidate));
+				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
+					this.selectedItem.Dispose ();
+				}
+			} catch {
+			} finally {
+				this.selectedItem = null;
+				this.selectedBlock = null;
+			}
+		}
+	}
+
+	// Hide setting controls
+	private void HideSettingWork () {
+		lock ("MMHideSettingWork()") {
+			if (this.selectedItem == null) {
+				return;
+			}
+			try {
+				this.rootItems.Remove (this.selectedItem);
+				Registry.SetValue (
+					String.Format (
+						@"HKEY_LOCAL_MACHINE\ControlPanel{0}{1}",
+						Path.DirectorySeparatorChar,
+						(this.selectedItem.ง ().ToLower ().Contains ("mycpl") ?
+							this.selectedItem.ง ().Split (new Char [] { ',' }) [1] :
+							this.selectedItem.ฃ ())),
+					"Hide",
+					1,
+					RegistryValueKind.DWord);
+				Int32 scrollY = base.บ () [0].ฒ ().Y;
+				this.ClearBlocks (base.บ ());
+				this.BuildBlocks (base.บ (), this.rootItems, this.currentPanelName);
+				base.บ () [0].ถ (scrollY);
+				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
+					this.selectedItem.Dispose ();
+				}
+				base.Invoke (new Action (this.Invalidate));
+			} catch {
+			} finally {
+				this.selectedItem = null;
+				this.selectedBlock = null;
+			}
+		}
+	}
+
+	// Run 的畫面
+	private void ShowRunPanel (Boolean reload) {
+		Boolean loadPrograms = reload;
+
+		if (this.commandTextBox == null) {
+			base.Invoke (new Action (this.CreateCommandTextBox));
+			loadPrograms = true;
+		} else {
+			base.Invoke (new Action (this.ShowCommandTextBox));
+		}
+
+		if (this.runButton == null) {
+			base.Invoke (new Action (this.CreateRunButton));
+		} else {
+			base.Invoke (new Action (this.ShowRunButton));
+		}
+
+		if (this.programListBox == null) {
+			base.Invoke (new Action (this.CreateProgramListBox));
+		} else {
+			base.Invoke (new Action (this.ShowProgramListBox));
+		}
+
+		base.Invoke (new Action<Control>(this.ท), new Object [] { this.commandTextBox });
+		base.Invoke (new Action<Control>(this.ท), new Object [] { this.runButton });
+		base.Invoke (new Action<Control>(this.ท), new Object [] { this.programListBox });
+
+		base.Invoke (new Action (this.FocusCommandTextBox));
+
+		if (loadPrograms) {
+			List<FileInfo> files = new List<FileInfo> ();
+			this.CollectExecutables (new DirectoryInfo ("\\"), files);
+			IOrderedEnumerable<FileInfo> sortedFiles = files.OrderBy (file => file.Name);
+			List<FileInfo> listedFiles = this.programListBox.Items.Cast<FileInfo> ().ToList ();
+			foreach (FileInfo program in sortedFiles) {
+				try {
+					FileInfo existing = listedFiles.Find (file => file.FullName.Equals (program.FullName));
+					if (existing != null) {
+						continue;
+					}
+					base.Invoke (new Action (() => {
+						this.programListBox.Items.Add (program);
+					}));
+				} catch {
+				}
+			}
+		}
+	}
+
+	// Recursively fetches all executable files and adds them to the List
+	private void CollectExecutables (DirectoryInfo directory, List<FileInfo> files) {
+		FileInfo[] executables = null;
+		try {
+			executables = directory.GetFiles ("*" + ".exe");
+		} catch (System.Exception) {
+			return;
+		}
+		foreach (FileInfo executable in executables) {
+			files.Add (executable);
+		}
+		DirectoryInfo[] subDirectories = directory.GetDirectories ();
+		foreach (DirectoryInfo subDirectory in subDirectories) {
+			this.CollectExecutables (subDirectory, files);
+		}
+	}
+
+	// Keyboard text box's text changed
+	private void OnCommandTextChanged (object sender, EventArgs e) {
+		try {
+			if (! this.commandTextBox.Focused) {
+				return;
+			}
+			String text = this.commandTextBox.Text.ToLower ();
+			if (String.IsNullOrEmpty (text)) {
+				this.programListBox.SelectedItem = null;
+				return;
+			}
+			if (text.Contains (" ")) {
+				return;
+			}
+			List<FileInfo> programs = this.programListBox.Items.Cast<FileInfo> ().ToList ();
+			FileInfo match = programs.Find (f => f.Name.ToLower ().StartsWith (text));
+			this.programListBox.SelectedItem = match;
+		} catch {
+		}
+	}
+
+	// Run program list selected index changed
+	private void OnProgramListSelectedIndexChanged (object sender, EventArgs e) {
+		if (! this.programListBox.Focused) {
+			return;
+		}
+		this.commandTextBox.Text = ((FileInfo)this.programListBox.SelectedItem).Name;
+	}
+
+	// IME panel state changed
+	private void OnInputPanelEnabledChanged (object sender, EventArgs e) {
+		try {
+			if (this.currentPanelName != "Run") {
+				return;
+			}
+			this.programListBox.Size = new Size (
+				this.programListBox.Width,
+				(this.inputPanel.Enabled ? this.inputPanel.VisibleDesktop.Height : this.Height)
+					- this.commandTextBox.Height);
+		} catch {
+		}
+	}
+
+	// Program run button
+	private void OnRunButtonClick (object sender, EventArgs e) {
+		if (this.programListBox.SelectedItem == null) {
+			return;
+		}
+		try {
+			this.inputPanel.Enabled = false;
+			String command = this.commandTextBox.Text;
+			String arguments = String.Empty;
+			Int32 spaceIndex = command.IndexOf (' ');
+			if (spaceIndex > 0) {
+				arguments = command.Substring (spaceIndex + 1);
+			}
+			Process.Start (((FileInfo)this.programListBox.SelectedItem).FullName, arguments);
+			Thread.Sleep (1000);
+		} catch (System.Exception exception) {
+			global::ข.ก (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
+		}
+	}
+
+	// Util ===============================
+
+	private void ClearBlocks (List<ขซ> blocks) {
+		foreach (ขซ block in blocks) {
+			block.ฑ (null);
+		}
+		blocks.Clear ();
+	}
+
+	private void DrawItemBlock (
+		Int32 width
+		, Boolean redraw
+		, Boolean relayout
+		, Boolean unusedFlag
+		, List<ขช> cells
+		, List<Rectangle> labelBounds
+		, ref Bitmap image
+		, Object data
+		, Boolean unusedOption
+		, ref Rectangle bounds
+		, ref Control owner) {
+		Bitmap measureBitmap = null;
+		Graphics graphics = null;
+		Font font = null;
+		SolidBrush textBrush = null;
+		SolidBrush backBrush = null;
+		Int32 spacing = global::ฃ.aw;
+		try {
+			if (relayout || redraw) {
+				measureBitmap = new Bitmap (1, 1);
+				graphics = Graphics.FromImage (measureBitmap);
+				font = new Font ("Tahoma", 7f, FontStyle.Regular);
+				List<ณ> items = ((ก)data).ข ();
+
+				// Set panel's item position
+
+				Int32 textHeight = (Int32)Math.Ceiling ((Double)(graphics.MeasureString ("GETHEIGHT", font).Height * 2f));
+
+				// Set a new position for each item in the panel
+				if (relayout) {
+					labelBounds.Clear ();
+					cells.Clear ();
+					Int32 gap = (width - global::ข.ฃจ * 4) / 5;
+					Int32 x = gap;
+					Int32 y = x / 2;
+					Int32 labelWidth = global::ข.ฃจ + spacing * 4;
+					Int32 step = global::ข.ฃจ + gap;
+					foreach (ณ item in items) {
+						ขช cell = new ขช ();
+						cell.ซ (item);
+						cell.ก (global::ข.ฆ (item.ฃ (), font, labelWidth));
+						cell.ฉ (graphics.MeasureString (cell.ข (), font).ToSize ());
+						cell.ฃ (new Rectangle (
+							x,
+							y,
+							global::ข.ฃจ,
+							global::ข.ฃจ));
+						cells.Add (cell);
+						Rectangle labelRect = new Rectangle (
+							((global::ข.ฃจ - cell.ช ().Width) / 2) + cell.ค ().X,
+							cell.ค ().Y + cell.ค ().Height + spacing,
+							labelWidth,
+							textHeight);
+						labelBounds.Add (labelRect);
+						x += step;
+					}
+					bounds = new Rectangle (
+						bounds.X,
+						bounds.Y,
+						width,
+						global::ข.ฃจ + textHeight + gap + spacing);
+				}
+
+				// Draw
+				if (redraw) {
+					textBrush = new SolidBrush (global::ข.ฃญ == Color.White ? Color.Black : Color.WhiteSmoke);
+					backBrush = new SolidBrush (global::ข.ฃญ);
+					Boolean newImage = false;
+					if (relayout || image == null) {
+						if (image != null) {
+							image.Dispose ();
+						}
+						image = new Bitmap (bounds.Width, bounds.Height);
+						newImage = true;
+					}
+					graphics.Dispose ();
+					graphics = Graphics.FromImage (image);
+					if (newImage) {
+						graphics.Clear (global::ข.ฃญ);
+					}
+					IntPtr hdc = graphics.GetHdc ();
+					for (Int32 index = 0; index < cells.Count; index ++) {
+						ขช cell = cells [index];
+						Rectangle labelRect = labelBounds [index];
+						ณ item = (ณ)cell.ฌ ();
+						if (newImage || cell.จ ()) {
+							Rectangle cellRect = cell.ค ();
+							Rectangle iconRect = new Rectangle (
+								cellRect.X,
+								cell.ค ().Y,
+								cell.ค ().X + cell.ค ().Width,
+								cell.ค ().Y + cell.ค ().Height);
+
+							if (cell.ฆ ()) {
+								Rectangle pressedRect = cell.ค ();
+								iconRect = new Rectangle (
+									pressedRect.X + spacing,
+									cell.ค ().Y + spacing,
+									cell.ค ().X + cell.ค ().Width - spacing * 2,
+									cell.ค ().Y + cell.ค ().Height - spacing * 2);
+							}
+
+							graphics.FillRectangle (backBrush, cell.ค ());
+							try {
+								item.ช ().บ (
+									hdc,
+									ref iconRect,
+									IntPtr.Zero);
+							} catch {
+							}
+							if (newImage) {
+								graphics.DrawString (cell.ข (), font, textBrush, labelRect);
+							}
+						}
+					}
+					graphics.ReleaseHdc (hdc);
+				}
+
+			} else if (image != null) {
+				image.Dispose ();
+				image = null;
+			}
+		} catch {
+		} finally {
+			if (measureBitmap != null) {
+				measureBitmap.Dispose ();
+			}
+			if (graphics != null) {
+				graphics.Dispose ();
+			}
+			if (font != null) {
+				font.Dispose ();
+			}
+			if (textBrush != null) {
+				textBrush.Dispose ();
+			}
+			if (backBrush != null) {
+				backBrush.Dispose ();
+			}
+		}
+	}
+
+	private void DrawTitleBlock (
+		Int32 width
+		, Boolean redraw
+		, Boolean relayout
+		, Boolean unusedFlag
+		, List<ขช> cells
+		, List<Rectangle> labelBounds
+		, ref Bitmap image
+		, Object data
+		, Boolean unusedOption
+		, ref Rectangle bounds
+		, ref Control owner) {
+		Bitmap measureBitmap = null;
+		Graphics graphics = null;
+		Font font = null;
+		SolidBrush textBrush = null;
+		Int32 spacing = global::ฃ.aw;
+		try {
+			if (relayout || redraw) {
+				measureBitmap = new Bitmap (1, 1);
+				graphics = Graphics.FromImage (measureBitmap);
+				font = new Font ("Tahoma", 9f, FontStyle.Bold);
+
+				String title = (String)data;
+				Size textSize = graphics.MeasureString (title, font).ToSize ();
+				Int32 height = (Int32)Math.Ceiling ((Double)(textSize.Height + (spacing * 4)));
+
+				if (relayout) {
+					bounds = new Rectangle (
+						bounds.X,
+						bounds.Y,
+						width,
+						height);
+				}
+
+				if (redraw) {
+					textBrush = new SolidBrush (Color.White);
+					Boolean newImage = false;
+					if (relayout || image == null) {
+						if (image != null) {
+							image.Dispose ();
+						}
+						image = new Bitmap (bounds.Width, bounds.Height);
+						newImage = true;
+					}
+					if (newImage) {
+						graphics.Dispose ();
+						graphics = Graphics.FromImage (image);
+						graphics.Clear (Color.Black);
+						global::ซ.ฃ (
+							graphics,
+							new Rectangle (0, 0, width, height / 2),
+							Color.LightGray,
+							Color.Black,
+							global::ง.ข);
+						graphics.DrawString (title, font, textBrush, (Single)((width - textSize.Width) / 2), (Single)((height - textSize.Height) / 2));
+					}
+				}
+			} else if (image != null) {
+				image.Dispose ();
+				image = null;
+			}
+		} catch {
+		} finally {
+			if (measureBitmap != null) {
+				measureBitmap.Dispose ();
+			}
+			if (graphics != null) {
+				graphics.Dispose ();
+			}
+			if (font != null) {
+				font.Dispose ();
+			}
+			if (textBrush != null) {
+				textBrush.Dispose ();
+			}
+		}
+	}
+
+	public static ณ ขช (ณ item) {
+		ณ found = null;
+		foreach (ด panel in ค<TItem, TFolder>.panels) {
+			found = ค<TItem, TFolder>.FindItemInList (panel.ฆ (), item);
+			if (found != null) {
+				break;
+			}
+		}
+		return found;
+	}
+
+	private static ณ FindItemInList (List<ณ> items, ณ target) {
+		ณ found = null;
+		foreach (ณ item in items) {
+			if (item is ขฃ) {
+				found = ค<TItem, TFolder>.FindItemInList ((item as ขฃ).ฒ (), target);
+				if (found != null) {
+					break;
+				}
+				continue;
+			}
+			if (item.ถ (target)) {
+				found = item;
+				break;
+			}
+		}
+		return found;
+	}
+
+	private void UpdateMenuText () {
+		if (String.IsNullOrEmpty (this.folderPath.ToString ())) {
+			this.mainForm.Menu.MenuItems [0].Text = LockText;
+			return;
+		}
+		this.mainForm.Menu.MenuItems [0].Text = BackText;
+	}
+
+	private void CreateCommandTextBox () {
+		this.commandTextBox = new TextBox ();
+		this.commandTextBox.Font = new Font ("Tahoma", 10f, FontStyle.Regular);
+		this.commandTextBox.Location = new Point (0, 0);
+		this.commandTextBox.Size = new Size (
+			(Int32)(this.Width * 0.7),
+			this.commandTextBox.Height);
+		this.commandTextBox.TextChanged += new EventHandler (this.OnCommandTextChanged);
+	}
+
+	private void ShowCommandTextBox () {
+		this.commandTextBox.Enabled = true;
+		this.commandTextBox.Show ();
+	}
+
+	private void CreateRunButton () {
+		this.runButton = new Button {
+			Text = RunText,
+		};
+		this.runButton.Size = new Size (
+			this.Width - this.commandTextBox.Width,
+			this.commandTextBox.Height);
+		this.runButton.Location = new Point (this.commandTextBox.Width, 0);
+		this.runButton.Click += new EventHandler (this.OnRunButtonClick);
+	}
+
+	private void ShowRunButton () {
+		this.runButton.Enabled = true;
+		this.runButton.Show ();
+	}
+
+	private void CreateProgramListBox () {
+		this.programListBox = new ListBox ();
+		this.programListBox.Font = new Font ("Tahoma", 9f, FontStyle.Regular);
+		this.programListBox.Location = new Point (0, this.commandTextBox.Height);
+		this.programListBox.Size = new Size (
+			this.Width,
+			this.Height - this.commandTextBox.Height);
+		this.programListBox.SelectedIndexChanged += new EventHandler (this.OnProgramListSelectedIndexChanged);
+	}
+
+	private void ShowProgramListBox () {
+		this.programListBox.Enabled = true;
+		this.programListBox.Show ();
+	}
+
+	private void FocusCommandTextBox () {
+		this.commandTextBox.Focus ();
+	}
+}
