@@ -42,7 +42,7 @@ internal class ค<TItem, TFolder> : ฃ
 
 	private ณ selectedItem;
 
-	private ขซ selectedBlock;
+	private ListItem selectedBlock;
 
 	private List<ณ> rootItems;
 
@@ -76,7 +76,7 @@ internal class ค<TItem, TFolder> : ฃ
 
 			// Dispose of the items
 			foreach (ด panel in ค<TItem, TFolder>.panels) {
-				foreach (ขซ block in panel.จ ()) {
+				foreach (ListItem block in panel.จ ()) {
 					block.Dispose ();
 				}
 				foreach (ณ item in panel.ฆ ()) {
@@ -131,8 +131,8 @@ internal class ค<TItem, TFolder> : ฃ
 		this.inputPanel = new InputPanel ();
 		this.inputPanel.EnabledChanged += new EventHandler (this.OnInputPanelEnabledChanged);
 
-		this.ก (new System.Action<ขซ, ขช>(this.OnItemClick));
-		this.ฅ (new System.Action<ขซ>(this.OnItemContextMenu));
+		this.ก (new System.Action<ListItem, ActionArea>(this.OnItemClick));
+		this.ฅ (new System.Action<ListItem>(this.OnItemContextMenu));
 		this.StartDisplayApps ();
 	}
 
@@ -174,10 +174,10 @@ internal class ค<TItem, TFolder> : ฃ
 				Int32 index = this.currentItems.BinarySearch (folder, new ขค ());
 				if (index < 0) {
 					this.currentItems.Insert (~index, folder);
-					Int32 scrollY = base.บ () [0].ฒ ().Y;
+					Int32 scrollY = base.บ () [0].GetBound ().Y;
 					this.ClearBlocks (base.บ ());
 					this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
-					base.บ () [0].ถ (scrollY);
+					base.บ () [0].SetY (scrollY);
 					this.Invalidate ();
 				}
 			}
@@ -408,10 +408,10 @@ internal class ค<TItem, TFolder> : ฃ
 				ด panel = ค<TItem, TFolder>.panels.Find (p => "All Programs" == p.ข ());
 				if (panel != null) {
 					if (this.SyncFolder (new DirectoryInfo (global::ข.ฃฌ), panel.ฆ ())) {
-						Int32 scrollY = panel.จ () [0].ฒ ().Y;
+						Int32 scrollY = panel.จ () [0].GetBound ().Y;
 						this.ClearBlocks (panel.จ ());
 						this.BuildBlocks (panel.จ (), panel.ฆ (), panel.ข ());
-						panel.จ () [0].ถ (scrollY);
+						panel.จ () [0].SetY (scrollY);
 						if ("All Programs" == this.currentPanelName) {
 							base.Invoke (new Action (this.Invalidate));
 						}
@@ -578,13 +578,13 @@ internal class ค<TItem, TFolder> : ฃ
 
 	// Open the folder or run the application
 	private void OnItemClick (
-		ขซ block
-		, ขช cell) {
+		ListItem block
+		, ActionArea cell) {
 		// If the underlying object is null or it's not a ณ object, do nothing
-		if (cell.ฌ () == null || ! (cell.ฌ () is ณ)) {
+		if (cell.Tag == null || ! (cell.Tag is ณ)) {
 			return;
 		}
-		ณ item = (ณ)cell.ฌ ();
+		ณ item = (ณ)cell.Tag;
 		if (item.ฐ ()) {
 			this.folderPath.AppendFormat ("{0}{1}", new Object [] { item.ฃ (), Path.DirectorySeparatorChar });
 			this.ClearBlocks (base.บ ());
@@ -605,18 +605,18 @@ internal class ค<TItem, TFolder> : ฃ
 
 	// Context Menu
 	private void OnItemContextMenu (
-		ขซ block) {
+		ListItem block) {
 		// If the underlying object is null or it's not a ก object, do nothing
-		if (block.ค () == null || ! (block.ค () is global::ก)) {
+		if (block.Tag == null || ! (block.Tag is global::ก)) {
 			return;
 		}
 
-		ขช cell = block.ฉ ();
+		ActionArea cell = block.GetActiveArea ();
 		if (cell == null) {
 			return;
 		}
 		this.selectedBlock = block;
-		this.selectedItem = (ณ)cell.ฌ ();
+		this.selectedItem = (ณ)cell.Tag;
 		ContextMenu menu = new ContextMenu ();
 		switch (this.currentPanelName) {
 		case "All Programs":
@@ -689,7 +689,7 @@ internal class ค<TItem, TFolder> : ฃ
 			menu.MenuItems.Add (modifySettingIcon);
 			break;
 		}
-		menu.Show (this.mainForm, new Point (block.ฒ ().X, block.ฒ ().Y));
+		menu.Show (this.mainForm, new Point (block.GetBound ().X, block.GetBound ().Y));
 		menu.Dispose ();
 		System.GC.Collect ();
 	}
@@ -764,10 +764,10 @@ internal class ค<TItem, TFolder> : ฃ
 				if (index < 0) {
 					this.currentItems.Remove (this.selectedItem);
 					targetItems.Insert (~index, this.selectedItem);
-					Int32 scrollY = base.บ () [0].ฒ ().Y;
+					Int32 scrollY = base.บ () [0].GetBound ().Y;
 					this.ClearBlocks (base.บ ());
 					this.BuildBlocks (base.บ (), this.currentItems, title);
-					base.บ () [0].ถ (scrollY);
+					base.บ () [0].SetY (scrollY);
 					base.Invalidate ();
 				}
 				System.GC.Collect ();
@@ -810,7 +810,7 @@ internal class ค<TItem, TFolder> : ฃ
 						Path.Combine (Path.GetDirectoryName (this.selectedItem.ฅ ()), name),
 						name);
 				}
-				this.selectedBlock.ท (this.selectedBlock.ฒ ().Width, this.selectedBlock.ง (), true, true);
+				this.selectedBlock.Render (this.selectedBlock.GetBound ().Width, this.selectedBlock.IsSelected, true, true);
 			}
 		} catch {
 		} finally {
@@ -948,10 +948,10 @@ internal class ค<TItem, TFolder> : ฃ
 			if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
 				this.selectedItem.Dispose ();
 			}
-			Int32 scrollY = base.บ () [0].ฒ ().Y;
+			Int32 scrollY = base.บ () [0].GetBound ().Y;
 			this.ClearBlocks (base.บ ());
 			this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
-			base.บ () [0].ถ (scrollY);
+			base.บ () [0].SetY (scrollY);
 			base.Invalidate ();
 			System.GC.Collect ();
 		} catch {
@@ -970,7 +970,7 @@ internal class ค<TItem, TFolder> : ฃ
 		try {
 			this.mainForm.fw = true;
 			if (this.SelectIcon (this.selectedItem)) {
-				this.selectedBlock.ท (this.selectedBlock.ฒ ().Width, this.selectedBlock.ง (), true, true);
+				this.selectedBlock.Render (this.selectedBlock.GetBound ().Width, this.selectedBlock.IsSelected, true, true);
 			}
 		} catch {
 		} finally {
@@ -1007,36 +1007,36 @@ internal class ค<TItem, TFolder> : ฃ
 
 	// Update files or folders
 	private void BuildBlocks (
-		List<ขซ> blocks
+		List<ListItem> blocks
 		, List<ณ> items
 		, String title) {
 		Cursor.Current = Cursors.WaitCursor;
 		try {
-			ขซ titleBlock = new ขซ (title, null);
-			titleBlock.ก (new ขซ.ขฌ(this.DrawTitleBlock));
+			ListItem titleBlock = new ListItem (title, null);
+			titleBlock.DrawItem += new ListItem.DrawItemHandler(this.DrawTitleBlock);
 			this.ฎ (titleBlock, blocks, true, false);
 			Int32 index = 0;
 			ก group = null;
 			Boolean added = false;
-			ขซ itemBlock = null;
+			ListItem itemBlock = null;
 
 			if (items.Count > 0) {
 				do {
 					ณ item = items [index];
 					if (! added) {
 						group = new ก ();
-						itemBlock = new ขซ (group, group);
-						itemBlock.ก (new ขซ.ขฌ(this.DrawItemBlock));
+						itemBlock = new ListItem (group, group);
+						itemBlock.DrawItem += new ListItem.DrawItemHandler(this.DrawItemBlock);
 						this.ฎ (itemBlock, blocks, false, false);
 					}
 					added = group.af (item);
 					if (added) {
 						index ++;
 					} else {
-						itemBlock.ท (itemBlock.ฒ ().Width, itemBlock.ง (), true, true);
+						itemBlock.Render (itemBlock.GetBound ().Width, itemBlock.IsSelected, true, true);
 					}
 				} while (index < items.Count);
-				itemBlock.ท (itemBlock.ฒ ().Width, itemBlock.ง (), true, true);
+				itemBlock.Render (itemBlock.GetBound ().Width, itemBlock.IsSelected, true, true);
 			}
 		} catch {
 		} finally {
@@ -1138,10 +1138,10 @@ internal class ค<TItem, TFolder> : ฃ
 					return;
 				}
 				this.rootItems.Remove (this.selectedItem);
-				Int32 scrollY = base.บ () [0].ฒ ().Y;
+				Int32 scrollY = base.บ () [0].GetBound ().Y;
 				this.ClearBlocks (base.บ ());
 				this.BuildBlocks (base.บ (), this.rootItems, "Favorites");
-				base.บ () [0].ถ (scrollY);
+				base.บ () [0].SetY (scrollY);
 				base.Invoke (new Action (this.Invalidate));
 				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
 					this.selectedItem.Dispose ();
@@ -1172,10 +1172,10 @@ internal class ค<TItem, TFolder> : ฃ
 					"Hide",
 					1,
 					RegistryValueKind.DWord);
-				Int32 scrollY = base.บ () [0].ฒ ().Y;
+				Int32 scrollY = base.บ () [0].GetBound ().Y;
 				this.ClearBlocks (base.บ ());
 				this.BuildBlocks (base.บ (), this.rootItems, this.currentPanelName);
-				base.บ () [0].ถ (scrollY);
+				base.บ () [0].SetY (scrollY);
 				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
 					this.selectedItem.Dispose ();
 				}
@@ -1219,7 +1219,7 @@ internal class ค<TItem, TFolder> : ฃ
 
 		if (loadPrograms) {
 			List<FileInfo> files = new List<FileInfo> ();
-			this.CollectExecutables (new DirectoryInfo ("\\"), files);
+			this.CollectExecutables (new DirectoryInfo (global::ข.DeviceRoot), files);
 			IOrderedEnumerable<FileInfo> sortedFiles = files.OrderBy (file => file.Name);
 			List<FileInfo> listedFiles = this.programListBox.Items.Cast<FileInfo> ().ToList ();
 			foreach (FileInfo program in sortedFiles) {
@@ -1319,9 +1319,9 @@ internal class ค<TItem, TFolder> : ฃ
 
 	// Util ===============================
 
-	private void ClearBlocks (List<ขซ> blocks) {
-		foreach (ขซ block in blocks) {
-			block.ฑ (null);
+	private void ClearBlocks (List<ListItem> blocks) {
+		foreach (ListItem block in blocks) {
+			block.SetBitmap (null);
 		}
 		blocks.Clear ();
 	}
@@ -1331,7 +1331,7 @@ internal class ค<TItem, TFolder> : ฃ
 		, Boolean redraw
 		, Boolean relayout
 		, Boolean unusedFlag
-		, List<ขช> cells
+		, List<ActionArea> cells
 		, List<Rectangle> labelBounds
 		, ref Bitmap image
 		, Object data
@@ -1365,19 +1365,19 @@ internal class ค<TItem, TFolder> : ฃ
 					Int32 labelWidth = global::ข.ฃจ + spacing * 4;
 					Int32 step = global::ข.ฃจ + gap;
 					foreach (ณ item in items) {
-						ขช cell = new ขช ();
-						cell.ซ (item);
-						cell.ก (global::ข.ฆ (item.ฃ (), font, labelWidth));
-						cell.ฉ (graphics.MeasureString (cell.ข (), font).ToSize ());
-						cell.ฃ (new Rectangle (
+						ActionArea cell = new ActionArea ();
+						cell.Tag = item;
+						cell.Name = global::ข.ฆ (item.ฃ (), font, labelWidth);
+						cell.AreaSize = graphics.MeasureString (cell.Name, font).ToSize ();
+						cell.Bound = new Rectangle (
 							x,
 							y,
 							global::ข.ฃจ,
-							global::ข.ฃจ));
+							global::ข.ฃจ);
 						cells.Add (cell);
 						Rectangle labelRect = new Rectangle (
-							((global::ข.ฃจ - cell.ช ().Width) / 2) + cell.ค ().X,
-							cell.ค ().Y + cell.ค ().Height + spacing,
+							((global::ข.ฃจ - cell.AreaSize.Width) / 2) + cell.Bound.X,
+							cell.Bound.Y + cell.Bound.Height + spacing,
 							labelWidth,
 							textHeight);
 						labelBounds.Add (labelRect);
@@ -1407,29 +1407,29 @@ internal class ค<TItem, TFolder> : ฃ
 					if (newImage) {
 						graphics.Clear (global::ข.ฃญ);
 					}
-					IntPtr hdc = graphics.GetHdc ();
 					for (Int32 index = 0; index < cells.Count; index ++) {
-						ขช cell = cells [index];
+						ActionArea cell = cells [index];
 						Rectangle labelRect = labelBounds [index];
-						ณ item = (ณ)cell.ฌ ();
-						if (newImage || cell.จ ()) {
-							Rectangle cellRect = cell.ค ();
+						ณ item = (ณ)cell.Tag;
+						if (newImage || cell.IsActive) {
+							Rectangle cellRect = cell.Bound;
 							Rectangle iconRect = new Rectangle (
 								cellRect.X,
-								cell.ค ().Y,
-								cell.ค ().X + cell.ค ().Width,
-								cell.ค ().Y + cell.ค ().Height);
+								cell.Bound.Y,
+								cell.Bound.X + cell.Bound.Width,
+								cell.Bound.Y + cell.Bound.Height);
 
-							if (cell.ฆ ()) {
-								Rectangle pressedRect = cell.ค ();
+							if (cell.IsPressed) {
+								Rectangle pressedRect = cell.Bound;
 								iconRect = new Rectangle (
 									pressedRect.X + spacing,
-									cell.ค ().Y + spacing,
-									cell.ค ().X + cell.ค ().Width - spacing * 2,
-									cell.ค ().Y + cell.ค ().Height - spacing * 2);
+									cell.Bound.Y + spacing,
+									cell.Bound.X + cell.Bound.Width - spacing * 2,
+									cell.Bound.Y + cell.Bound.Height - spacing * 2);
 							}
 
-							graphics.FillRectangle (backBrush, cell.ค ());
+							graphics.FillRectangle (backBrush, cell.Bound);
+							IntPtr hdc = graphics.GetHdc ();
 							try {
 								item.ช ().บ (
 									hdc,
@@ -1437,12 +1437,12 @@ internal class ค<TItem, TFolder> : ฃ
 									IntPtr.Zero);
 							} catch {
 							}
+							graphics.ReleaseHdc (hdc);
 							if (newImage) {
-								graphics.DrawString (cell.ข (), font, textBrush, labelRect);
+								graphics.DrawString (cell.Name, font, textBrush, labelRect);
 							}
 						}
 					}
-					graphics.ReleaseHdc (hdc);
 				}
 
 			} else if (image != null) {
@@ -1474,7 +1474,7 @@ internal class ค<TItem, TFolder> : ฃ
 		, Boolean redraw
 		, Boolean relayout
 		, Boolean unusedFlag
-		, List<ขช> cells
+		, List<ActionArea> cells
 		, List<Rectangle> labelBounds
 		, ref Bitmap image
 		, Object data

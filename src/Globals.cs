@@ -1,0 +1,94 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+
+// The launcher's globals: the device's folders, the theme, sizes, text and messages
+internal static class ข
+{
+	// The device's root: the folder the program is started in
+	public static String DeviceRoot = Directory.GetCurrentDirectory ();
+
+	// The device's Windows folder
+	public static String ฃฉ = Path.Combine (ข.DeviceRoot, "Windows");
+
+	// The device's Start Menu\Programs folder
+	public static String ฃฌ = Path.Combine (Path.Combine (ข.ฃฉ, "Start Menu"), "Programs");
+
+	// The theme's back colour, set by the main form at start
+	public static Color ฃญ = Color.Black;
+
+	// The icon size in pixels
+	public static Int32 ฃจ = ฃ.aw * 16;
+
+	// The height of the main form not given to the panel, set by the main form
+	public static Int32 ฃซ;
+
+	// The program's own folder
+	public static String ค () {
+		return Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location);
+	}
+
+	// The text wrapped into lines that fit the width
+	public static String ฆ (String text, Font font, Int32 width) {
+		StringBuilder lines = new StringBuilder ();
+		using (Bitmap bitmap = new Bitmap (1, 1)) {
+			using (Graphics graphics = Graphics.FromImage (bitmap)) {
+				String line = String.Empty;
+				foreach (String word in text.Split (' ')) {
+					String longer = line.Length == 0 ? word : line + " " + word;
+					if (line.Length > 0 && graphics.MeasureString (longer, font).Width > width) {
+						lines.Append (line).Append ('\n');
+						line = word;
+					} else {
+						line = longer;
+					}
+				}
+				lines.Append (line);
+			}
+		}
+		return lines.ToString ();
+	}
+
+	// Show a message on the owner's thread and return the button chosen
+	public static DialogResult ก (
+		String title
+		, String text
+		, ต.ถ buttons
+		, Boolean error
+		, Form owner) {
+		if (owner.InvokeRequired) {
+			return (DialogResult)owner.Invoke (
+				new Func<String, String, ต.ถ, Boolean, Form, DialogResult> (ข.ก),
+				new Object [] { title, text, buttons, error, owner });
+		}
+		return MessageBox.Show (
+			owner,
+			text,
+			title,
+			buttons == ต.ถ.ข ? MessageBoxButtons.OKCancel : MessageBoxButtons.OK,
+			error ? MessageBoxIcon.Hand : MessageBoxIcon.Asterisk,
+			MessageBoxDefaultButton.Button1);
+	}
+
+	// Show a message with OK alone
+	public static void ao (
+		String title
+		, String text
+		, Boolean error
+		, Form owner) {
+		ข.ก (title, text, ต.ถ.ก, error, owner);
+	}
+}
+
+internal static class ต
+{
+	// The buttons of a message: ก OK alone, ข OK and Cancel
+	internal enum ถ
+	{
+		ก,
+		ข,
+	}
+}

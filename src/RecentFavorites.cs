@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Win32;
+
+// The Recent and Favorites lists, kept in the registry across restarts: one value an item,
+// named by its path and arguments, holding the time it was last added or launched
+internal static class ขฆ
+{
+	private const String ListsKey = @"Software\MMAppLauncher\";
+
+	// Load a list: "recent" or "favorite"
+	public static void ฆ (String list, out List<ณ> items) {
+		items = new List<ณ> ();
+		using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
+			foreach (String name in key.GetValueNames ()) {
+				try {
+					items.Add (ขฆ.Load (name));
+				} catch {
+				}
+			}
+		}
+	}
+
+	// Add an item: "ADD NEW", "MODIFY OLD" (recent, launched again) or "NOT MODIFY" (favorite already there)
+	public static Exception ข (String list, ขฑ item) {
+		try {
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
+				Boolean exists = key.GetValue (ขฆ.Name (item)) != null;
+				if (exists && list == "favorite") {
+					return new Exception ("NOT MODIFY");
+				}
+				key.SetValue (ขฆ.Name (item), DateTime.Now.Ticks, RegistryValueKind.QWord);
+				return new Exception (exists ? "MODIFY OLD" : "ADD NEW");
+			}
+		} catch (Exception exception) {
+			return exception;
+		}
+	}
+
+	// Remove an item; null when done
+	public static Exception ค (String list, ขฑ item) {
+		try {
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
+				key.DeleteValue (ขฆ.Name (item));
+			}
+			return null;
+		} catch (Exception exception) {
+			return exception;
+		}
+	}
+
+	// Replace an item after it was renamed or moved
+	public static void ฃ (String list, ขฑ oldItem, ขฑ newItem) {
+		try {
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
+				Object time = key.GetValue (ขฆ.Name (oldItem));
+				if (time != null) {
+					key.DeleteValue (ขฆ.Name (oldItem));
+					key.SetValue (ขฆ.Name (newItem), time, RegistryValueKind.QWord);
+				}
+			}
+		} catch {
+		}
+	}
+
+	// When the item was last launched; 0 when it is not in Recent
+	public static Int64 LaunchTime (ณ item) {
+		Object time = Registry.GetValue (@"HKEY_CURRENT_USER\" + ListsKey + "recent", ขฆ.Name (item), null);
+		return (time is Int64) ? (Int64)time : 0;
+	}
+
+	private static String Name (ณ item) {
+		return item.ฅ () + "|" + item.ง ();
+	}
+
+	private static ขฑ Load (String name) {
+		String[] parts = name.Split ('|');
+		ขฑ item = new ขฑ ();
+		if (parts [1].Length == 0) {
+			item.ก (new Object[] {
+				parts [0] });
+			return item;
+		}
+		// A control-panel applet tells its name again
+		IntPtr library = global::ขญ.MMLoadCplApplet (Path.Combine (global::ข.ฃฉ, parts [1].Split (',') [0]));
+		if (library == IntPtr.Zero) {
+			throw new FileNotFoundException (parts [1]);
+		}
+		try {
+			global::ขญ.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero);
+			item.ก (new Object[] {
+				parts [1],
+				library });
+		} finally {
+			global::ขญ.FreeLibrary (library);
+		}
+		return item;
+	}
+}
