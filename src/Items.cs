@@ -128,11 +128,12 @@ internal abstract class ณ : IDisposable
 	}
 }
 
-// C# names no member after its class: a folder adds a child through this extension
+// C# names no member after its class: a folder adds a child, in order, through this extension
 internal static class FolderExtensions
 {
 	public static void ณ (this ณ folder, ณ child) {
-		folder.ฒ ().Add (child);
+		Int32 index = folder.ฒ ().BinarySearch (child, new ขค ());
+		folder.ฒ ().Insert ((index < 0) ? ~index : index, child);
 	}
 }
 

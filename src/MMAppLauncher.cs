@@ -409,8 +409,9 @@ internal class ค<TItem, TFolder> : ฃ
 				if (panel != null) {
 					if (this.SyncFolder (new DirectoryInfo (global::ข.ฃฌ), panel.ฆ ())) {
 						Int32 scrollY = panel.จ () [0].GetBound ().Y;
+						String title = (String)panel.จ () [0].GetItem ();
 						this.ClearBlocks (panel.จ ());
-						this.BuildBlocks (panel.จ (), panel.ฆ (), panel.ข ());
+						this.BuildBlocks (panel.จ (), ("All Programs" == this.currentPanelName) ? this.currentItems : panel.ฆ (), title);
 						panel.จ () [0].SetY (scrollY);
 						if ("All Programs" == this.currentPanelName) {
 							base.Invoke (new Action (this.Invalidate));

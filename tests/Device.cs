@@ -203,6 +203,43 @@ internal sealed class Device : IDisposable
         return true;
     });
 
+    // Taps the shortcut and waits until Recent holds the launch
+    public void Launch(string name)
+    {
+        long before = ขฆ.LaunchTime(Item(name));
+        Tap(name);
+        Until(() => ขฆ.LaunchTime(Item(name)) > before && Idle("MMAddRecentAppWork()"), "the launch of " + name);
+    }
+
+    // Answers the folder dialog with the folder labelled so
+    public void MoveTo(string folder) => Answer(() =>
+    {
+        ขง dialog = Open<ขง>();
+        if (dialog == null) return false;
+        dialog.Controls.OfType<ListBox>().Single().SelectedItem = folder;
+        dialog.Menu.MenuItems[0].PerformClick();
+        return true;
+    });
+
+    // The colour in the middle of the item's icon
+    public Color Icon(string name)
+    {
+        ListItem block = Panel.บ().First(b => Areas(b).Any(a => ((ณ)a.Tag).ฃ() == name));
+        Rectangle icon = Areas(block).Single(a => ((ณ)a.Tag).ฃ() == name).Bound;
+        return block.GetBitmap().GetPixel(icon.X + icon.Width / 2, icon.Y + icon.Height / 2);
+    }
+
+    public string Picture(Color color)
+    {
+        string path = Path.Combine(Root, color.Name + ".png");
+        using (Bitmap bitmap = new Bitmap(8, 8))
+        {
+            using (Graphics graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
+            bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        }
+        return path;
+    }
+
     public string Shortcut(string path, string target = "\"\\Windows\\x.exe\"")
     {
         path = Path.Combine(Programs, path);
