@@ -56,9 +56,9 @@ internal abstract class ณ : IDisposable
 		return this.name;
 	}
 
-	// Path of the shortcut file or the folder
+	// Path of the shortcut file or the folder, without a separator at its end
 	public void ค (String path) {
-		this.path = path;
+		this.path = path.TrimEnd (Path.DirectorySeparatorChar);
 	}
 
 	public String ฅ () {

@@ -1,5 +1,5 @@
 // Stand-in for Windows Mobile's picture picker (Microsoft.WindowsMobile.Forms): it hands on to
-// Windows Forms' OpenFileDialog; there is no camera here.
+// Windows Forms' OpenFileDialog, which starts in the device's root; there is no camera here.
 using System;
 using System.Windows.Forms;
 
@@ -7,7 +7,9 @@ namespace Microsoft.WindowsMobile.Forms
 {
 	public sealed class SelectPictureDialog : IDisposable
 	{
-		private OpenFileDialog dialog = new OpenFileDialog ();
+		private OpenFileDialog dialog = new OpenFileDialog {
+			InitialDirectory = Environment.CurrentDirectory,
+		};
 
 		public Form Owner { get; set; }
 

@@ -175,12 +175,15 @@ internal sealed class Device : IDisposable
 
     public static T Open<T>() where T : Form => Application.OpenForms.OfType<T>().FirstOrDefault();
 
-    // Presses a button of the message box with the title
-    public static bool Press(string title, string button)
+    // Presses a button of the message box with the title; Message keeps its text
+    public string Message;
+    public bool Press(string title, string button)
     {
         Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Text == title);
-        box?.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
-        return box != null;
+        if (box == null) return false;
+        Message = (string)box.GetType().GetField("msgbox_text", Hidden).GetValue(box);
+        box.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+        return true;
     }
 
     // Answers the one-line text dialog
