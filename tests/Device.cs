@@ -23,6 +23,8 @@ internal sealed class Device : IDisposable
     public น Form;
     public ค<ขฑ, ขฃ> Panel;
 
+    static Device() => Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
+
     public Device()
     {
         string source = AppDomain.CurrentDomain.BaseDirectory;
@@ -142,14 +144,20 @@ internal sealed class Device : IDisposable
     // Acts, from the loop that shows it, on what opens next: act returns true once it has acted
     public void Answer(Func<bool> act)
     {
-        bool done = false;
+        bool done = false, acting = false;
         Form form = Form;
+        Action once = () =>
+        {
+            if (done || acting) return;
+            acting = true;
+            try { done = act(); } finally { acting = false; }
+        };
         new Thread(() =>
         {
             for (int tries = 0; !done && tries < 200 && !form.IsDisposed; tries++)
             {
                 Thread.Sleep(100);
-                try { form.BeginInvoke(new Action(() => done = done || act())); } catch { }
+                try { form.BeginInvoke(once); } catch { }
             }
         }) { IsBackground = true }.Start();
     }
@@ -241,6 +249,18 @@ internal sealed class Device : IDisposable
             bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
         }
         return path;
+    }
+
+    // Opens Preferences and acts on its list and form
+    public void Preferences(Action<ฃ, Form> act)
+    {
+        Answer(() =>
+        {
+            PreferencesForm form = Open<PreferencesForm>();
+            form?.Invoke(act, form.Controls.OfType<ฃ>().Single(), form);
+            return form != null;
+        });
+        Command("Preferences");
     }
 
     public string Shortcut(string path, string target = "\"\\Windows\\x.exe\"")
