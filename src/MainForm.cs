@@ -88,7 +88,10 @@ internal class น : Form
 	private void OnPreferencesClick (object sender, EventArgs e) {
 		this.fw = true;
 		using (PreferencesForm preferences = new PreferencesForm (this)) {
-			preferences.Size = this.Size;
+			// Full screen over the launcher, as on the device
+			preferences.FormBorderStyle = FormBorderStyle.None;
+			preferences.StartPosition = FormStartPosition.Manual;
+			preferences.Bounds = this.Bounds;
 			preferences.ShowDialog ();
 		}
 		this.fw = false;
