@@ -138,12 +138,12 @@ internal class ฃ : Control
 	protected override void OnPaint (PaintEventArgs e) {
 		this.Stack ();
 		foreach (ListItem item in this.items.ToArray ()) {
-			try {
+			// Worker threads replace an item's bitmap while holding the item
+			lock (item) {
 				Bitmap bitmap = item.GetBitmap ();
 				if (bitmap != null && e.ClipRectangle.IntersectsWith (item.GetBound ())) {
 					e.Graphics.DrawImage (bitmap, item.GetBound ().X, item.GetBound ().Y);
 				}
-			} catch {
 			}
 		}
 		base.OnPaint (e);

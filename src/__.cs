@@ -1071,6 +1071,8 @@ internal sealed class ListItem : IDisposable
         return this.bitmap;
     }
 
+    // Painting on the UI thread waits while a worker thread replaces the bitmap
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public void SetBitmap(Bitmap bitmap)
     {
         if (this.bitmap != null)
@@ -1128,6 +1130,8 @@ internal sealed class ListItem : IDisposable
         }
     }
 
+    // Painting on the UI thread waits while a worker thread replaces the bitmap
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public void Render(int width, bool isSelected, bool isDraw, bool isResize)
     {
         bool selectChange = this.IsSelected != isSelected;
