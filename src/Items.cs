@@ -26,6 +26,7 @@ internal abstract class ณ : IDisposable
 
 	protected AppletInfo appletInfo;
 
+	// Release the icon; it loads again when asked for
 	public void Dispose () {
 		this.จ (this.iconPath);
 	}
@@ -41,9 +42,9 @@ internal abstract class ณ : IDisposable
 
 	// Set where the item is, its name, its registry key and the icon kept under that key
 	protected void Locate (String path, String name, String registryKey) {
-		this.path = path;
-		this.name = name;
-		this.registryKey = registryKey;
+		this.ค (path);
+		this.ข (name);
+		this.ญ (registryKey);
 		this.จ ((Registry.GetValue (registryKey, "Icon", null) as String) ?? path);
 	}
 
