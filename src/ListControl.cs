@@ -91,9 +91,12 @@ internal class ฃ : Control
 		this.ขก (new List<ListItem> (), refresh);
 	}
 
-	// Show a saved list
+	// Show a saved list, drawn again: its items may have been renamed or given an icon meanwhile
 	public void ขก (List<ListItem> list, Boolean refresh) {
 		this.items = list;
+		foreach (ListItem item in list.ToArray ()) {
+			item.Render (this.Width, item.IsSelected, true, true);
+		}
 		if (refresh) {
 			this.Invalidate ();
 		}

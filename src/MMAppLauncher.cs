@@ -812,6 +812,7 @@ internal class ค<TItem, TFolder> : ฃ
 						name);
 				}
 				this.selectedBlock.Render (this.selectedBlock.GetBound ().Width, this.selectedBlock.IsSelected, true, true);
+				base.Invalidate ();
 			}
 		} catch {
 		} finally {
@@ -972,6 +973,7 @@ internal class ค<TItem, TFolder> : ฃ
 			this.mainForm.fw = true;
 			if (this.SelectIcon (this.selectedItem)) {
 				this.selectedBlock.Render (this.selectedBlock.GetBound ().Width, this.selectedBlock.IsSelected, true, true);
+				base.Invalidate ();
 			}
 		} catch {
 		} finally {

@@ -15,7 +15,9 @@ internal static class ขฆ
 		using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
 			foreach (String name in key.GetValueNames ()) {
 				try {
-					items.Add (ขฆ.Load (name));
+					// A panel that holds the item already hands it on: a rename or move changes that one
+					ขฑ item = ขฆ.Load (name);
+					items.Add (ค<ขฑ, ขฃ>.ขช (item) ?? item);
 				} catch {
 				}
 			}

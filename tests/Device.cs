@@ -232,6 +232,14 @@ internal sealed class Device : IDisposable
         return true;
     });
 
+    // True once the panel is invalidated while seen holds: the change is drawn on the screen
+    public Func<bool> Redrawn(Func<bool> seen)
+    {
+        bool redrawn = false;
+        Panel.Invalidated += (s, e) => redrawn |= seen();
+        return () => redrawn;
+    }
+
     // The colour in the middle of the item's icon
     public Color Icon(string name)
     {

@@ -36,9 +36,11 @@ public class EditTests
             device.Enter("NOTES");
             device.Hold("Notes", "Modify Name");
             Assert.True(File.Exists(Path.Combine(device.Programs, "Notes.lnk")));
+            System.Func<bool> redrawn = device.Redrawn(() => device.Names.Contains("Memo"));
             device.Enter("Memo");
             device.Hold("Notes", "Modify Name");
             Assert.True(File.Exists(Path.Combine(device.Programs, "Memo.lnk")));
+            Assert.True(redrawn());
             device.Enter("Arcade");
             device.Hold("Games", "Modify Name");
             device.Enter("Fun");
@@ -56,8 +58,11 @@ public class EditTests
     {
         using (Device device = new Device().Start())
         {
-            device.Pick(device.Picture(Color.Blue));
+            string picture = device.Picture(Color.Blue);
+            System.Func<bool> redrawn = device.Redrawn(() => device.Item("Games").ฉ() == picture);
+            device.Pick(picture);
             device.Hold("Games", "Modify Icon");
+            Assert.True(redrawn());
             Assert.Equal(Color.Blue.ToArgb(), device.Icon("Games").ToArgb());
             device.Restart();
             Assert.Equal(Color.Blue.ToArgb(), device.Icon("Games").ToArgb());

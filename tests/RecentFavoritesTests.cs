@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -59,13 +60,22 @@ public class RecentFavoritesTests
             device.Launch("Notes");
             device.Launch("Calendar");
             device.Hold("Notes", "Add to favorite");
+            device.Restart();
+            device.Open("Recent").Open("Favorites").Open("All Programs");
             device.Enter("Memo");
             device.Hold("Notes", "Modify Name");
+            device.Pick(device.Picture(Color.Blue));
+            device.Hold("Memo", "Modify Icon");
             device.MoveTo(Path.Combine("All Programs", "Games"));
             device.Hold("Calendar", "Move Item");
             Device.Pump(500);
-            device.Restart();
             Assert.Equal(new[] { "Calendar", "Memo" }, device.Open("Recent").Names);
+            Assert.Equal(Color.Blue.ToArgb(), device.Icon("Memo").ToArgb());
+            device.Launch("Calendar");
+            Assert.Equal(new[] { "Memo" }, device.Open("Favorites").Names);
+            device.Launch("Memo");
+            device.Restart();
+            Assert.Equal(new[] { "Memo", "Calendar" }, device.Open("Recent").Names);
             Assert.Equal(Path.Combine(device.Programs, "Games", "Calendar.lnk"), device.Item("Calendar").ฅ());
             Assert.Equal(new[] { "Memo" }, device.Open("Favorites").Names);
         }
