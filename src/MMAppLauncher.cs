@@ -238,7 +238,7 @@ internal class ค<TItem, TFolder> : ฃ
 				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == panelName);
 				if (panel != null) {
 					this.rootItems = panel.ฆ ();
-					this.currentItems = this.rootItems;
+					this.currentItems = this.FindFolderItems (Path.Combine (global::ข.ฃฌ, panel.ค ())) ?? this.rootItems;
 					this.ขก (panel.จ (), false);
 					this.folderPath.Append (panel.ค ());
 					this.currentPanel = panel;

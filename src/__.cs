@@ -1017,9 +1017,9 @@ internal sealed class ListItem : IDisposable
         {
             this.activeArea.IsActive = false;
             this.activeArea.IsPressed = false;
-
-            this.activeArea = area;
         }
+
+        this.activeArea = area;
     }
 
     public void SetItem(object item)

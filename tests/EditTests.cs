@@ -88,6 +88,11 @@ public class EditTests
             device.Tap("Office");
             device.Tap("Games");
             Assert.Equal(new[] { "Bubble Breaker", "Notes", "Solitaire" }, device.Names);
+            device.Open("Favorites").Command("All Programs");
+            device.Shows("Games");
+            device.MoveTo("All Programs");
+            device.Hold("Notes", "Move Item");
+            Assert.Equal(new[] { "Bubble Breaker", "Solitaire" }, device.Names);
         }
     }
 
