@@ -6,33 +6,33 @@ using System.Text;
 using System.Windows.Forms;
 
 // The launcher's globals: the device's folders, the theme, sizes, text and messages
-internal static class ข
+internal static class Globals
 {
 	// The device's root: the folder the program is started in
 	public static String DeviceRoot = Directory.GetCurrentDirectory ();
 
 	// The device's Windows folder
-	public static String ฃฉ = Path.Combine (ข.DeviceRoot, "Windows");
+	public static String WindowsFolder = Path.Combine (Globals.DeviceRoot, "Windows");
 
 	// The device's Start Menu\Programs folder
-	public static String ฃฌ = Path.Combine (Path.Combine (ข.ฃฉ, "Start Menu"), "Programs");
+	public static String ProgramsFolder = Path.Combine (Path.Combine (Globals.WindowsFolder, "Start Menu"), "Programs");
 
 	// The theme's back colour, set by the main form at start
-	public static Color ฃญ = Color.Black;
+	public static Color ThemeBackColor = Color.Black;
 
 	// The icon size in pixels
-	public static Int32 ฃจ = ฃ.aw * 16;
+	public static Int32 IconSize = ฃ.aw * 16;
 
 	// The height of the main form not given to the panel, set by the main form
-	public static Int32 ฃซ;
+	public static Int32 FrameHeight;
 
 	// The program's own folder
-	public static String ค () {
+	public static String AppFolder () {
 		return Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location);
 	}
 
 	// The text wrapped into lines that fit the width
-	public static String ฆ (String text, Font font, Int32 width) {
+	public static String WrapText (String text, Font font, Int32 width) {
 		StringBuilder lines = new StringBuilder ();
 		using (Bitmap bitmap = new Bitmap (1, 1)) {
 			using (Graphics graphics = Graphics.FromImage (bitmap)) {
@@ -53,7 +53,7 @@ internal static class ข
 	}
 
 	// Show a message on the owner's thread and return the button chosen
-	public static DialogResult ก (
+	public static DialogResult ShowMessage (
 		String title
 		, String text
 		, ต.ถ buttons
@@ -61,7 +61,7 @@ internal static class ข
 		, Form owner) {
 		if (owner.InvokeRequired) {
 			return (DialogResult)owner.Invoke (
-				new Func<String, String, ต.ถ, Boolean, Form, DialogResult> (ข.ก),
+				new Func<String, String, ต.ถ, Boolean, Form, DialogResult> (Globals.ShowMessage),
 				new Object [] { title, text, buttons, error, owner });
 		}
 		return MessageBox.Show (
@@ -74,12 +74,12 @@ internal static class ข
 	}
 
 	// Show a message with OK alone
-	public static void ao (
+	public static void ShowMessage (
 		String title
 		, String text
 		, Boolean error
 		, Form owner) {
-		ข.ก (title, text, ต.ถ.ก, error, owner);
+		Globals.ShowMessage (title, text, ต.ถ.ก, error, owner);
 	}
 }
 

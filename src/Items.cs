@@ -37,7 +37,7 @@ internal abstract class ณ : IDisposable
 		this.Locate (
 			path,
 			this.ฐ () ? Path.GetFileName (path) : Path.GetFileNameWithoutExtension (path),
-			StartKey + path.Substring (global::ข.ฃฌ.Length));
+			StartKey + path.Substring (global::Globals.ProgramsFolder.Length));
 	}
 
 	// Set where the item is, its name, its registry key and the icon kept under that key
@@ -160,7 +160,7 @@ internal class ขฑ : ณ
 		}
 		this.arguments = applet;
 		this.Locate (
-			Path.Combine (global::ข.ฃฉ, "ctlpnl.exe"),
+			Path.Combine (global::Globals.WindowsFolder, "ctlpnl.exe"),
 			this.appletInfo.szName,
 			String.Format (
 				@"HKEY_LOCAL_MACHINE\ControlPanel{0}{1}",

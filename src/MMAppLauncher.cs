@@ -116,7 +116,7 @@ internal class ค<TItem, TFolder> : ฃ
 		this.mainForm = mainForm;
 
 		// The panel size
-		base.Size = new Size (mainForm.Width, mainForm.Height - global::ข.ฃซ);
+		base.Size = new Size (mainForm.Width, mainForm.Height - global::Globals.FrameHeight);
 
 		// Initialized the first panel's name
 		this.currentPanelName = "All Programs";
@@ -163,7 +163,7 @@ internal class ค<TItem, TFolder> : ฃ
 				if (string.IsNullOrEmpty (folderName)) {
 					throw new System.Exception ();
 				}
-				String path = Path.Combine (Path.Combine (global::ข.ฃฌ, this.folderPath.ToString ()), folderName);
+				String path = Path.Combine (Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ()), folderName);
 				if (Directory.Exists (path)) {
 					throw new System.Exception ();
 				}
@@ -182,7 +182,7 @@ internal class ค<TItem, TFolder> : ฃ
 				}
 			}
 		} catch (System.Exception exception) {
-			global::ข.ao (ErrorTitle, exception.Message, true, this.mainForm);
+			global::Globals.ShowMessage (ErrorTitle, exception.Message, true, this.mainForm);
 		} finally {
 			this.mainForm.fw = false;
 			System.GC.Collect ();
@@ -238,7 +238,7 @@ internal class ค<TItem, TFolder> : ฃ
 				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == panelName);
 				if (panel != null) {
 					this.rootItems = panel.ฆ ();
-					this.currentItems = this.FindFolderItems (Path.Combine (global::ข.ฃฌ, panel.ค ())) ?? this.rootItems;
+					this.currentItems = this.FindFolderItems (Path.Combine (global::Globals.ProgramsFolder, panel.ค ())) ?? this.rootItems;
 					this.ขก (panel.จ (), false);
 					this.folderPath.Append (panel.ค ());
 					this.currentPanel = panel;
@@ -258,7 +258,7 @@ internal class ค<TItem, TFolder> : ฃ
 
 					switch (panelName) {
 					case "All Programs":
-						this.LoadAllPrograms (new DirectoryInfo (global::ข.ฃฌ), new TFolder ());
+						this.LoadAllPrograms (new DirectoryInfo (global::Globals.ProgramsFolder), new TFolder ());
 						break;
 					case "Settings":
 						this.LoadSettings (@"Security\Shell\StartInfo\Start\Settings");
@@ -309,7 +309,7 @@ internal class ค<TItem, TFolder> : ฃ
 				base.Invoke (new Action (this.UpdateMenuText));
 			}
 		} catch (System.Exception exception) {
-			global::ข.ก (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
+			global::Globals.ShowMessage (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
 		} finally {
 			System.GC.Collect ();
 		}
@@ -357,7 +357,7 @@ internal class ค<TItem, TFolder> : ฃ
 
 	// Display the control panel applets
 	private void LoadSettings (String registryPath) {
-		DirectoryInfo windowsDirectory = new DirectoryInfo (global::ข.ฃฉ);
+		DirectoryInfo windowsDirectory = new DirectoryInfo (global::Globals.WindowsFolder);
 		FileInfo[] applets = null;
 		try {
 			applets = windowsDirectory.GetFiles ("*" + ".cpl");
@@ -407,7 +407,7 @@ internal class ค<TItem, TFolder> : ฃ
 			lock ("MMRefreshHomeWork()") {
 				ด panel = ค<TItem, TFolder>.panels.Find (p => "All Programs" == p.ข ());
 				if (panel != null) {
-					if (this.SyncFolder (new DirectoryInfo (global::ข.ฃฌ), panel.ฆ ())) {
+					if (this.SyncFolder (new DirectoryInfo (global::Globals.ProgramsFolder), panel.ฆ ())) {
 						Int32 scrollY = panel.จ () [0].GetBound ().Y;
 						String title = (String)panel.จ () [0].GetItem ();
 						this.ClearBlocks (panel.จ ());
@@ -464,7 +464,7 @@ internal class ค<TItem, TFolder> : ฃ
 				return i.ฐ () && i.ฃ () == d.Name;
 			}) == null;
 		});
-		String currentPath = Path.Combine (global::ข.ฃฌ, this.folderPath.ToString ());
+		String currentPath = Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ());
 		if (currentPath [currentPath.Length - 1] == Path.DirectorySeparatorChar) {
 			currentPath = currentPath.Substring (0, currentPath.Length - 1);
 		}
@@ -699,7 +699,7 @@ internal class ค<TItem, TFolder> : ฃ
 	private List<ณ> FindFolderItems (String path) {
 		List<ณ> items = this.rootItems;
 		try {
-			String[] parts = path.Substring (global::ข.ฃฌ.Length).Split (Path.DirectorySeparatorChar);
+			String[] parts = path.Substring (global::Globals.ProgramsFolder.Length).Split (Path.DirectorySeparatorChar);
 			List<String> folders = parts.Where (p => ! string.IsNullOrEmpty (p)).ToList ();
 			ณ folderItem = null;
 			for (Int32 index = 0; index < folders.Count; index ++) {
@@ -723,7 +723,7 @@ internal class ค<TItem, TFolder> : ฃ
 		}
 		try {
 			this.mainForm.fw = true;
-			String path = Path.Combine (global::ข.ฃฌ, this.folderPath.ToString ());
+			String path = Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ());
 			using (ขง dialog = new ขง (this.mainForm, path)) {
 				if (dialog.ShowDialog () == DialogResult.Cancel) {
 					throw new System.Exception ();
@@ -744,7 +744,7 @@ internal class ค<TItem, TFolder> : ฃ
 				String title = String.Empty;
 				if (this.selectedItem is ขฑ) {
 					this.RenameShortcut (this.selectedItem, target.FullName, Path.GetFileNameWithoutExtension (this.selectedItem.ฅ ()));
-					if (source.DirectoryName == global::ข.ฃฌ) {
+					if (source.DirectoryName == global::Globals.ProgramsFolder) {
 						title = "All Programs";
 					} else {
 						title = source.Directory.Name;
@@ -755,7 +755,7 @@ internal class ค<TItem, TFolder> : ฃ
 						source.ToString (),
 						Path.Combine (target.FullName, source.Name),
 						source.Name);
-					if (source.DirectoryName == global::ข.ฃฌ) {
+					if (source.DirectoryName == global::Globals.ProgramsFolder) {
 						title = "All Programs";
 					} else {
 						title = source.Directory.Name;
@@ -835,7 +835,7 @@ internal class ค<TItem, TFolder> : ฃ
 				@"{0}{1}{2}",
 				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
 				Path.DirectorySeparatorChar,
-				newFile.FullName.Substring (global::ข.ฃฌ.Length + 1)));
+				newFile.FullName.Substring (global::Globals.ProgramsFolder.Length + 1)));
 		if (oldItem.ฉ () == oldFile.ToString ()) {
 			srcItem.จ (newFile.FullName);
 		}
@@ -866,7 +866,7 @@ internal class ค<TItem, TFolder> : ฃ
 			String.Format (
 				@"{0}{1}",
 				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
-				oldDirectory.FullName.Substring (global::ข.ฃฌ.Length)));
+				oldDirectory.FullName.Substring (global::Globals.ProgramsFolder.Length)));
 		FileInfo fileInfoIconPath = new FileInfo (srcItem.ฉ ());
 		if (String.IsNullOrEmpty (fileInfoIconPath.Extension)) {
 			srcItem.จ (oldDirectory.FullName);
@@ -901,7 +901,7 @@ internal class ค<TItem, TFolder> : ฃ
 					Path.Combine (
 						String.Format (@"{0}{1}",
 							@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
-							directory.FullName.Substring (global::ข.ฃฌ.Length)),
+							directory.FullName.Substring (global::Globals.ProgramsFolder.Length)),
 						file.Name));
 				if (item.ฉ () == file.FullName) {
 					item.จ (Path.Combine (directory.FullName, file.Name));
@@ -925,10 +925,10 @@ internal class ค<TItem, TFolder> : ฃ
 		try {
 			this.mainForm.fw = true;
 			if (this.selectedItem.ฐ () && this.selectedItem.ฒ ().Count != 0) {
-				global::ข.ก (ErrorTitle, FolderNotEmptyText, global::ต.ถ.ก, true, this.mainForm);
+				global::Globals.ShowMessage (ErrorTitle, FolderNotEmptyText, global::ต.ถ.ก, true, this.mainForm);
 				throw new System.Exception ();
 			}
-			DialogResult result = global::ข.ก (RemoveItemText, ConfirmRemoveText, global::ต.ถ.ข, false, this.mainForm);
+			DialogResult result = global::Globals.ShowMessage (RemoveItemText, ConfirmRemoveText, global::ต.ถ.ข, false, this.mainForm);
 			if (result == DialogResult.Cancel) {
 				throw new System.Exception ();
 			}
@@ -1222,7 +1222,7 @@ internal class ค<TItem, TFolder> : ฃ
 
 		if (loadPrograms) {
 			List<FileInfo> files = new List<FileInfo> ();
-			this.CollectExecutables (new DirectoryInfo (global::ข.DeviceRoot), files);
+			this.CollectExecutables (new DirectoryInfo (global::Globals.DeviceRoot), files);
 			IOrderedEnumerable<FileInfo> sortedFiles = files.OrderBy (file => file.Name);
 			List<FileInfo> listedFiles = this.programListBox.Items.Cast<FileInfo> ().ToList ();
 			foreach (FileInfo program in sortedFiles) {
@@ -1316,7 +1316,7 @@ internal class ค<TItem, TFolder> : ฃ
 			Process.Start (((FileInfo)this.programListBox.SelectedItem).FullName, arguments);
 			Thread.Sleep (1000);
 		} catch (System.Exception exception) {
-			global::ข.ก (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
+			global::Globals.ShowMessage (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
 		}
 	}
 
@@ -1362,24 +1362,24 @@ internal class ค<TItem, TFolder> : ฃ
 				if (relayout) {
 					labelBounds.Clear ();
 					cells.Clear ();
-					Int32 gap = (width - global::ข.ฃจ * 4) / 5;
+					Int32 gap = (width - global::Globals.IconSize * 4) / 5;
 					Int32 x = gap;
 					Int32 y = x / 2;
-					Int32 labelWidth = global::ข.ฃจ + spacing * 4;
-					Int32 step = global::ข.ฃจ + gap;
+					Int32 labelWidth = global::Globals.IconSize + spacing * 4;
+					Int32 step = global::Globals.IconSize + gap;
 					foreach (ณ item in items) {
 						ActionArea cell = new ActionArea ();
 						cell.Tag = item;
-						cell.Name = global::ข.ฆ (item.ฃ (), font, labelWidth);
+						cell.Name = global::Globals.WrapText (item.ฃ (), font, labelWidth);
 						cell.AreaSize = graphics.MeasureString (cell.Name, font).ToSize ();
 						cell.Bound = new Rectangle (
 							x,
 							y,
-							global::ข.ฃจ,
-							global::ข.ฃจ);
+							global::Globals.IconSize,
+							global::Globals.IconSize);
 						cells.Add (cell);
 						Rectangle labelRect = new Rectangle (
-							((global::ข.ฃจ - cell.AreaSize.Width) / 2) + cell.Bound.X,
+							((global::Globals.IconSize - cell.AreaSize.Width) / 2) + cell.Bound.X,
 							cell.Bound.Y + cell.Bound.Height + spacing,
 							labelWidth,
 							textHeight);
@@ -1390,13 +1390,13 @@ internal class ค<TItem, TFolder> : ฃ
 						bounds.X,
 						bounds.Y,
 						width,
-						global::ข.ฃจ + textHeight + gap + spacing);
+						global::Globals.IconSize + textHeight + gap + spacing);
 				}
 
 				// Draw
 				if (redraw) {
-					textBrush = new SolidBrush (global::ข.ฃญ == Color.White ? Color.Black : Color.WhiteSmoke);
-					backBrush = new SolidBrush (global::ข.ฃญ);
+					textBrush = new SolidBrush (global::Globals.ThemeBackColor == Color.White ? Color.Black : Color.WhiteSmoke);
+					backBrush = new SolidBrush (global::Globals.ThemeBackColor);
 					Boolean newImage = false;
 					if (relayout || image == null) {
 						if (image != null) {
@@ -1408,7 +1408,7 @@ internal class ค<TItem, TFolder> : ฃ
 					graphics.Dispose ();
 					graphics = Graphics.FromImage (image);
 					if (newImage) {
-						graphics.Clear (global::ข.ฃญ);
+						graphics.Clear (global::Globals.ThemeBackColor);
 					}
 					for (Int32 index = 0; index < cells.Count; index ++) {
 						ActionArea cell = cells [index];

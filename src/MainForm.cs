@@ -24,8 +24,8 @@ internal class น : Form
 	public น () {
 		this.Text = "MMAppLauncher";
 		this.Size = new Size (ฃ.aw * 120, ฃ.aw * 160);
-		global::ข.ฃญ = PreferencesForm.IsDarkTheme () ? Color.Black : Color.White;
-		this.BackColor = global::ข.ฃญ;
+		global::Globals.ThemeBackColor = PreferencesForm.IsDarkTheme () ? Color.Black : Color.White;
+		this.BackColor = global::Globals.ThemeBackColor;
 
 		// Left soft key: Lock at a panel's top, Back inside a folder
 		MenuItem leftKey = new MenuItem {
@@ -50,7 +50,7 @@ internal class น : Form
 
 		// The menu bar's height is known once the window exists
 		this.CreateHandle ();
-		global::ข.ฃซ = this.Height - this.ClientSize.Height;
+		global::Globals.FrameHeight = this.Height - this.ClientSize.Height;
 
 		// A hidden menu bar comes back with the Alt key
 		this.hideMenu = PreferencesForm.IsHideMenu ();
@@ -59,7 +59,7 @@ internal class น : Form
 		}
 		this.KeyPreview = true;
 
-		this.launcher = new ค<ขฑ, ขฃ> (this, global::ข.ฃญ);
+		this.launcher = new ค<ขฑ, ขฃ> (this, global::Globals.ThemeBackColor);
 		this.Controls.Add (this.launcher);
 	}
 

@@ -85,7 +85,7 @@ internal static class ขฆ
 			return item;
 		}
 		// A control-panel applet tells its name again
-		IntPtr library = global::ขญ.MMLoadCplApplet (Path.Combine (global::ข.ฃฉ, parts [1].Split (',') [0]));
+		IntPtr library = global::ขญ.MMLoadCplApplet (Path.Combine (global::Globals.WindowsFolder, parts [1].Split (',') [0]));
 		if (library == IntPtr.Zero) {
 			throw new FileNotFoundException (parts [1]);
 		}

@@ -163,7 +163,7 @@ internal class PreferencesForm : Form
         this.mainMenu.MenuItems.Add(this.cancelMenuItem);
         this.Menu = this.mainMenu;
 
-        this.listView = new ฃ(ข.ฃญ);
+        this.listView = new ฃ(Globals.ThemeBackColor);
         this.listView.Size = this.Size;
         this.Controls.Add(this.listView);
         this.listView.cr(this.ToggleItem);
@@ -305,8 +305,8 @@ internal class PreferencesForm : Form
         FileInfo[] files;
         Exception exception;
 
-        dirBackup = new DirectoryInfo(Path.Combine(ข.ค(), "backup"));
-        dirEmpty = new DirectoryInfo(Path.Combine(ข.ค(), "empty"));
+        dirBackup = new DirectoryInfo(Path.Combine(Globals.AppFolder(), "backup"));
+        dirEmpty = new DirectoryInfo(Path.Combine(Globals.AppFolder(), "empty"));
 
         if (this.overrideStartMenuItem.Checked)
         {
@@ -348,7 +348,7 @@ internal class PreferencesForm : Form
                 {
                     try
                     {
-                        FileInfo destination = new FileInfo(Path.Combine(ข.ฃฉ, file.Name));
+                        FileInfo destination = new FileInfo(Path.Combine(Globals.WindowsFolder, file.Name));
 
                         if ((destination.Attributes & FileAttributes.Device) == FileAttributes.Device)
                         {
@@ -356,7 +356,7 @@ internal class PreferencesForm : Form
                         }
                         else
                         {
-                            file.CopyTo(Path.Combine(ข.ฃฉ, file.Name), true);
+                            file.CopyTo(Path.Combine(Globals.WindowsFolder, file.Name), true);
                         }
 
                         file.Attributes = FileAttributes.Normal;
@@ -389,7 +389,7 @@ internal class PreferencesForm : Form
 
                 shorcutLocation = new System.Text.StringBuilder(this.startupShortcutPath);
                 shortcutTarget = new System.Text.StringBuilder(
-                    string.Format("\"{0}\" startup", Path.Combine(ข.ค(), Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName))));
+                    string.Format("\"{0}\" startup", Path.Combine(Globals.AppFolder(), Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName))));
 
                 ขญ.SHCreateShortcut(shorcutLocation, shortcutTarget);
             }
@@ -405,7 +405,7 @@ internal class PreferencesForm : Form
             }
         }
 
-        ข.ก("Preferences Saved", "Please restart your device for some changes to take effect.", ต.ถ.ก, false, this.mainForm);
+        Globals.ShowMessage("Preferences Saved", "Please restart your device for some changes to take effect.", ต.ถ.ก, false, this.mainForm);
         this.DialogResult = DialogResult.OK;
     }
 
@@ -415,7 +415,7 @@ internal class PreferencesForm : Form
         FileInfo imgSource;
         FileInfo imgDestination;
 
-        imgSource = new FileInfo(Path.Combine(ข.ฃฉ, string.Format("{0}{1}", prefix, imageName)));
+        imgSource = new FileInfo(Path.Combine(Globals.WindowsFolder, string.Format("{0}{1}", prefix, imageName)));
         imgDestination = new FileInfo(Path.Combine(emptyDirectory.FullName, string.Format("{0}{1}", prefix, imageName)));
 
         if (imgSource.Exists && (imgSource.Length > 0))
@@ -488,7 +488,7 @@ internal class PreferencesForm : Form
                     }
 
                     int temporaryMaxWidth = (width - imageSize.Width - (padding * 8));
-                    sectionItem.WrappedDescription = ข.ฆ(sectionItem.Description, fontDescription, temporaryMaxWidth);
+                    sectionItem.WrappedDescription = Globals.WrapText(sectionItem.Description, fontDescription, temporaryMaxWidth);
 
                     Size sizeString = g.MeasureString(sectionItem.Title, font).ToSize();
                     Rectangle areaTitle = new Rectangle(padding * 3, padding * 3, sizeString.Width, sizeString.Height);
@@ -506,7 +506,7 @@ internal class PreferencesForm : Form
 
                 if (isDraw)
                 {
-                    bool isWhiteTheme = ข.ฃญ == Color.White;
+                    bool isWhiteTheme = Globals.ThemeBackColor == Color.White;
 
                     brushFore = new SolidBrush(isWhiteTheme ? Color.Black : Color.White);
                     brushDesc = new SolidBrush(isWhiteTheme ? Color.Gray : Color.LightGray);
@@ -525,7 +525,7 @@ internal class PreferencesForm : Form
                     g.Dispose();
 
                     g = Graphics.FromImage(bitmap);
-                    g.Clear(ข.ฃญ);
+                    g.Clear(Globals.ThemeBackColor);
                     g.DrawLine(penLine, 0, boundItem.Height - 1, boundItem.Width, boundItem.Height - 1);
                     g.DrawString(sectionItem.Title, font, brushFore, listBound[0]);
                     g.DrawString(sectionItem.WrappedDescription, fontDescription, brushDesc, listBound[1]);

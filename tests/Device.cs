@@ -19,7 +19,7 @@ internal sealed class Device : IDisposable
 {
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
     public readonly string Root = Path.Combine(Path.GetTempPath(), "mmapplauncher-tests", Guid.NewGuid().ToString("N"));
-    public string Programs => ข.ฃฌ;
+    public string Programs => Globals.ProgramsFolder;
     public น Form;
     public ค<ขฑ, ขฃ> Panel;
 
@@ -31,9 +31,9 @@ internal sealed class Device : IDisposable
         while (!Directory.Exists(Path.Combine(source, "stubs", "device"))) source = Path.GetDirectoryName(source);
         Directory.CreateDirectory(Path.GetDirectoryName(Root));
         Process.Start("cp", $"-a \"{Path.Combine(source, "stubs", "device")}\" \"{Root}\"").WaitForExit();
-        ข.DeviceRoot = Environment.CurrentDirectory = Root;
-        ข.ฃฉ = Path.Combine(Root, "Windows");
-        ข.ฃฌ = Path.Combine(ข.ฃฉ, "Start Menu", "Programs");
+        Globals.DeviceRoot = Environment.CurrentDirectory = Root;
+        Globals.WindowsFolder = Path.Combine(Root, "Windows");
+        Globals.ProgramsFolder = Path.Combine(Globals.WindowsFolder, "Start Menu", "Programs");
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\MMAppLauncher", false);
         Registry.LocalMachine.DeleteSubKeyTree("Security", false);
         Registry.LocalMachine.DeleteSubKeyTree("ControlPanel", false);

@@ -71,20 +71,20 @@ public class PreferencesTests
     {
         using (Device device = new Device().Start())
         {
-            string backup = Path.Combine(ข.ค(), "backup");
+            string backup = Path.Combine(Globals.AppFolder(), "backup");
             if (Directory.Exists(backup)) Directory.Delete(backup, true);
             string image = $"StartMenu_Global_{Screen.PrimaryScreen.Bounds.Width}x{Screen.PrimaryScreen.Bounds.Height}.cpr";
-            File.WriteAllText(Path.Combine(ข.ฃฉ, image), "image");
+            File.WriteAllText(Path.Combine(Globals.WindowsFolder, image), "image");
             device.Answer(() => device.Press("Preferences Saved", "OK"));
             device.Preferences((list, form) => { Tap(list, 1, 2, 3, 4); form.Menu.MenuItems[0].PerformClick(); });
             Assert.Equal(new object[] { 1, 1, 1 }, new[] { "OverrideStartMenu", "IsDarkTheme", "HideMenu" }.Select(v => Registry.GetValue(Key, v, null)));
             Assert.EndsWith("MMAppLauncher.exe\" startup", File.ReadAllText(Path.Combine(device.Root, "MMAppLauncher.lnk")));
             Assert.Equal("image", File.ReadAllText(Path.Combine(backup, image)));
-            Assert.Equal(0, new FileInfo(Path.Combine(ข.ฃฉ, image)).Length);
+            Assert.Equal(0, new FileInfo(Path.Combine(Globals.WindowsFolder, image)).Length);
             device.Answer(() => device.Press("Preferences Saved", "OK"));
             device.Preferences((list, form) => { Tap(list, 1, 2); form.Menu.MenuItems[0].PerformClick(); });
             Assert.False(File.Exists(Path.Combine(device.Root, "MMAppLauncher.lnk")));
-            Assert.Equal("image", File.ReadAllText(Path.Combine(ข.ฃฉ, image)));
+            Assert.Equal("image", File.ReadAllText(Path.Combine(Globals.WindowsFolder, image)));
             Assert.False(Directory.Exists(backup));
             Assert.Equal("Please restart your device for some changes to take effect.", device.Message);
         }

@@ -13,7 +13,7 @@ public class RunTests
         string echo = Path.Combine(device.Root, "Program Files", "Echo.exe");
         File.WriteAllText(echo, "#!/bin/sh\necho \"$@\" > \"$0.txt\"\n");
         Process.Start("chmod", $"+x \"{echo}\"").WaitForExit();
-        File.WriteAllText(Path.Combine(ข.ฃฉ, "Broken.exe"), "");
+        File.WriteAllText(Path.Combine(Globals.WindowsFolder, "Broken.exe"), "");
         device.Start().Command("Run");
         Device.Until(() => device.Panel.Controls.OfType<ListBox>().Any(), "the Run panel");
         ListBox programs = list = device.Panel.Controls.OfType<ListBox>().Single();

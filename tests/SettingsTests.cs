@@ -9,11 +9,11 @@ public class SettingsTests
     {
         using (Device device = new Device())
         {
-            File.WriteAllText(Path.Combine(ข.ฃฉ, "mycpl.cpl"), "Wi-Fi\n");
+            File.WriteAllText(Path.Combine(Globals.WindowsFolder, "mycpl.cpl"), "Wi-Fi\n");
             device.Start().Open("Settings");
             Assert.Equal(new[] { "Backlight", "Clock & Alarms", "Sounds & Notifications", "Wi-Fi" }, device.Names);
             device.Tap("Clock & Alarms");
-            string log = Path.Combine(ข.ฃฉ, "ctlpnl.log");
+            string log = Path.Combine(Globals.WindowsFolder, "ctlpnl.log");
             Device.Until(() => File.Exists(log), "the control panel");
             Assert.Equal("ctlpnl: cplmain.cpl,1\n", File.ReadAllText(log));
         }
@@ -24,7 +24,7 @@ public class SettingsTests
     {
         using (Device device = new Device())
         {
-            File.WriteAllText(Path.Combine(ข.ฃฉ, "mycpl.cpl"), "Wi-Fi\n");
+            File.WriteAllText(Path.Combine(Globals.WindowsFolder, "mycpl.cpl"), "Wi-Fi\n");
             device.Start().Open("Settings").Hold("Backlight", "Hide Setting");
             device.Hold("Wi-Fi", "Hide Setting");
             Device.Until(() => device.Names.Length == 2, "the hiding");
