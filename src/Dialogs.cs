@@ -16,7 +16,7 @@ internal class บ : Form
 		, String text
 		, Boolean unusedOption
 		, Form owner) {
-		Int32 padding = ฃ.aw * 2;
+		Int32 padding = ListControl.PaddingUnit * 2;
 		this.Text = title;
 		this.Owner = owner;
 		this.ControlBox = false;

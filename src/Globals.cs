@@ -21,7 +21,7 @@ internal static class Globals
 	public static Color ThemeBackColor = Color.Black;
 
 	// The icon size in pixels
-	public static Int32 IconSize = ฃ.aw * 16;
+	public static Int32 IconSize = ListControl.PaddingUnit * 16;
 
 	// The height of the main form not given to the panel, set by the main form
 	public static Int32 FrameHeight;

@@ -5,16 +5,16 @@ using System.Windows.Forms;
 
 // The list control: stacks ListItems vertically, draws their bitmaps, scrolls by dragging
 // and turns a tap, or a tap and hold, into a call
-internal class ฃ : Control
+internal class ListControl : Control
 {
 	// Time in milliseconds a press must last to be a tap and hold
 	private const Int32 HoldTime = 800;
 
 	// Padding unit in pixels
-	public static readonly Int32 aw;
+	public static readonly Int32 PaddingUnit;
 
 	// True on a high-DPI screen
-	public static readonly Boolean av;
+	public static readonly Boolean IsHighDpi;
 
 	private List<ListItem> items;
 
@@ -38,16 +38,16 @@ internal class ฃ : Control
 
 	private ActionArea pressedArea;
 
-	static ฃ () {
+	static ListControl () {
 		using (Control control = new Control ()) {
 			using (Graphics graphics = control.CreateGraphics ()) {
-				ฃ.av = graphics.DpiX >= 192;
+				ListControl.IsHighDpi = graphics.DpiX >= 192;
 			}
 		}
-		ฃ.aw = ฃ.av ? 4 : 2;
+		ListControl.PaddingUnit = ListControl.IsHighDpi ? 4 : 2;
 	}
 
-	public ฃ (Color backColor) {
+	public ListControl (Color backColor) {
 		this.BackColor = backColor;
 		this.items = new List<ListItem> ();
 		this.holdTimer = new System.Windows.Forms.Timer ();
@@ -67,12 +67,12 @@ internal class ฃ : Control
 	}
 
 	// The ListItems shown now
-	public List<ListItem> บ () {
+	public List<ListItem> GetItems () {
 		return this.items;
 	}
 
 	// Append the item to the list under the last one and render it at the control's width
-	public void ฎ (
+	public void AddItem (
 		ListItem item
 		, List<ListItem> list
 		, Boolean draw
@@ -82,17 +82,17 @@ internal class ฃ : Control
 	}
 
 	// Append the item to the shown list
-	public void ฐ (ListItem item) {
-		this.ฎ (item, this.items, true, false);
+	public void AddItem (ListItem item) {
+		this.AddItem (item, this.items, true, false);
 	}
 
 	// Show a new empty list
-	public void ขข (Boolean refresh) {
-		this.ขก (new List<ListItem> (), refresh);
+	public void ShowNewList (Boolean refresh) {
+		this.ShowList (new List<ListItem> (), refresh);
 	}
 
 	// Show a saved list, drawn again: its items may have been renamed or given an icon meanwhile
-	public void ขก (List<ListItem> list, Boolean refresh) {
+	public void ShowList (List<ListItem> list, Boolean refresh) {
 		this.items = list;
 		foreach (ListItem item in list.ToArray ()) {
 			item.Render (this.Width, item.IsSelected, true, true);
@@ -103,27 +103,27 @@ internal class ฃ : Control
 	}
 
 	// Tap on an item's area
-	public void ก (Action<ListItem, ActionArea> handler) {
+	public void AddAreaClickHandler (Action<ListItem, ActionArea> handler) {
 		this.areaClick += handler;
 	}
 
 	// Tap and hold on an item
-	public void ฅ (Action<ListItem> handler) {
+	public void AddItemHoldHandler (Action<ListItem> handler) {
 		this.itemHold += handler;
 	}
 
 	// Add a tap on an item
-	public void cr (Action<ListItem> handler) {
+	public void AddItemClickHandler (Action<ListItem> handler) {
 		this.itemClick += handler;
 	}
 
 	// Remove a tap on an item
-	public void ค (Action<ListItem> handler) {
+	public void RemoveItemClickHandler (Action<ListItem> handler) {
 		this.itemClick -= handler;
 	}
 
 	// Host a control on the list
-	public void ท (Control control) {
+	public void AddControl (Control control) {
 		this.Controls.Add (control);
 	}
 
@@ -184,7 +184,7 @@ internal class ฃ : Control
 			return;
 		}
 		if (! this.dragging) {
-			if (Math.Abs (e.Y - this.pressPoint.Y) <= ฃ.aw * 4) {
+			if (Math.Abs (e.Y - this.pressPoint.Y) <= ListControl.PaddingUnit * 4) {
 				return;
 			}
 			// A drag is no tap

@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using Microsoft.WindowsMobile.Forms;
 using Microsoft.WindowsCE.Forms;
 
-internal class ค<TItem, TFolder> : ฃ
+internal class ค<TItem, TFolder> : ListControl
 	where TItem : ณ, new ()
 	where TFolder : ณ, new ()
 {
@@ -131,8 +131,8 @@ internal class ค<TItem, TFolder> : ฃ
 		this.inputPanel = new InputPanel ();
 		this.inputPanel.EnabledChanged += new EventHandler (this.OnInputPanelEnabledChanged);
 
-		this.ก (new System.Action<ListItem, ActionArea>(this.OnItemClick));
-		this.ฅ (new System.Action<ListItem>(this.OnItemContextMenu));
+		this.AddAreaClickHandler (new System.Action<ListItem, ActionArea>(this.OnItemClick));
+		this.AddItemHoldHandler (new System.Action<ListItem>(this.OnItemContextMenu));
 		this.StartDisplayApps ();
 	}
 
@@ -174,10 +174,10 @@ internal class ค<TItem, TFolder> : ฃ
 				Int32 index = this.currentItems.BinarySearch (folder, new ขค ());
 				if (index < 0) {
 					this.currentItems.Insert (~index, folder);
-					Int32 scrollY = base.บ () [0].GetBound ().Y;
-					this.ClearBlocks (base.บ ());
-					this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
-					base.บ () [0].SetY (scrollY);
+					Int32 scrollY = base.GetItems () [0].GetBound ().Y;
+					this.ClearBlocks (base.GetItems ());
+					this.BuildBlocks (base.GetItems (), this.currentItems, this.currentPanelName);
+					base.GetItems () [0].SetY (scrollY);
 					this.Invalidate ();
 				}
 			}
@@ -239,7 +239,7 @@ internal class ค<TItem, TFolder> : ฃ
 				if (panel != null) {
 					this.rootItems = panel.ฆ ();
 					this.currentItems = this.FindFolderItems (Path.Combine (global::Globals.ProgramsFolder, panel.ค ())) ?? this.rootItems;
-					this.ขก (panel.จ (), false);
+					this.ShowList (panel.จ (), false);
 					this.folderPath.Append (panel.ค ());
 					this.currentPanel = panel;
 					base.Invoke (new Action (this.Invalidate));
@@ -253,7 +253,7 @@ internal class ค<TItem, TFolder> : ฃ
 
 					// Hide box
 					if (this.currentPanel != null) {
-						this.ขข (false);
+						this.ShowNewList (false);
 					}
 
 					switch (panelName) {
@@ -294,13 +294,13 @@ internal class ค<TItem, TFolder> : ฃ
 					}
 
 					if (panelName != "Run") {
-						this.BuildBlocks (base.บ (), this.rootItems, this.currentPanelName);
+						this.BuildBlocks (base.GetItems (), this.rootItems, this.currentPanelName);
 					}
 
 					panel = new ด ();
 					panel.ก (panelName);
 					panel.ฅ (this.rootItems);
-					panel.ง (base.บ ());
+					panel.ง (base.GetItems ());
 					ค<TItem, TFolder>.panels.Add (panel);
 					this.currentPanel = panel;
 					base.Invoke (new Action (this.Invalidate));
@@ -540,10 +540,10 @@ internal class ค<TItem, TFolder> : ฃ
 			List<String> folders = parts.Where (p => ! string.IsNullOrEmpty (p)).ToList ();
 			folders.RemoveAt (folders.Count - 1);
 			this.folderPath.Remove (0, this.folderPath.Length);
-			this.ClearBlocks (base.บ ());
+			this.ClearBlocks (base.GetItems ());
 			if (folders.Count == 0) {
 				this.currentItems = this.rootItems;
-				this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
+				this.BuildBlocks (base.GetItems (), this.currentItems, this.currentPanelName);
 				this.mainForm.Menu.MenuItems [0].Text = LockText;
 				base.Invalidate ();
 				return;
@@ -562,13 +562,13 @@ internal class ค<TItem, TFolder> : ฃ
 
 			if (items == null) {
 				this.currentItems = this.rootItems;
-				this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
+				this.BuildBlocks (base.GetItems (), this.currentItems, this.currentPanelName);
 				this.mainForm.Menu.MenuItems [0].Text = LockText;
 				base.Invalidate ();
 				return;
 			}
 			this.currentItems = items;
-			this.BuildBlocks (base.บ (), this.currentItems, folderItem.ฃ ());
+			this.BuildBlocks (base.GetItems (), this.currentItems, folderItem.ฃ ());
 			foreach (String name in folders) {
 				this.folderPath.AppendFormat ("{0}{1}", new Object [] { name, Path.DirectorySeparatorChar });
 			}
@@ -588,9 +588,9 @@ internal class ค<TItem, TFolder> : ฃ
 		ณ item = (ณ)cell.Tag;
 		if (item.ฐ ()) {
 			this.folderPath.AppendFormat ("{0}{1}", new Object [] { item.ฃ (), Path.DirectorySeparatorChar });
-			this.ClearBlocks (base.บ ());
+			this.ClearBlocks (base.GetItems ());
 			this.currentItems = item.ฒ ();
-			this.BuildBlocks (base.บ (), this.currentItems, item.ฃ ());
+			this.BuildBlocks (base.GetItems (), this.currentItems, item.ฃ ());
 			this.mainForm.Menu.MenuItems [0].Text = BackText;
 			base.Invalidate ();
 		} else {
@@ -765,10 +765,10 @@ internal class ค<TItem, TFolder> : ฃ
 				if (index < 0) {
 					this.currentItems.Remove (this.selectedItem);
 					targetItems.Insert (~index, this.selectedItem);
-					Int32 scrollY = base.บ () [0].GetBound ().Y;
-					this.ClearBlocks (base.บ ());
-					this.BuildBlocks (base.บ (), this.currentItems, title);
-					base.บ () [0].SetY (scrollY);
+					Int32 scrollY = base.GetItems () [0].GetBound ().Y;
+					this.ClearBlocks (base.GetItems ());
+					this.BuildBlocks (base.GetItems (), this.currentItems, title);
+					base.GetItems () [0].SetY (scrollY);
 					base.Invalidate ();
 				}
 				System.GC.Collect ();
@@ -950,10 +950,10 @@ internal class ค<TItem, TFolder> : ฃ
 			if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
 				this.selectedItem.Dispose ();
 			}
-			Int32 scrollY = base.บ () [0].GetBound ().Y;
-			this.ClearBlocks (base.บ ());
-			this.BuildBlocks (base.บ (), this.currentItems, this.currentPanelName);
-			base.บ () [0].SetY (scrollY);
+			Int32 scrollY = base.GetItems () [0].GetBound ().Y;
+			this.ClearBlocks (base.GetItems ());
+			this.BuildBlocks (base.GetItems (), this.currentItems, this.currentPanelName);
+			base.GetItems () [0].SetY (scrollY);
 			base.Invalidate ();
 			System.GC.Collect ();
 		} catch {
@@ -1017,7 +1017,7 @@ internal class ค<TItem, TFolder> : ฃ
 		try {
 			ListItem titleBlock = new ListItem (title, null);
 			titleBlock.DrawItem += new ListItem.DrawItemHandler(this.DrawTitleBlock);
-			this.ฎ (titleBlock, blocks, true, false);
+			this.AddItem (titleBlock, blocks, true, false);
 			Int32 index = 0;
 			ก group = null;
 			Boolean added = false;
@@ -1030,7 +1030,7 @@ internal class ค<TItem, TFolder> : ฃ
 						group = new ก ();
 						itemBlock = new ListItem (group, group);
 						itemBlock.DrawItem += new ListItem.DrawItemHandler(this.DrawItemBlock);
-						this.ฎ (itemBlock, blocks, false, false);
+						this.AddItem (itemBlock, blocks, false, false);
 					}
 					added = group.af (item);
 					if (added) {
@@ -1141,10 +1141,10 @@ internal class ค<TItem, TFolder> : ฃ
 					return;
 				}
 				this.rootItems.Remove (this.selectedItem);
-				Int32 scrollY = base.บ () [0].GetBound ().Y;
-				this.ClearBlocks (base.บ ());
-				this.BuildBlocks (base.บ (), this.rootItems, "Favorites");
-				base.บ () [0].SetY (scrollY);
+				Int32 scrollY = base.GetItems () [0].GetBound ().Y;
+				this.ClearBlocks (base.GetItems ());
+				this.BuildBlocks (base.GetItems (), this.rootItems, "Favorites");
+				base.GetItems () [0].SetY (scrollY);
 				base.Invoke (new Action (this.Invalidate));
 				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
 					this.selectedItem.Dispose ();
@@ -1175,10 +1175,10 @@ internal class ค<TItem, TFolder> : ฃ
 					"Hide",
 					1,
 					RegistryValueKind.DWord);
-				Int32 scrollY = base.บ () [0].GetBound ().Y;
-				this.ClearBlocks (base.บ ());
-				this.BuildBlocks (base.บ (), this.rootItems, this.currentPanelName);
-				base.บ () [0].SetY (scrollY);
+				Int32 scrollY = base.GetItems () [0].GetBound ().Y;
+				this.ClearBlocks (base.GetItems ());
+				this.BuildBlocks (base.GetItems (), this.rootItems, this.currentPanelName);
+				base.GetItems () [0].SetY (scrollY);
 				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
 					this.selectedItem.Dispose ();
 				}
@@ -1214,9 +1214,9 @@ internal class ค<TItem, TFolder> : ฃ
 			base.Invoke (new Action (this.ShowProgramListBox));
 		}
 
-		base.Invoke (new Action<Control>(this.ท), new Object [] { this.commandTextBox });
-		base.Invoke (new Action<Control>(this.ท), new Object [] { this.runButton });
-		base.Invoke (new Action<Control>(this.ท), new Object [] { this.programListBox });
+		base.Invoke (new Action<Control>(this.AddControl), new Object [] { this.commandTextBox });
+		base.Invoke (new Action<Control>(this.AddControl), new Object [] { this.runButton });
+		base.Invoke (new Action<Control>(this.AddControl), new Object [] { this.programListBox });
 
 		base.Invoke (new Action (this.FocusCommandTextBox));
 
@@ -1346,7 +1346,7 @@ internal class ค<TItem, TFolder> : ฃ
 		Font font = null;
 		SolidBrush textBrush = null;
 		SolidBrush backBrush = null;
-		Int32 spacing = global::ฃ.aw;
+		Int32 spacing = global::ListControl.PaddingUnit;
 		try {
 			if (relayout || redraw) {
 				measureBitmap = new Bitmap (1, 1);
@@ -1488,7 +1488,7 @@ internal class ค<TItem, TFolder> : ฃ
 		Graphics graphics = null;
 		Font font = null;
 		SolidBrush textBrush = null;
-		Int32 spacing = global::ฃ.aw;
+		Int32 spacing = global::ListControl.PaddingUnit;
 		try {
 			if (relayout || redraw) {
 				measureBitmap = new Bitmap (1, 1);

@@ -23,7 +23,7 @@ internal class น : Form
 
 	public น () {
 		this.Text = "MMAppLauncher";
-		this.Size = new Size (ฃ.aw * 120, ฃ.aw * 160);
+		this.Size = new Size (ListControl.PaddingUnit * 120, ListControl.PaddingUnit * 160);
 		global::Globals.ThemeBackColor = PreferencesForm.IsDarkTheme () ? Color.Black : Color.White;
 		this.BackColor = global::Globals.ThemeBackColor;
 

@@ -40,7 +40,7 @@ internal class PreferencesForm : Form
     private MainMenu mainMenu;
     private MenuItem saveMenuItem, cancelMenuItem;
     private string startupShortcutPath;
-    private ฃ listView;
+    private ListControl listView;
     private Size lastSize;
     private PreferenceItem overrideStartMenuItem, darkThemeItem, loadOnBootItem, hideMenuItem;
 
@@ -132,7 +132,7 @@ internal class PreferencesForm : Form
         {
             this.Resize -= new EventHandler(PreferencesForm_Resize);
 
-            this.listView.ค(new Action<ListItem>(ToggleItem));
+            this.listView.RemoveItemClickHandler(new Action<ListItem>(ToggleItem));
             this.listView.Dispose();
 
             this.cancelMenuItem.Dispose();
@@ -163,10 +163,10 @@ internal class PreferencesForm : Form
         this.mainMenu.MenuItems.Add(this.cancelMenuItem);
         this.Menu = this.mainMenu;
 
-        this.listView = new ฃ(Globals.ThemeBackColor);
+        this.listView = new ListControl(Globals.ThemeBackColor);
         this.listView.Size = this.Size;
         this.Controls.Add(this.listView);
-        this.listView.cr(this.ToggleItem);
+        this.listView.AddItemClickHandler(this.ToggleItem);
         this.Resize += PreferencesForm_Resize;
 
         this.InitializeItems();
@@ -187,7 +187,7 @@ internal class PreferencesForm : Form
 
         initializeAppArea = new ListItem(PreferencesTitle, null);
         initializeAppArea.DrawItem += this.DrawHeaderItem;
-        this.listView.ฐ(initializeAppArea);
+        this.listView.AddItem(initializeAppArea);
 
         this.startupShortcutPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Startup)
@@ -204,7 +204,7 @@ internal class PreferencesForm : Form
 
         bootAppArea = new ListItem(this.loadOnBootItem, this.loadOnBootItem);
         bootAppArea.DrawItem += this.DrawPreferenceItem;
-        this.listView.ฐ(bootAppArea);
+        this.listView.AddItem(bootAppArea);
 
         this.overrideStartMenuItem = new PreferenceItem()
         {
@@ -217,7 +217,7 @@ internal class PreferencesForm : Form
 
         overrideAreaa = new ListItem(this.overrideStartMenuItem, this.overrideStartMenuItem);
         overrideAreaa.DrawItem += this.DrawPreferenceItem;
-        this.listView.ฐ(overrideAreaa);
+        this.listView.AddItem(overrideAreaa);
 
         this.darkThemeItem = new PreferenceItem()
         {
@@ -230,7 +230,7 @@ internal class PreferencesForm : Form
 
         themeAreaa = new ListItem(this.darkThemeItem, this.darkThemeItem);
         themeAreaa.DrawItem += this.DrawPreferenceItem;
-        this.listView.ฐ(themeAreaa);
+        this.listView.AddItem(themeAreaa);
 
         this.hideMenuItem = new PreferenceItem()
         {
@@ -243,7 +243,7 @@ internal class PreferencesForm : Form
 
         hideMenuAreaa = new ListItem(this.hideMenuItem, this.hideMenuItem);
         hideMenuAreaa.DrawItem += this.DrawPreferenceItem;
-        this.listView.ฐ(hideMenuAreaa);
+        this.listView.AddItem(hideMenuAreaa);
     }
 
 
@@ -455,7 +455,7 @@ internal class PreferencesForm : Form
         SolidBrush brushFore = null;
         SolidBrush brushDesc = null;
         Pen penLine = null;
-        int padding = ฃ.aw;
+        int padding = ListControl.PaddingUnit;
 
         try
         {
@@ -482,7 +482,7 @@ internal class PreferencesForm : Form
 
                     Size imageSize = new Size(imageSource.Width, imageSource.Height);
 
-                    if (!ฃ.av)
+                    if (!ListControl.IsHighDpi)
                     {
                         imageSize = new Size(imageSize.Width / 2, imageSize.Height / 2);
                     }
@@ -589,7 +589,7 @@ internal class PreferencesForm : Form
         Graphics g = null;
         Font font = null;
         SolidBrush solidBrush = null;
-        int padding = ฃ.aw;
+        int padding = ListControl.PaddingUnit;
 
         try
         {

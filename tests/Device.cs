@@ -80,7 +80,7 @@ internal sealed class Device : IDisposable
     // Waits until the panel shows the title and the work that builds it is done
     public Device Shows(string title)
     {
-        Until(() => Panel.บ().Count > 0 && Title == title && Idle("MMDisplayAppsWork()"), title);
+        Until(() => Panel.GetItems().Count > 0 && Title == title && Idle("MMDisplayAppsWork()"), title);
         return this;
     }
 
@@ -91,8 +91,8 @@ internal sealed class Device : IDisposable
         return true;
     }
 
-    public string Title => Panel.บ()[0].GetItem() as string;
-    public List<ณ> Items => Panel.บ().Where(b => b.Tag is ก).SelectMany(b => ((ก)b.Tag).ข()).ToList();
+    public string Title => Panel.GetItems()[0].GetItem() as string;
+    public List<ณ> Items => Panel.GetItems().Where(b => b.Tag is ก).SelectMany(b => ((ก)b.Tag).ข()).ToList();
     public string[] Names => Items.Select(i => i.ฃ()).ToArray();
     public string LeftKey => Form.Menu.MenuItems[0].Text;
     public ณ Item(string name) => Items.Single(i => i.ฃ() == name);
@@ -111,7 +111,7 @@ internal sealed class Device : IDisposable
     public Point At(string name)
     {
         Panel.Refresh();
-        foreach (ListItem block in Panel.บ())
+        foreach (ListItem block in Panel.GetItems())
             foreach (ActionArea area in Areas(block).Where(a => ((ณ)a.Tag).ฃ() == name))
                 return new Point(block.GetBound().X + area.Bound.X + 2, block.GetBound().Y + area.Bound.Y + 2);
         throw new ArgumentException(name);
@@ -243,7 +243,7 @@ internal sealed class Device : IDisposable
     // The colour in the middle of the item's icon
     public Color Icon(string name)
     {
-        ListItem block = Panel.บ().First(b => Areas(b).Any(a => ((ณ)a.Tag).ฃ() == name));
+        ListItem block = Panel.GetItems().First(b => Areas(b).Any(a => ((ณ)a.Tag).ฃ() == name));
         Rectangle icon = Areas(block).Single(a => ((ณ)a.Tag).ฃ() == name).Bound;
         return block.GetBitmap().GetPixel(icon.X + icon.Width / 2, icon.Y + icon.Height / 2);
     }
@@ -260,12 +260,12 @@ internal sealed class Device : IDisposable
     }
 
     // Opens Preferences and acts on its list and form
-    public void Preferences(Action<ฃ, Form> act)
+    public void Preferences(Action<ListControl, Form> act)
     {
         Answer(() =>
         {
             PreferencesForm form = Open<PreferencesForm>();
-            form?.Invoke(act, form.Controls.OfType<ฃ>().Single(), form);
+            form?.Invoke(act, form.Controls.OfType<ListControl>().Single(), form);
             return form != null;
         });
         Command("Preferences");

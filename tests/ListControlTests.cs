@@ -13,7 +13,7 @@ public class ListControlTests
             device.Start();
             Point games = device.At("Games");
             Device.Mouse(device.Panel, "Down", games);
-            Assert.True(device.Panel.บ().SelectMany(Device.Areas).Single(a => ((ณ)a.Tag).ฃ() == "Games").IsPressed);
+            Assert.True(device.Panel.GetItems().SelectMany(Device.Areas).Single(a => ((ณ)a.Tag).ฃ() == "Games").IsPressed);
             Device.Mouse(device.Panel, "Up", games);
             Assert.Equal(("Games", "Back"), (device.Title, device.LeftKey));
             Assert.Equal(new[] { "Bubble Breaker", "Cards", "Solitaire" }, device.Names);
@@ -45,18 +45,18 @@ public class ListControlTests
             for (int i = 0; i < 20; i++) device.Shortcut($"Tool {i:00}.lnk");
             device.Start();
             var panel = device.Panel;
-            int content = panel.บ().Sum(b => b.GetBound().Height);
+            int content = panel.GetItems().Sum(b => b.GetBound().Height);
             Drag(panel, 200, -5000);
-            Assert.Equal(panel.Height - content, panel.บ()[0].GetBound().Y);
+            Assert.Equal(panel.Height - content, panel.GetItems()[0].GetBound().Y);
             Assert.Equal("All Programs", device.Title);
             device.Open("Recent").Open("All Programs");
-            Assert.Equal(panel.Height - content, panel.บ()[0].GetBound().Y);
+            Assert.Equal(panel.Height - content, panel.GetItems()[0].GetBound().Y);
             Drag(panel, 100, 5000);
-            Assert.Equal(0, panel.บ()[0].GetBound().Y);
+            Assert.Equal(0, panel.GetItems()[0].GetBound().Y);
         }
     }
 
-    static void Drag(ฃ panel, int from, int to)
+    static void Drag(ListControl panel, int from, int to)
     {
         Device.Mouse(panel, "Down", new Point(50, from));
         Device.Mouse(panel, "Move", new Point(50, from + (to - from) / 2));

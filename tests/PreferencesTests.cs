@@ -11,21 +11,21 @@ public class PreferencesTests
 {
     const string Key = @"HKEY_CURRENT_USER\Software\MMAppLauncher";
 
-    static object Row(ฃ list, int row, string property) => list.บ()[row].Tag.GetType().GetProperty(property).GetValue(list.บ()[row].Tag);
+    static object Row(ListControl list, int row, string property) => list.GetItems()[row].Tag.GetType().GetProperty(property).GetValue(list.GetItems()[row].Tag);
 
     // The colour in the middle of the row's check
-    static Color Check(ฃ list, int row)
+    static Color Check(ListControl list, int row)
     {
-        var bounds = (List<Rectangle>)typeof(ListItem).GetField("bounds", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list.บ()[row]);
-        return list.บ()[row].GetBitmap().GetPixel(bounds[2].X + bounds[2].Width / 2, bounds[2].Y + bounds[2].Height / 2);
+        var bounds = (List<Rectangle>)typeof(ListItem).GetField("bounds", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list.GetItems()[row]);
+        return list.GetItems()[row].GetBitmap().GetPixel(bounds[2].X + bounds[2].Width / 2, bounds[2].Y + bounds[2].Height / 2);
     }
 
-    static void Tap(ฃ list, params int[] rows)
+    static void Tap(ListControl list, params int[] rows)
     {
         foreach (int row in rows)
         {
             list.Refresh();
-            Point point = new Point(5, list.บ()[row].GetBound().Y + 2);
+            Point point = new Point(5, list.GetItems()[row].GetBound().Y + 2);
             Device.Mouse(list, "Down", point);
             Device.Mouse(list, "Up", point);
         }
@@ -39,7 +39,7 @@ public class PreferencesTests
             PreferencesForm.SetRegistryValue("HideMenu", 1, RegistryValueKind.DWord);
             device.Start().Preferences((list, form) =>
             {
-                Assert.Equal("Preferences", list.บ()[0].GetItem());
+                Assert.Equal("Preferences", list.GetItems()[0].GetItem());
                 Assert.Equal(new[] { "Load On Boot", "Override Start Menu", "Dark Theme", "Hide Menu Bar" }, new[] { 1, 2, 3, 4 }.Select(r => Row(list, r, "Title")));
                 Assert.Equal(new object[] { false, false, false, true }, new[] { 1, 2, 3, 4 }.Select(r => Row(list, r, "Checked")));
                 Assert.Contains("\n", (string)Row(list, 1, "WrappedDescription"));
@@ -100,7 +100,7 @@ public class PreferencesTests
                 device.Answer(() => device.Press("Preferences Saved", "OK"));
                 device.Preferences((list, form) => { Tap(list, 3); form.Menu.MenuItems[0].PerformClick(); });
                 device.Restart();
-                Bitmap row = device.Panel.บ()[1].GetBitmap();
+                Bitmap row = device.Panel.GetItems()[1].GetBitmap();
                 Assert.Equal(theme.ToArgb(), row.GetPixel(0, 0).ToArgb());
                 if (theme == Color.White)
                     Assert.Contains(Enumerable.Range(0, row.Width * row.Height), i => row.GetPixel(i % row.Width, i / row.Width).R < 100);
