@@ -6,11 +6,11 @@ using System.Linq;
 using System.Windows.Forms;
 
 // A dialog asking for one line of text; OK and Cancel on the soft keys
-internal class บ : Form
+internal class InputDialog : Form
 {
 	private TextBox textBox;
 
-	public บ (
+	public InputDialog (
 		String title
 		, String prompt
 		, String text
@@ -32,11 +32,11 @@ internal class บ : Form
 		};
 		this.Controls.Add (promptLabel);
 		this.Controls.Add (this.textBox);
-		this.Menu = บ.SoftKeys (this);
+		this.Menu = InputDialog.SoftKeys (this);
 	}
 
 	// The text entered
-	public String ก () {
+	public String GetText () {
 		return this.textBox.Text;
 	}
 
@@ -50,13 +50,13 @@ internal class บ : Form
 }
 
 // A dialog choosing a folder among All Programs and its sub-folders
-internal class ขง : Form
+internal class SelectFolderDialog : Form
 {
 	private ListBox folderList;
 
 	private List<String> folderPaths;
 
-	public ขง (Form owner, String currentPath) {
+	public SelectFolderDialog (Form owner, String currentPath) {
 		this.Text = "Select a folder";
 		this.Owner = owner;
 		this.ControlBox = false;
@@ -67,11 +67,11 @@ internal class ขง : Form
 		this.AddFolder (new DirectoryInfo (global::Globals.ProgramsFolder), "All Programs");
 		this.folderList.SelectedIndex = this.folderPaths.IndexOf (currentPath.TrimEnd (Path.DirectorySeparatorChar));
 		this.Controls.Add (this.folderList);
-		this.Menu = บ.SoftKeys (this);
+		this.Menu = InputDialog.SoftKeys (this);
 	}
 
 	// The chosen folder's full path
-	public String ก () {
+	public String GetSelectedPath () {
 		return this.folderPaths [this.folderList.SelectedIndex];
 	}
 

@@ -36,10 +36,10 @@ internal static class Resources
 }
 
 // Drawing helpers
-internal static class ซ
+internal static class DrawingHelper
 {
 	// Fill rect with a gradient from one colour to another
-	public static void ฃ (
+	public static void FillGradient (
 		Graphics graphics
 		, Rectangle rect
 		, Color from
@@ -55,7 +55,7 @@ internal static class ซ
 	}
 
 	// Draw an image into rect
-	public static void ข (Graphics graphics, Image image, Rectangle rect) {
+	public static void DrawImage (Graphics graphics, Image image, Rectangle rect) {
 		graphics.DrawImage (image, rect);
 	}
 }

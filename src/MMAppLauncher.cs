@@ -150,7 +150,7 @@ internal class ค<TItem, TFolder> : ListControl
 				return;
 			}
 			this.mainForm.fw = true;
-			using (บ dialog = new บ (
+			using (InputDialog dialog = new InputDialog (
 				NewFolderText
 				, EnterFolderNameText
 				, string.Empty
@@ -159,7 +159,7 @@ internal class ค<TItem, TFolder> : ListControl
 				if (dialog.ShowDialog () == DialogResult.Cancel) {
 					throw new System.Exception ();
 				}
-				String folderName = dialog.ก ().Trim ();
+				String folderName = dialog.GetText ().Trim ();
 				if (string.IsNullOrEmpty (folderName)) {
 					throw new System.Exception ();
 				}
@@ -724,11 +724,11 @@ internal class ค<TItem, TFolder> : ListControl
 		try {
 			this.mainForm.fw = true;
 			String path = Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ());
-			using (ขง dialog = new ขง (this.mainForm, path)) {
+			using (SelectFolderDialog dialog = new SelectFolderDialog (this.mainForm, path)) {
 				if (dialog.ShowDialog () == DialogResult.Cancel) {
 					throw new System.Exception ();
 				}
-				DirectoryInfo target = new DirectoryInfo (dialog.ก ()); // selected folder
+				DirectoryInfo target = new DirectoryInfo (dialog.GetSelectedPath ()); // selected folder
 				FileInfo source = new FileInfo (this.selectedItem.ฅ ());
 				if (
 					(! this.selectedItem.ฐ () && target.FullName == source.DirectoryName)
@@ -788,7 +788,7 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 		try {
 			this.mainForm.fw = true;
-			using (บ dialog = new บ (
+			using (InputDialog dialog = new InputDialog (
 				ModifyNameText
 				, EnterNewNameText
 				, this.selectedItem.ฃ ()
@@ -797,7 +797,7 @@ internal class ค<TItem, TFolder> : ListControl
 				if (dialog.ShowDialog () == DialogResult.Cancel) {
 					throw new System.Exception ();
 				}
-				String name = dialog.ก ().Trim ();
+				String name = dialog.GetText ().Trim ();
 				if (String.IsNullOrEmpty (name) || this.selectedItem.ฃ ().ToLower () == name.ToLower ()) {
 					throw new System.Exception ();
 				}
@@ -1521,7 +1521,7 @@ internal class ค<TItem, TFolder> : ListControl
 						graphics.Dispose ();
 						graphics = Graphics.FromImage (image);
 						graphics.Clear (Color.Black);
-						global::ซ.ฃ (
+						global::DrawingHelper.FillGradient (
 							graphics,
 							new Rectangle (0, 0, width, height / 2),
 							Color.LightGray,

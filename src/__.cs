@@ -530,7 +530,7 @@ internal class PreferencesForm : Form
                     g.DrawString(sectionItem.Title, font, brushFore, listBound[0]);
                     g.DrawString(sectionItem.WrappedDescription, fontDescription, brushDesc, listBound[1]);
 
-                    ซ.ข(g, imageSource, listBound[2]);
+                    DrawingHelper.DrawImage(g, imageSource, listBound[2]);
                 }
             }
             else
@@ -635,7 +635,7 @@ internal class PreferencesForm : Form
                         g = Graphics.FromImage(bitmap);
                         g.Clear(Color.Black);
 
-                        ซ.ฃ(g, new Rectangle(0, 0, width, height / 2), Color.LightGray, Color.Black, ง.ข);
+                        DrawingHelper.FillGradient(g, new Rectangle(0, 0, width, height / 2), Color.LightGray, Color.Black, ง.ข);
 
                         g.DrawString(
                             buttonText

@@ -197,7 +197,7 @@ internal sealed class Device : IDisposable
     // Answers the one-line text dialog
     public void Enter(string text) => Answer(() =>
     {
-        บ dialog = Open<บ>();
+        InputDialog dialog = Open<InputDialog>();
         if (dialog == null) return false;
         dialog.Controls.OfType<TextBox>().Single().Text = text;
         dialog.Menu.MenuItems[0].PerformClick();
@@ -225,7 +225,7 @@ internal sealed class Device : IDisposable
     // Answers the folder dialog with the folder labelled so
     public void MoveTo(string folder) => Answer(() =>
     {
-        ขง dialog = Open<ขง>();
+        SelectFolderDialog dialog = Open<SelectFolderDialog>();
         if (dialog == null) return false;
         dialog.Controls.OfType<ListBox>().Single().SelectedItem = folder;
         dialog.Menu.MenuItems[0].PerformClick();
