@@ -299,7 +299,7 @@ internal class ขค : IComparer<ณ>
 
 	public static Int32 ก (ณ x, ณ y) {
 		if (ขค.ha) {
-			Int32 recent = global::ขฆ.LaunchTime (y).CompareTo (global::ขฆ.LaunchTime (x));
+			Int32 recent = global::RecentFavorites.LaunchTime (y).CompareTo (global::RecentFavorites.LaunchTime (x));
 			if (recent != 0) {
 				return recent;
 			}

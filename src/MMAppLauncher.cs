@@ -264,10 +264,10 @@ internal class ค<TItem, TFolder> : ListControl
 						this.LoadSettings (@"Security\Shell\StartInfo\Start\Settings");
 						break;
 					case "Recent":
-						global::ขฆ.ฆ ("recent", out this.rootItems);
+						global::RecentFavorites.LoadList ("recent", out this.rootItems);
 						break;
 					case "Favorites":
-						global::ขฆ.ฆ ("favorite", out this.rootItems);
+						global::RecentFavorites.LoadList ("favorite", out this.rootItems);
 						break;
 					case "Run":
 						this.ShowRunPanel (false);
@@ -286,7 +286,7 @@ internal class ค<TItem, TFolder> : ListControl
 						while (this.rootItems.Count > 20) {
 							ณ item = this.rootItems [20];
 							this.rootItems.Remove (item);
-							global::ขฆ.ค ("recent", item as ขฑ);
+							global::RecentFavorites.Remove ("recent", item as ขฑ);
 							if (ค<TItem, TFolder>.ขช (item) == null) {
 								item.Dispose ();
 							}
@@ -841,8 +841,8 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 		// Update the recent and favorite lists and the registry value
 		( new Thread(new ThreadStart(() => {
-			global::ขฆ.ฃ ("recent", oldItem as ขฑ, srcItem as ขฑ);
-			global::ขฆ.ฃ ("favorite", oldItem as ขฑ, srcItem as ขฑ);
+			global::RecentFavorites.Replace ("recent", oldItem as ขฑ, srcItem as ขฑ);
+			global::RecentFavorites.Replace ("favorite", oldItem as ขฑ, srcItem as ขฑ);
 			try {
 				Registry.SetValue (srcItem.ฎ (), "Icon", srcItem.ฉ ());
 			} catch {
@@ -907,8 +907,8 @@ internal class ค<TItem, TFolder> : ListControl
 					item.จ (Path.Combine (directory.FullName, file.Name));
 				}
 				// Change the registry value
-				global::ขฆ.ฃ ("recent", oldItem as ขฑ, item as ขฑ);
-				global::ขฆ.ฃ ("favorite", oldItem as ขฑ, item as ขฑ);
+				global::RecentFavorites.Replace ("recent", oldItem as ขฑ, item as ขฑ);
+				global::RecentFavorites.Replace ("favorite", oldItem as ขฑ, item as ขฑ);
 				try {
 					Registry.SetValue (item.ฎ (), "Icon", item.ฉ ());
 				} catch {
@@ -1055,7 +1055,7 @@ internal class ค<TItem, TFolder> : ListControl
 			}
 			try {
 				// Returns the message "ADD NEW" or "MODIFY OLD"
-				Exception result = global::ขฆ.ข ("recent", this.selectedItem as ขฑ);
+				Exception result = global::RecentFavorites.Add ("recent", this.selectedItem as ขฑ);
 				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == "Recent");
 				if (panel == null) {
 					return;
@@ -1081,7 +1081,7 @@ internal class ค<TItem, TFolder> : ListControl
 					while (panel.ฆ ().Count > 20) {
 						ณ item = panel.ฆ () [20];
 						panel.ฆ ().Remove (item);
-						global::ขฆ.ค ("recent", item as ขฑ);
+						global::RecentFavorites.Remove ("recent", item as ขฑ);
 						if (ค<TItem, TFolder>.ขช (item) == null) {
 							item.Dispose ();
 						}
@@ -1106,7 +1106,7 @@ internal class ค<TItem, TFolder> : ListControl
 			}
 			try {
 				// Returns the message "NOT MODIFY" if the item is already a favorite
-				Exception result = global::ขฆ.ข ("favorite", this.selectedItem as ขฑ);
+				Exception result = global::RecentFavorites.Add ("favorite", this.selectedItem as ขฑ);
 				if (result != null && result.Message == "NOT MODIFY") {
 					return;
 				}
@@ -1136,7 +1136,7 @@ internal class ค<TItem, TFolder> : ListControl
 				return;
 			}
 			try {
-				Exception result = global::ขฆ.ค ("favorite", this.selectedItem as ขฑ);
+				Exception result = global::RecentFavorites.Remove ("favorite", this.selectedItem as ขฑ);
 				if (result != null) {
 					return;
 				}

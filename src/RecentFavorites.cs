@@ -5,18 +5,18 @@ using Microsoft.Win32;
 
 // The Recent and Favorites lists, kept in the registry across restarts: one value an item,
 // named by its path and arguments, holding the time it was last added or launched
-internal static class ขฆ
+internal static class RecentFavorites
 {
 	private const String ListsKey = @"Software\MMAppLauncher\";
 
 	// Load a list: "recent" or "favorite"
-	public static void ฆ (String list, out List<ณ> items) {
+	public static void LoadList (String list, out List<ณ> items) {
 		items = new List<ณ> ();
 		using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
 			foreach (String name in key.GetValueNames ()) {
 				try {
 					// A panel that holds the item already hands it on: a rename or move changes that one
-					ขฑ item = ขฆ.Load (name);
+					ขฑ item = RecentFavorites.Load (name);
 					items.Add (ค<ขฑ, ขฃ>.ขช (item) ?? item);
 				} catch {
 				}
@@ -25,14 +25,14 @@ internal static class ขฆ
 	}
 
 	// Add an item: "ADD NEW", "MODIFY OLD" (recent, launched again) or "NOT MODIFY" (favorite already there)
-	public static Exception ข (String list, ขฑ item) {
+	public static Exception Add (String list, ขฑ item) {
 		try {
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
-				Boolean exists = key.GetValue (ขฆ.Name (item)) != null;
+				Boolean exists = key.GetValue (RecentFavorites.Name (item)) != null;
 				if (exists && list == "favorite") {
 					return new Exception ("NOT MODIFY");
 				}
-				key.SetValue (ขฆ.Name (item), DateTime.Now.Ticks, RegistryValueKind.QWord);
+				key.SetValue (RecentFavorites.Name (item), DateTime.Now.Ticks, RegistryValueKind.QWord);
 				return new Exception (exists ? "MODIFY OLD" : "ADD NEW");
 			}
 		} catch (Exception exception) {
@@ -41,10 +41,10 @@ internal static class ขฆ
 	}
 
 	// Remove an item; null when done
-	public static Exception ค (String list, ขฑ item) {
+	public static Exception Remove (String list, ขฑ item) {
 		try {
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
-				key.DeleteValue (ขฆ.Name (item));
+				key.DeleteValue (RecentFavorites.Name (item));
 			}
 			return null;
 		} catch (Exception exception) {
@@ -53,13 +53,13 @@ internal static class ขฆ
 	}
 
 	// Replace an item after it was renamed or moved
-	public static void ฃ (String list, ขฑ oldItem, ขฑ newItem) {
+	public static void Replace (String list, ขฑ oldItem, ขฑ newItem) {
 		try {
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
-				Object time = key.GetValue (ขฆ.Name (oldItem));
+				Object time = key.GetValue (RecentFavorites.Name (oldItem));
 				if (time != null) {
-					key.DeleteValue (ขฆ.Name (oldItem));
-					key.SetValue (ขฆ.Name (newItem), time, RegistryValueKind.QWord);
+					key.DeleteValue (RecentFavorites.Name (oldItem));
+					key.SetValue (RecentFavorites.Name (newItem), time, RegistryValueKind.QWord);
 				}
 			}
 		} catch {
@@ -68,7 +68,7 @@ internal static class ขฆ
 
 	// When the item was last launched; 0 when it is not in Recent
 	public static Int64 LaunchTime (ณ item) {
-		Object time = Registry.GetValue (@"HKEY_CURRENT_USER\" + ListsKey + "recent", ขฆ.Name (item), null);
+		Object time = Registry.GetValue (@"HKEY_CURRENT_USER\" + ListsKey + "recent", RecentFavorites.Name (item), null);
 		return (time is Int64) ? (Int64)time : 0;
 	}
 

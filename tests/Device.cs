@@ -217,9 +217,9 @@ internal sealed class Device : IDisposable
     // Taps the shortcut and waits until Recent holds the launch
     public void Launch(string name)
     {
-        long before = ขฆ.LaunchTime(Item(name));
+        long before = RecentFavorites.LaunchTime(Item(name));
         Tap(name);
-        Until(() => ขฆ.LaunchTime(Item(name)) > before && Idle("MMAddRecentAppWork()"), "the launch of " + name);
+        Until(() => RecentFavorites.LaunchTime(Item(name)) > before && Idle("MMAddRecentAppWork()"), "the launch of " + name);
     }
 
     // Answers the folder dialog with the folder labelled so

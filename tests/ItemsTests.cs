@@ -67,8 +67,8 @@ public class ItemsTests
             }).ToList();
             items.Sort(ขค.ก);
             Assert.Equal(new[] { "Alpha", "beta", "gamma" }, items.Select(i => i.ฃ()));
-            ขฆ.ข("recent", (ขฑ)items[2]);
-            ขฆ.ข("recent", (ขฑ)items[1]);
+            RecentFavorites.Add("recent", (ขฑ)items[2]);
+            RecentFavorites.Add("recent", (ขฑ)items[1]);
             ขค.ha = true;
             items.Sort(new ขค());
             ขค.ha = false;

@@ -20,7 +20,7 @@ public class RecentFavoritesTests
             {
                 ขฑ item = new ขฑ();
                 item.ก(new object[] { device.Shortcut($"Tool {i:00}.lnk") });
-                ขฆ.ข("recent", item);
+                RecentFavorites.Add("recent", item);
             }
             device.Restart();
             Assert.Equal(20, device.Open("Recent").Names.Length);
