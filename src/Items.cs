@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 // Base of every item of a panel: a shortcut, a control-panel applet or a folder
-internal abstract class ณ : IDisposable
+internal abstract class AppItem : IDisposable
 {
 	private const String StartKey = @"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start";
 
@@ -20,7 +20,7 @@ internal abstract class ณ : IDisposable
 
 	private ItemIcon icon;
 
-	private List<ณ> children = new List<ณ> ();
+	private List<AppItem> children = new List<AppItem> ();
 
 	protected String arguments = String.Empty;
 
@@ -28,51 +28,51 @@ internal abstract class ณ : IDisposable
 
 	// Release the icon; it loads again when asked for
 	public void Dispose () {
-		this.จ (this.iconPath);
+		this.SetIconPath (this.iconPath);
 	}
 
 	// Fill the item from { path } of a shortcut or a folder
-	public virtual void ก (Object[] values) {
+	public virtual void Initialize (Object[] values) {
 		String path = (String)values [0];
 		this.Locate (
 			path,
-			this.ฐ () ? Path.GetFileName (path) : Path.GetFileNameWithoutExtension (path),
+			this.IsFolder () ? Path.GetFileName (path) : Path.GetFileNameWithoutExtension (path),
 			StartKey + path.Substring (global::Globals.ProgramsFolder.Length));
 	}
 
 	// Set where the item is, its name, its registry key and the icon kept under that key
 	protected void Locate (String path, String name, String registryKey) {
-		this.ค (path);
-		this.ข (name);
-		this.ญ (registryKey);
-		this.จ ((Registry.GetValue (registryKey, "Icon", null) as String) ?? path);
+		this.SetPath (path);
+		this.SetName (name);
+		this.SetRegistryKey (registryKey);
+		this.SetIconPath ((Registry.GetValue (registryKey, "Icon", null) as String) ?? path);
 	}
 
 	// Display name
-	public void ข (String name) {
+	public void SetName (String name) {
 		this.name = name;
 	}
 
-	public String ฃ () {
+	public String GetName () {
 		return this.name;
 	}
 
 	// Path of the shortcut file or the folder, without a separator at its end
-	public void ค (String path) {
+	public void SetPath (String path) {
 		this.path = path.TrimEnd (Path.DirectorySeparatorChar);
 	}
 
-	public String ฅ () {
+	public String GetPath () {
 		return this.path;
 	}
 
 	// Arguments given with the path
-	public String ง () {
+	public String GetArguments () {
 		return this.arguments;
 	}
 
 	// Icon path
-	public void จ (String iconPath) {
+	public void SetIconPath (String iconPath) {
 		this.iconPath = iconPath;
 		if (this.icon != null) {
 			this.icon.Dispose ();
@@ -80,12 +80,12 @@ internal abstract class ณ : IDisposable
 		}
 	}
 
-	public String ฉ () {
+	public String GetIconPath () {
 		return this.iconPath;
 	}
 
 	// The icon, loaded from the icon path
-	public ItemIcon ช () {
+	public ItemIcon GetIcon () {
 		if (this.icon == null) {
 			this.icon = new ItemIcon (this.iconPath);
 		}
@@ -93,38 +93,38 @@ internal abstract class ณ : IDisposable
 	}
 
 	// Registry key
-	public void ญ (String registryKey) {
+	public void SetRegistryKey (String registryKey) {
 		this.registryKey = registryKey;
 	}
 
-	public String ฎ () {
+	public String GetRegistryKey () {
 		return this.registryKey;
 	}
 
 	// A control-panel applet's information
-	public AppletInfo ฏ () {
+	public AppletInfo GetAppletInfo () {
 		return this.appletInfo;
 	}
 
 	// Is a folder
-	public virtual Boolean ฐ () {
+	public virtual Boolean IsFolder () {
 		return false;
 	}
 
 	// A folder's children
-	public List<ณ> ฒ () {
+	public List<AppItem> GetChildren () {
 		return this.children;
 	}
 
 	// A copy with the values it has now
-	public ณ ต () {
-		ณ copy = (ณ)this.MemberwiseClone ();
+	public AppItem Copy () {
+		AppItem copy = (AppItem)this.MemberwiseClone ();
 		copy.icon = null;
 		return copy;
 	}
 
 	// The same item
-	public Boolean ถ (ณ other) {
+	public Boolean IsSameItem (AppItem other) {
 		return other != null && this.path == other.path && this.arguments == other.arguments;
 	}
 }
@@ -132,21 +132,21 @@ internal abstract class ณ : IDisposable
 // C# names no member after its class: a folder adds a child, in order, through this extension
 internal static class FolderExtensions
 {
-	public static void ณ (this ณ folder, ณ child) {
-		Int32 index = folder.ฒ ().BinarySearch (child, new ขค ());
-		folder.ฒ ().Insert ((index < 0) ? ~index : index, child);
+	public static void AddChild (this AppItem folder, AppItem child) {
+		Int32 index = folder.GetChildren ().BinarySearch (child, new ItemComparer ());
+		folder.GetChildren ().Insert ((index < 0) ? ~index : index, child);
 	}
 }
 
 // A shortcut, or a control-panel applet
-internal class ขฑ : ณ
+internal class ShortcutItem : AppItem
 {
 	private const Int32 NewInquire = 8;
 
 	// Fill from { path } of a shortcut, or { "file.cpl,N", library } of an applet
-	public override void ก (Object[] values) {
+	public override void Initialize (Object[] values) {
 		if (values.Length < 2) {
-			base.ก (values);
+			base.Initialize (values);
 			return;
 		}
 		String applet = (String)values [0];
@@ -166,16 +166,16 @@ internal class ขฑ : ณ
 				@"HKEY_LOCAL_MACHINE\ControlPanel{0}{1}",
 				Path.DirectorySeparatorChar,
 				(applet.ToLower ().Contains ("mycpl") ? index : this.appletInfo.szName)));
-		if (Object.Equals (Registry.GetValue (this.ฎ (), "Hide", 0), 1)) {
-			this.ข (String.Empty);
+		if (Object.Equals (Registry.GetValue (this.GetRegistryKey (), "Hide", 0), 1)) {
+			this.SetName (String.Empty);
 		}
 	}
 }
 
 // A folder of All Programs
-internal class ขฃ : ณ
+internal class FolderItem : AppItem
 {
-	public override Boolean ฐ () {
+	public override Boolean IsFolder () {
 		return true;
 	}
 }
@@ -185,7 +185,7 @@ internal class ขฃ : ณ
 internal struct AppletInfo
 {
 	// The applet's data
-	public IntPtr ค;
+	public IntPtr lData;
 
 	[MarshalAs (UnmanagedType.ByValTStr, SizeConst = 32)]
 	public String szName;
@@ -211,7 +211,7 @@ internal sealed class ItemIcon : IDisposable
 	}
 
 	// Draw into rect, given as left, top, right, bottom
-	public void บ (IntPtr hdc, ref Rectangle rect, IntPtr unusedSource) {
+	public void Draw (IntPtr hdc, ref Rectangle rect, IntPtr unusedSource) {
 		Rectangle bounds = Rectangle.FromLTRB (rect.X, rect.Y, rect.Width, rect.Height);
 		using (Graphics graphics = Graphics.FromHdc (hdc)) {
 			if (this.image != null) {
@@ -226,12 +226,12 @@ internal sealed class ItemIcon : IDisposable
 }
 
 // A row of up to four items
-internal class ก
+internal class ItemRow
 {
-	private List<ณ> items = new List<ณ> ();
+	private List<AppItem> items = new List<AppItem> ();
 
 	// Add the item; false when the row is full
-	public Boolean af (ณ item) {
+	public Boolean Add (AppItem item) {
 		if (this.items.Count == 4) {
 			return false;
 		}
@@ -239,71 +239,71 @@ internal class ก
 		return true;
 	}
 
-	public List<ณ> ข () {
+	public List<AppItem> GetItems () {
 		return this.items;
 	}
 }
 
 // A panel's saved state
-internal class ด
+internal class PanelState
 {
 	private String name = String.Empty;
 
 	private String folderPath = String.Empty;
 
-	private List<ณ> items;
+	private List<AppItem> items;
 
 	private List<ListItem> blocks;
 
-	public void ก (String name) {
+	public void SetName (String name) {
 		this.name = name;
 	}
 
-	public String ข () {
+	public String GetName () {
 		return this.name;
 	}
 
-	public void ฃ (String folderPath) {
+	public void SetFolderPath (String folderPath) {
 		this.folderPath = folderPath;
 	}
 
-	public String ค () {
+	public String GetFolderPath () {
 		return this.folderPath;
 	}
 
-	public void ฅ (List<ณ> items) {
+	public void SetItems (List<AppItem> items) {
 		this.items = items;
 	}
 
-	public List<ณ> ฆ () {
+	public List<AppItem> GetItems () {
 		return this.items;
 	}
 
-	public void ง (List<ListItem> blocks) {
+	public void SetBlocks (List<ListItem> blocks) {
 		this.blocks = blocks;
 	}
 
-	public List<ListItem> จ () {
+	public List<ListItem> GetBlocks () {
 		return this.blocks;
 	}
 }
 
 // Order of the items: by name; while ha is set, most recently launched first
-internal class ขค : IComparer<ณ>
+internal class ItemComparer : IComparer<AppItem>
 {
-	public static Boolean ha;
+	public static Boolean RecentFirst;
 
-	public Int32 Compare (ณ x, ณ y) {
-		return ขค.ก (x, y);
+	public Int32 Compare (AppItem x, AppItem y) {
+		return ItemComparer.CompareItems (x, y);
 	}
 
-	public static Int32 ก (ณ x, ณ y) {
-		if (ขค.ha) {
+	public static Int32 CompareItems (AppItem x, AppItem y) {
+		if (ItemComparer.RecentFirst) {
 			Int32 recent = global::RecentFavorites.LaunchTime (y).CompareTo (global::RecentFavorites.LaunchTime (x));
 			if (recent != 0) {
 				return recent;
 			}
 		}
-		return String.Compare (x.ฃ (), y.ฃ (), StringComparison.CurrentCultureIgnoreCase);
+		return String.Compare (x.GetName (), y.GetName (), StringComparison.CurrentCultureIgnoreCase);
 	}
 }

@@ -12,8 +12,8 @@ using Microsoft.WindowsMobile.Forms;
 using Microsoft.WindowsCE.Forms;
 
 internal class ค<TItem, TFolder> : ListControl
-	where TItem : ณ, new ()
-	where TFolder : ณ, new ()
+	where TItem : AppItem, new ()
+	where TFolder : AppItem, new ()
 {
 	// Menu and dialog texts
 	private const string AddToFavoriteText = "Add to favorite";
@@ -36,19 +36,19 @@ internal class ค<TItem, TFolder> : ListControl
 
 	//--------------------
 
-	private static List<ด> panels;
+	private static List<PanelState> panels;
 
 	private น mainForm;
 
-	private ณ selectedItem;
+	private AppItem selectedItem;
 
 	private ListItem selectedBlock;
 
-	private List<ณ> rootItems;
+	private List<AppItem> rootItems;
 
-	private List<ณ> currentItems;
+	private List<AppItem> currentItems;
 
-	private ด currentPanel;
+	private PanelState currentPanel;
 
 	private TextBox commandTextBox;
 
@@ -75,15 +75,15 @@ internal class ค<TItem, TFolder> : ListControl
 			this.inputPanel.Dispose ();
 
 			// Dispose of the items
-			foreach (ด panel in ค<TItem, TFolder>.panels) {
-				foreach (ListItem block in panel.จ ()) {
+			foreach (PanelState panel in ค<TItem, TFolder>.panels) {
+				foreach (ListItem block in panel.GetBlocks ()) {
 					block.Dispose ();
 				}
-				foreach (ณ item in panel.ฆ ()) {
+				foreach (AppItem item in panel.GetItems ()) {
 					item.Dispose ();
 				}
-				panel.จ ().Clear ();
-				panel.ฆ ().Clear ();
+				panel.GetBlocks ().Clear ();
+				panel.GetItems ().Clear ();
 			}
 			ค<TItem, TFolder>.panels.Clear ();
 
@@ -125,7 +125,7 @@ internal class ค<TItem, TFolder> : ListControl
 		this.folderPath = new StringBuilder ();
 
 		// All Panels
-		ค<TItem, TFolder>.panels = new List<ด> ();
+		ค<TItem, TFolder>.panels = new List<PanelState> ();
 
 		// Software keyboard
 		this.inputPanel = new InputPanel ();
@@ -169,9 +169,9 @@ internal class ค<TItem, TFolder> : ListControl
 				}
 				DirectoryInfo directory = Directory.CreateDirectory (path);
 				TFolder folder = new TFolder ();
-				folder.ก (new Object[] {
+				folder.Initialize (new Object[] {
 					directory.FullName });
-				Int32 index = this.currentItems.BinarySearch (folder, new ขค ());
+				Int32 index = this.currentItems.BinarySearch (folder, new ItemComparer ());
 				if (index < 0) {
 					this.currentItems.Insert (~index, folder);
 					Int32 scrollY = base.GetItems () [0].GetBound ().Y;
@@ -230,17 +230,17 @@ internal class ค<TItem, TFolder> : ListControl
 
 				// Save the folder path of the previous panel
 				if (this.currentPanel != null) {
-					this.currentPanel.ฃ (this.folderPath.ToString ());
+					this.currentPanel.SetFolderPath (this.folderPath.ToString ());
 					this.folderPath.Remove (0, this.folderPath.Length);
 				}
 
 				// Search panel
-				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == panelName);
+				PanelState panel = ค<TItem, TFolder>.panels.Find (p => p.GetName () == panelName);
 				if (panel != null) {
-					this.rootItems = panel.ฆ ();
-					this.currentItems = this.FindFolderItems (Path.Combine (global::Globals.ProgramsFolder, panel.ค ())) ?? this.rootItems;
-					this.ShowList (panel.จ (), false);
-					this.folderPath.Append (panel.ค ());
+					this.rootItems = panel.GetItems ();
+					this.currentItems = this.FindFolderItems (Path.Combine (global::Globals.ProgramsFolder, panel.GetFolderPath ())) ?? this.rootItems;
+					this.ShowList (panel.GetBlocks (), false);
+					this.folderPath.Append (panel.GetFolderPath ());
 					this.currentPanel = panel;
 					base.Invoke (new Action (this.Invalidate));
 					if (panelName == "Run") {
@@ -248,7 +248,7 @@ internal class ค<TItem, TFolder> : ListControl
 					}
 				} else {
 					// Create new panel
-					this.rootItems = new List<ณ> ();
+					this.rootItems = new List<AppItem> ();
 					this.currentItems = this.rootItems;
 
 					// Hide box
@@ -276,17 +276,17 @@ internal class ค<TItem, TFolder> : ListControl
 
 					// Sort
 
-					global::ขค.ha = (this.currentPanelName == "Recent");
-					this.rootItems.Sort (new Comparison<ณ> (global::ขค.ก));
-					global::ขค.ha = false;
+					global::ItemComparer.RecentFirst = (this.currentPanelName == "Recent");
+					this.rootItems.Sort (new Comparison<AppItem> (global::ItemComparer.CompareItems));
+					global::ItemComparer.RecentFirst = false;
 
 					// Delete any additional items
 
 					if (panelName == "Recent" && this.rootItems.Count > 20) {
 						while (this.rootItems.Count > 20) {
-							ณ item = this.rootItems [20];
+							AppItem item = this.rootItems [20];
 							this.rootItems.Remove (item);
-							global::RecentFavorites.Remove ("recent", item as ขฑ);
+							global::RecentFavorites.Remove ("recent", item as ShortcutItem);
 							if (ค<TItem, TFolder>.ขช (item) == null) {
 								item.Dispose ();
 							}
@@ -297,10 +297,10 @@ internal class ค<TItem, TFolder> : ListControl
 						this.BuildBlocks (base.GetItems (), this.rootItems, this.currentPanelName);
 					}
 
-					panel = new ด ();
-					panel.ก (panelName);
-					panel.ฅ (this.rootItems);
-					panel.ง (base.GetItems ());
+					panel = new PanelState ();
+					panel.SetName (panelName);
+					panel.SetItems (this.rootItems);
+					panel.SetBlocks (base.GetItems ());
 					ค<TItem, TFolder>.panels.Add (panel);
 					this.currentPanel = panel;
 					base.Invoke (new Action (this.Invalidate));
@@ -326,12 +326,12 @@ internal class ค<TItem, TFolder> : ListControl
 			if (! file.Name.Equals ("icon.lnk")) {
 				try {
 					TItem item = new TItem ();
-					item.ก (new Object[] {
+					item.Initialize (new Object[] {
 						file.FullName });
-					if (String.IsNullOrEmpty (parent.ฃ ())) {
+					if (String.IsNullOrEmpty (parent.GetName ())) {
 						this.rootItems.Add (item);
 					} else {
-						parent.ณ (item);
+						parent.AddChild (item);
 					}
 				} catch {
 				}
@@ -342,12 +342,12 @@ internal class ค<TItem, TFolder> : ListControl
 			TFolder folder = new TFolder ();
 			try {
 
-				folder.ก (new Object[] {
+				folder.Initialize (new Object[] {
 					subDirectory.FullName });
-				if (String.IsNullOrEmpty (parent.ฃ ())) {
+				if (String.IsNullOrEmpty (parent.GetName ())) {
 					this.rootItems.Add (folder);
 				} else {
-					parent.ณ (folder);
+					parent.AddChild (folder);
 				}
 			} catch {
 			}
@@ -381,16 +381,16 @@ internal class ค<TItem, TFolder> : ListControl
 				for (Int32 index = 0; index < count; index ++) {
 					TItem item = new TItem ();
 					try {
-						item.ก (new Object[] {
+						item.Initialize (new Object[] {
 							String.Format ("{0},{1}", applet.Name, index),
 							library });
 						// Must release this variable's resources if it shouldn't be displayed
-						if (String.IsNullOrEmpty (item.ฃ ())) {
+						if (String.IsNullOrEmpty (item.GetName ())) {
 							item.Dispose ();
 						} else {
 							this.rootItems.Add (item);
 						}
-						global::ขญ.MMGetAppletInfo (library, 6, new IntPtr (index), item.ฏ ().ค);
+						global::ขญ.MMGetAppletInfo (library, 6, new IntPtr (index), item.GetAppletInfo ().lData);
 					} catch {
 					}
 				}
@@ -405,14 +405,14 @@ internal class ค<TItem, TFolder> : ListControl
 	private void RefreshHomeWork () {
 		try {
 			lock ("MMRefreshHomeWork()") {
-				ด panel = ค<TItem, TFolder>.panels.Find (p => "All Programs" == p.ข ());
+				PanelState panel = ค<TItem, TFolder>.panels.Find (p => "All Programs" == p.GetName ());
 				if (panel != null) {
-					if (this.SyncFolder (new DirectoryInfo (global::Globals.ProgramsFolder), panel.ฆ ())) {
-						Int32 scrollY = panel.จ () [0].GetBound ().Y;
-						String title = (String)panel.จ () [0].GetItem ();
-						this.ClearBlocks (panel.จ ());
-						this.BuildBlocks (panel.จ (), ("All Programs" == this.currentPanelName) ? this.currentItems : panel.ฆ (), title);
-						panel.จ () [0].SetY (scrollY);
+					if (this.SyncFolder (new DirectoryInfo (global::Globals.ProgramsFolder), panel.GetItems ())) {
+						Int32 scrollY = panel.GetBlocks () [0].GetBound ().Y;
+						String title = (String)panel.GetBlocks () [0].GetItem ();
+						this.ClearBlocks (panel.GetBlocks ());
+						this.BuildBlocks (panel.GetBlocks (), ("All Programs" == this.currentPanelName) ? this.currentItems : panel.GetItems (), title);
+						panel.GetBlocks () [0].SetY (scrollY);
 						if ("All Programs" == this.currentPanelName) {
 							base.Invoke (new Action (this.Invalidate));
 						}
@@ -428,7 +428,7 @@ internal class ค<TItem, TFolder> : ListControl
 	// Add the items that have not been added yet and remove the missing ones
 	private Boolean SyncFolder (
 		DirectoryInfo directory
-		, List<ณ> items) {
+		, List<AppItem> items) {
 		Boolean changed = false;
 		List<FileInfo> files = null;
 		try {
@@ -442,38 +442,38 @@ internal class ค<TItem, TFolder> : ListControl
 		// Process the appended files and folders
 		List<FileInfo> addedFiles = files.FindAll (f =>
 			items.Find (i => {
-				return ! i.ฐ () && i.ฅ () == f.FullName;
+				return ! i.IsFolder () && i.GetPath () == f.FullName;
 			}) == null);
-		List<ณ> removedFiles = items.FindAll (i => {
-			if (i.ฐ ()) {
+		List<AppItem> removedFiles = items.FindAll (i => {
+			if (i.IsFolder ()) {
 				return false;
 			}
 			return files.Find (f => {
-				return i.ฅ () == f.FullName;
+				return i.GetPath () == f.FullName;
 			}) == null;
 		});
 		List<DirectoryInfo> addedFolders = directories.FindAll (d =>
 			items.Find (i => {
-				return i.ฐ () && i.ฃ () == d.Name;
+				return i.IsFolder () && i.GetName () == d.Name;
 			}) == null);
-		List<ณ> removedFolders = items.FindAll (i => {
-			if (! i.ฐ ()) {
+		List<AppItem> removedFolders = items.FindAll (i => {
+			if (! i.IsFolder ()) {
 				return false;
 			}
 			return directories.Find (d => {
-				return i.ฐ () && i.ฃ () == d.Name;
+				return i.IsFolder () && i.GetName () == d.Name;
 			}) == null;
 		});
 		String currentPath = Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ());
 		if (currentPath [currentPath.Length - 1] == Path.DirectorySeparatorChar) {
 			currentPath = currentPath.Substring (0, currentPath.Length - 1);
 		}
-		ขค comparer = new ขค ();
+		ItemComparer comparer = new ItemComparer ();
 
 		// Process the appended files
 		foreach (FileInfo file in addedFiles) {
 			TItem item = new TItem ();
-			item.ก (new Object[] {
+			item.Initialize (new Object[] {
 				file.FullName });
 			Int32 index = items.BinarySearch (item, comparer);
 			if (index < 0) {
@@ -485,7 +485,7 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 
 		// Process the removed files
-		foreach (ณ removed in removedFiles) {
+		foreach (AppItem removed in removedFiles) {
 			items.Remove (removed);
 			if (ค<TItem, TFolder>.ขช (removed) == null) {
 				removed.Dispose ();
@@ -496,7 +496,7 @@ internal class ค<TItem, TFolder> : ListControl
 		// Process the new appended folders
 		foreach (DirectoryInfo addedDirectory in addedFolders) {
 			TFolder folder = new TFolder ();
-			folder.ก (new Object[] {
+			folder.Initialize (new Object[] {
 				addedDirectory.FullName });
 			Int32 index = items.BinarySearch (folder, comparer);
 			if (index < 0) {
@@ -508,12 +508,12 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 
 		// Process the removed folders
-		foreach (ณ removedFolder in removedFolders) {
+		foreach (AppItem removedFolder in removedFolders) {
 			items.Remove (removedFolder);
 			if (ค<TItem, TFolder>.ขช (removedFolder) == null) {
 				removedFolder.Dispose ();
 			}
-			foreach (ณ child in removedFolder.ฒ ()) {
+			foreach (AppItem child in removedFolder.GetChildren ()) {
 				if (ค<TItem, TFolder>.ขช (child) == null) {
 					child.Dispose ();
 				}
@@ -522,10 +522,10 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 
 		foreach (DirectoryInfo subDirectory in directories) {
-			ณ folderItem = items.Find (i =>
-				i.ฐ () && i.ฃ () == subDirectory.Name);
+			AppItem folderItem = items.Find (i =>
+				i.IsFolder () && i.GetName () == subDirectory.Name);
 			if (folderItem != null) {
-				Boolean subChanged = this.SyncFolder (subDirectory, folderItem.ฒ ());
+				Boolean subChanged = this.SyncFolder (subDirectory, folderItem.GetChildren ());
 				changed = changed || subChanged;
 			}
 		}
@@ -548,16 +548,16 @@ internal class ค<TItem, TFolder> : ListControl
 				base.Invalidate ();
 				return;
 			}
-			List<ณ> items = this.rootItems;
-			ณ folderItem = null;
+			List<AppItem> items = this.rootItems;
+			AppItem folderItem = null;
 			for (Int32 index = 0; index < folders.Count; index ++) {
 				String folder = folders [index];
-				folderItem = items.Find (i => i.ฐ () ? i.ฃ () == folder : false);
+				folderItem = items.Find (i => i.IsFolder () ? i.GetName () == folder : false);
 				if (folderItem == null) {
 					items = null;
 					break;
 				}
-				items = folderItem.ฒ ();
+				items = folderItem.GetChildren ();
 			}
 
 			if (items == null) {
@@ -568,7 +568,7 @@ internal class ค<TItem, TFolder> : ListControl
 				return;
 			}
 			this.currentItems = items;
-			this.BuildBlocks (base.GetItems (), this.currentItems, folderItem.ฃ ());
+			this.BuildBlocks (base.GetItems (), this.currentItems, folderItem.GetName ());
 			foreach (String name in folders) {
 				this.folderPath.AppendFormat ("{0}{1}", new Object [] { name, Path.DirectorySeparatorChar });
 			}
@@ -582,19 +582,19 @@ internal class ค<TItem, TFolder> : ListControl
 		ListItem block
 		, ActionArea cell) {
 		// If the underlying object is null or it's not a ณ object, do nothing
-		if (cell.Tag == null || ! (cell.Tag is ณ)) {
+		if (cell.Tag == null || ! (cell.Tag is AppItem)) {
 			return;
 		}
-		ณ item = (ณ)cell.Tag;
-		if (item.ฐ ()) {
-			this.folderPath.AppendFormat ("{0}{1}", new Object [] { item.ฃ (), Path.DirectorySeparatorChar });
+		AppItem item = (AppItem)cell.Tag;
+		if (item.IsFolder ()) {
+			this.folderPath.AppendFormat ("{0}{1}", new Object [] { item.GetName (), Path.DirectorySeparatorChar });
 			this.ClearBlocks (base.GetItems ());
-			this.currentItems = item.ฒ ();
-			this.BuildBlocks (base.GetItems (), this.currentItems, item.ฃ ());
+			this.currentItems = item.GetChildren ();
+			this.BuildBlocks (base.GetItems (), this.currentItems, item.GetName ());
 			this.mainForm.Menu.MenuItems [0].Text = BackText;
 			base.Invalidate ();
 		} else {
-			Process.Start (item.ฅ (), item.ง ());
+			Process.Start (item.GetPath (), item.GetArguments ());
 			Thread.Sleep (1000);
 			this.selectedItem = item;
 			( new Thread(new ThreadStart(this.AddRecentAppWork)) {
@@ -608,7 +608,7 @@ internal class ค<TItem, TFolder> : ListControl
 	private void OnItemContextMenu (
 		ListItem block) {
 		// If the underlying object is null or it's not a ก object, do nothing
-		if (block.Tag == null || ! (block.Tag is global::ก)) {
+		if (block.Tag == null || ! (block.Tag is global::ItemRow)) {
 			return;
 		}
 
@@ -617,11 +617,11 @@ internal class ค<TItem, TFolder> : ListControl
 			return;
 		}
 		this.selectedBlock = block;
-		this.selectedItem = (ณ)cell.Tag;
+		this.selectedItem = (AppItem)cell.Tag;
 		ContextMenu menu = new ContextMenu ();
 		switch (this.currentPanelName) {
 		case "All Programs":
-			if (this.selectedItem is ขฑ) {
+			if (this.selectedItem is ShortcutItem) {
 				MenuItem addToFavorite = new MenuItem {
 					Text = AddToFavoriteText,
 				};
@@ -696,19 +696,19 @@ internal class ค<TItem, TFolder> : ListControl
 	}
 
 	// 尋找現在路徑的清單
-	private List<ณ> FindFolderItems (String path) {
-		List<ณ> items = this.rootItems;
+	private List<AppItem> FindFolderItems (String path) {
+		List<AppItem> items = this.rootItems;
 		try {
 			String[] parts = path.Substring (global::Globals.ProgramsFolder.Length).Split (Path.DirectorySeparatorChar);
 			List<String> folders = parts.Where (p => ! string.IsNullOrEmpty (p)).ToList ();
-			ณ folderItem = null;
+			AppItem folderItem = null;
 			for (Int32 index = 0; index < folders.Count; index ++) {
 				String currentFolderName = folders [index];
-				folderItem = items.Find (p => p.ฐ () ? p.ฃ ().ToLower () == currentFolderName.ToLower () : false);
+				folderItem = items.Find (p => p.IsFolder () ? p.GetName ().ToLower () == currentFolderName.ToLower () : false);
 				if (folderItem == null) {
 					throw new System.Exception ();
 				}
-				items = folderItem.ฒ ();
+				items = folderItem.GetChildren ();
 			}
 		} catch {
 			items = null;
@@ -729,21 +729,21 @@ internal class ค<TItem, TFolder> : ListControl
 					throw new System.Exception ();
 				}
 				DirectoryInfo target = new DirectoryInfo (dialog.GetSelectedPath ()); // selected folder
-				FileInfo source = new FileInfo (this.selectedItem.ฅ ());
+				FileInfo source = new FileInfo (this.selectedItem.GetPath ());
 				if (
-					(! this.selectedItem.ฐ () && target.FullName == source.DirectoryName)
+					(! this.selectedItem.IsFolder () && target.FullName == source.DirectoryName)
 					||
-					(this.selectedItem.ฐ () && target.FullName == source.ToString ()))
+					(this.selectedItem.IsFolder () && target.FullName == source.ToString ()))
 				{
 					throw new System.Exception ();
 				}
-				List<ณ> targetItems = this.FindFolderItems (target.FullName);
+				List<AppItem> targetItems = this.FindFolderItems (target.FullName);
 				if (targetItems == null) {
 					throw new System.Exception ();
 				}
 				String title = String.Empty;
-				if (this.selectedItem is ขฑ) {
-					this.RenameShortcut (this.selectedItem, target.FullName, Path.GetFileNameWithoutExtension (this.selectedItem.ฅ ()));
+				if (this.selectedItem is ShortcutItem) {
+					this.RenameShortcut (this.selectedItem, target.FullName, Path.GetFileNameWithoutExtension (this.selectedItem.GetPath ()));
 					if (source.DirectoryName == global::Globals.ProgramsFolder) {
 						title = "All Programs";
 					} else {
@@ -761,7 +761,7 @@ internal class ค<TItem, TFolder> : ListControl
 						title = source.Directory.Name;
 					}
 				}
-				Int32 index = targetItems.BinarySearch (this.selectedItem, new ขค ());
+				Int32 index = targetItems.BinarySearch (this.selectedItem, new ItemComparer ());
 				if (index < 0) {
 					this.currentItems.Remove (this.selectedItem);
 					targetItems.Insert (~index, this.selectedItem);
@@ -791,24 +791,24 @@ internal class ค<TItem, TFolder> : ListControl
 			using (InputDialog dialog = new InputDialog (
 				ModifyNameText
 				, EnterNewNameText
-				, this.selectedItem.ฃ ()
+				, this.selectedItem.GetName ()
 				, false
 				, this.mainForm)) {
 				if (dialog.ShowDialog () == DialogResult.Cancel) {
 					throw new System.Exception ();
 				}
 				String name = dialog.GetText ().Trim ();
-				if (String.IsNullOrEmpty (name) || this.selectedItem.ฃ ().ToLower () == name.ToLower ()) {
+				if (String.IsNullOrEmpty (name) || this.selectedItem.GetName ().ToLower () == name.ToLower ()) {
 					throw new System.Exception ();
 				}
 
-				if (this.selectedItem is ขฑ) {
-					this.RenameShortcut (this.selectedItem, Path.GetDirectoryName (this.selectedItem.ฅ ()), name);
+				if (this.selectedItem is ShortcutItem) {
+					this.RenameShortcut (this.selectedItem, Path.GetDirectoryName (this.selectedItem.GetPath ()), name);
 				} else {
 					this.MoveFolder (
 						this.selectedItem,
-						this.selectedItem.ฅ (),
-						Path.Combine (Path.GetDirectoryName (this.selectedItem.ฅ ()), name),
+						this.selectedItem.GetPath (),
+						Path.Combine (Path.GetDirectoryName (this.selectedItem.GetPath ()), name),
 						name);
 				}
 				this.selectedBlock.Render (this.selectedBlock.GetBound ().Width, this.selectedBlock.IsSelected, true, true);
@@ -823,28 +823,28 @@ internal class ค<TItem, TFolder> : ListControl
 	}
 
 	// Move or rename a shortcut file
-	private void RenameShortcut (ณ srcItem, String directory, String name) {
-		FileInfo oldFile = new FileInfo (srcItem.ฅ ());
+	private void RenameShortcut (AppItem srcItem, String directory, String name) {
+		FileInfo oldFile = new FileInfo (srcItem.GetPath ());
 		FileInfo newFile = new FileInfo (Path.Combine (directory, String.Format ("{0}.lnk", name)));
 		oldFile.MoveTo (newFile.FullName);
-		ณ oldItem = srcItem.ต ();
-		srcItem.ข (name);
-		srcItem.ค (newFile.FullName);
-		srcItem.ญ (
+		AppItem oldItem = srcItem.Copy ();
+		srcItem.SetName (name);
+		srcItem.SetPath (newFile.FullName);
+		srcItem.SetRegistryKey (
 			String.Format (
 				@"{0}{1}{2}",
 				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
 				Path.DirectorySeparatorChar,
 				newFile.FullName.Substring (global::Globals.ProgramsFolder.Length + 1)));
-		if (oldItem.ฉ () == oldFile.ToString ()) {
-			srcItem.จ (newFile.FullName);
+		if (oldItem.GetIconPath () == oldFile.ToString ()) {
+			srcItem.SetIconPath (newFile.FullName);
 		}
 		// Update the recent and favorite lists and the registry value
 		( new Thread(new ThreadStart(() => {
-			global::RecentFavorites.Replace ("recent", oldItem as ขฑ, srcItem as ขฑ);
-			global::RecentFavorites.Replace ("favorite", oldItem as ขฑ, srcItem as ขฑ);
+			global::RecentFavorites.Replace ("recent", oldItem as ShortcutItem, srcItem as ShortcutItem);
+			global::RecentFavorites.Replace ("favorite", oldItem as ShortcutItem, srcItem as ShortcutItem);
 			try {
-				Registry.SetValue (srcItem.ฎ (), "Icon", srcItem.ฉ ());
+				Registry.SetValue (srcItem.GetRegistryKey (), "Icon", srcItem.GetIconPath ());
 			} catch {
 			}
 		})) {
@@ -854,33 +854,33 @@ internal class ค<TItem, TFolder> : ListControl
 
 	// Move or rename a folder
 	private void MoveFolder (
-		ณ srcItem
+		AppItem srcItem
 		, String sourcePath
 		, String destinationPath
 		, String name) {
 		DirectoryInfo oldDirectory = new DirectoryInfo (sourcePath);
 		oldDirectory.MoveTo (destinationPath);
-		srcItem.ข (name);
-		srcItem.ค (oldDirectory.FullName);
-		srcItem.ญ (
+		srcItem.SetName (name);
+		srcItem.SetPath (oldDirectory.FullName);
+		srcItem.SetRegistryKey (
 			String.Format (
 				@"{0}{1}",
 				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
 				oldDirectory.FullName.Substring (global::Globals.ProgramsFolder.Length)));
-		FileInfo fileInfoIconPath = new FileInfo (srcItem.ฉ ());
+		FileInfo fileInfoIconPath = new FileInfo (srcItem.GetIconPath ());
 		if (String.IsNullOrEmpty (fileInfoIconPath.Extension)) {
-			srcItem.จ (oldDirectory.FullName);
+			srcItem.SetIconPath (oldDirectory.FullName);
 		}
 		// If the icon is a file, update the registry value
 		// Modify the paths of its child items
 		( new Thread(new ThreadStart(() => {
 			try {
 				if (! String.IsNullOrEmpty (fileInfoIconPath.Extension)) {
-					Registry.SetValue (srcItem.ฎ (), "Icon", srcItem.ฉ ());
+					Registry.SetValue (srcItem.GetRegistryKey (), "Icon", srcItem.GetIconPath ());
 				}
 			} catch {
 			}
-			this.UpdateChildPaths (oldDirectory, srcItem.ฒ ());
+			this.UpdateChildPaths (oldDirectory, srcItem.GetChildren ());
 		})) {
 			IsBackground = true,
 		} ).Start ();
@@ -889,28 +889,28 @@ internal class ค<TItem, TFolder> : ListControl
 	// Modify the paths of its child items
 	private void UpdateChildPaths (
 		DirectoryInfo directory
-		, List<ณ> items) {
-		foreach (ณ item in items) {
-			if (item is ขฃ) {
-				this.UpdateChildPaths (new DirectoryInfo (Path.Combine (directory.FullName, item.ฃ ())), item.ฒ ());
+		, List<AppItem> items) {
+		foreach (AppItem item in items) {
+			if (item is FolderItem) {
+				this.UpdateChildPaths (new DirectoryInfo (Path.Combine (directory.FullName, item.GetName ())), item.GetChildren ());
 			} else {
-				FileInfo file = new FileInfo (item.ฅ ());
-				ณ oldItem = item.ต ();
-				item.ค (Path.Combine (directory.FullName, file.Name));
-				item.ญ (
+				FileInfo file = new FileInfo (item.GetPath ());
+				AppItem oldItem = item.Copy ();
+				item.SetPath (Path.Combine (directory.FullName, file.Name));
+				item.SetRegistryKey (
 					Path.Combine (
 						String.Format (@"{0}{1}",
 							@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
 							directory.FullName.Substring (global::Globals.ProgramsFolder.Length)),
 						file.Name));
-				if (item.ฉ () == file.FullName) {
-					item.จ (Path.Combine (directory.FullName, file.Name));
+				if (item.GetIconPath () == file.FullName) {
+					item.SetIconPath (Path.Combine (directory.FullName, file.Name));
 				}
 				// Change the registry value
-				global::RecentFavorites.Replace ("recent", oldItem as ขฑ, item as ขฑ);
-				global::RecentFavorites.Replace ("favorite", oldItem as ขฑ, item as ขฑ);
+				global::RecentFavorites.Replace ("recent", oldItem as ShortcutItem, item as ShortcutItem);
+				global::RecentFavorites.Replace ("favorite", oldItem as ShortcutItem, item as ShortcutItem);
 				try {
-					Registry.SetValue (item.ฎ (), "Icon", item.ฉ ());
+					Registry.SetValue (item.GetRegistryKey (), "Icon", item.GetIconPath ());
 				} catch {
 				}
 			}
@@ -924,7 +924,7 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 		try {
 			this.mainForm.fw = true;
-			if (this.selectedItem.ฐ () && this.selectedItem.ฒ ().Count != 0) {
+			if (this.selectedItem.IsFolder () && this.selectedItem.GetChildren ().Count != 0) {
 				global::Globals.ShowMessage (ErrorTitle, FolderNotEmptyText, global::ต.ถ.ก, true, this.mainForm);
 				throw new System.Exception ();
 			}
@@ -933,14 +933,14 @@ internal class ค<TItem, TFolder> : ListControl
 				throw new System.Exception ();
 			}
 			// Clear the read-only attribute so that the item can be deleted
-			if (this.selectedItem.ฐ ()) {
-				DirectoryInfo directory = new DirectoryInfo (this.selectedItem.ฅ ());
+			if (this.selectedItem.IsFolder ()) {
+				DirectoryInfo directory = new DirectoryInfo (this.selectedItem.GetPath ());
 				if ((directory.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
 					directory.Attributes = FileAttributes.Normal;
 				}
 				directory.Delete ();
 			} else {
-				FileInfo file = new FileInfo (this.selectedItem.ฅ ());
+				FileInfo file = new FileInfo (this.selectedItem.GetPath ());
 				if ((file.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
 					file.Attributes = FileAttributes.Normal;
 				}
@@ -984,7 +984,7 @@ internal class ค<TItem, TFolder> : ListControl
 	}
 
 	// Modify the icon
-	private Boolean SelectIcon (ณ item) {
+	private Boolean SelectIcon (AppItem item) {
 		using (SelectPictureDialog dialog = new SelectPictureDialog ()) {
 			dialog.Owner = this.mainForm;
 			dialog.CameraAccess = false;
@@ -997,9 +997,9 @@ internal class ค<TItem, TFolder> : ListControl
 				this.mainForm.fw = false;
 				return false;
 			}
-			item.จ (dialog.FileName);
+			item.SetIconPath (dialog.FileName);
 			try {
-				Registry.SetValue (item.ฎ (), "Icon", dialog.FileName);
+				Registry.SetValue (item.GetRegistryKey (), "Icon", dialog.FileName);
 			} catch {
 			}
 			FileInfo iconFile = new FileInfo (dialog.FileName);
@@ -1011,7 +1011,7 @@ internal class ค<TItem, TFolder> : ListControl
 	// Update files or folders
 	private void BuildBlocks (
 		List<ListItem> blocks
-		, List<ณ> items
+		, List<AppItem> items
 		, String title) {
 		Cursor.Current = Cursors.WaitCursor;
 		try {
@@ -1019,20 +1019,20 @@ internal class ค<TItem, TFolder> : ListControl
 			titleBlock.DrawItem += new ListItem.DrawItemHandler(this.DrawTitleBlock);
 			this.AddItem (titleBlock, blocks, true, false);
 			Int32 index = 0;
-			ก group = null;
+			ItemRow group = null;
 			Boolean added = false;
 			ListItem itemBlock = null;
 
 			if (items.Count > 0) {
 				do {
-					ณ item = items [index];
+					AppItem item = items [index];
 					if (! added) {
-						group = new ก ();
+						group = new ItemRow ();
 						itemBlock = new ListItem (group, group);
 						itemBlock.DrawItem += new ListItem.DrawItemHandler(this.DrawItemBlock);
 						this.AddItem (itemBlock, blocks, false, false);
 					}
-					added = group.af (item);
+					added = group.Add (item);
 					if (added) {
 						index ++;
 					} else {
@@ -1055,40 +1055,40 @@ internal class ค<TItem, TFolder> : ListControl
 			}
 			try {
 				// Returns the message "ADD NEW" or "MODIFY OLD"
-				Exception result = global::RecentFavorites.Add ("recent", this.selectedItem as ขฑ);
-				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == "Recent");
+				Exception result = global::RecentFavorites.Add ("recent", this.selectedItem as ShortcutItem);
+				PanelState panel = ค<TItem, TFolder>.panels.Find (p => p.GetName () == "Recent");
 				if (panel == null) {
 					return;
 				}
-				this.ClearBlocks (panel.จ ());
+				this.ClearBlocks (panel.GetBlocks ());
 				if (result.Message == "ADD NEW") {
-					global::ขค.ha = true;
-					Int32 index = panel.ฆ ().BinarySearch (
+					global::ItemComparer.RecentFirst = true;
+					Int32 index = panel.GetItems ().BinarySearch (
 						this.selectedItem,
-						new ขค ());
-					global::ขค.ha = false;
+						new ItemComparer ());
+					global::ItemComparer.RecentFirst = false;
 					if (index < 0) {
-						panel.ฆ ().Insert (~index, this.selectedItem);
+						panel.GetItems ().Insert (~index, this.selectedItem);
 					}
 				} else if (result.Message == "MODIFY OLD") {
-					global::ขค.ha = true;
-					panel.ฆ ().Sort (new Comparison<ณ> (global::ขค.ก));
-					global::ขค.ha = false;
+					global::ItemComparer.RecentFirst = true;
+					panel.GetItems ().Sort (new Comparison<AppItem> (global::ItemComparer.CompareItems));
+					global::ItemComparer.RecentFirst = false;
 				}
 
 				// Delete any additional items
-				if (panel.ฆ ().Count > 20) {
-					while (panel.ฆ ().Count > 20) {
-						ณ item = panel.ฆ () [20];
-						panel.ฆ ().Remove (item);
-						global::RecentFavorites.Remove ("recent", item as ขฑ);
+				if (panel.GetItems ().Count > 20) {
+					while (panel.GetItems ().Count > 20) {
+						AppItem item = panel.GetItems () [20];
+						panel.GetItems ().Remove (item);
+						global::RecentFavorites.Remove ("recent", item as ShortcutItem);
 						if (ค<TItem, TFolder>.ขช (item) == null) {
 							item.Dispose ();
 						}
 					}
 				}
 
-				this.BuildBlocks (panel.จ (), panel.ฆ (), panel.ข ());
+				this.BuildBlocks (panel.GetBlocks (), panel.GetItems (), panel.GetName ());
 				base.Invoke (new Action (this.Invalidate));
 				GC.Collect ();
 			} catch {
@@ -1106,19 +1106,19 @@ internal class ค<TItem, TFolder> : ListControl
 			}
 			try {
 				// Returns the message "NOT MODIFY" if the item is already a favorite
-				Exception result = global::RecentFavorites.Add ("favorite", this.selectedItem as ขฑ);
+				Exception result = global::RecentFavorites.Add ("favorite", this.selectedItem as ShortcutItem);
 				if (result != null && result.Message == "NOT MODIFY") {
 					return;
 				}
-				ด panel = ค<TItem, TFolder>.panels.Find (p => p.ข () == "Favorites");
+				PanelState panel = ค<TItem, TFolder>.panels.Find (p => p.GetName () == "Favorites");
 				if (panel == null) {
 					return;
 				}
-				this.ClearBlocks (panel.จ ());
-				Int32 index = panel.ฆ ().BinarySearch (this.selectedItem, new ขค ());
+				this.ClearBlocks (panel.GetBlocks ());
+				Int32 index = panel.GetItems ().BinarySearch (this.selectedItem, new ItemComparer ());
 				if (index < 0) {
-					panel.ฆ ().Insert (~index, this.selectedItem);
-					this.BuildBlocks (panel.จ (), panel.ฆ (), panel.ข ());
+					panel.GetItems ().Insert (~index, this.selectedItem);
+					this.BuildBlocks (panel.GetBlocks (), panel.GetItems (), panel.GetName ());
 				}
 				GC.Collect ();
 			} catch {
@@ -1136,7 +1136,7 @@ internal class ค<TItem, TFolder> : ListControl
 				return;
 			}
 			try {
-				Exception result = global::RecentFavorites.Remove ("favorite", this.selectedItem as ขฑ);
+				Exception result = global::RecentFavorites.Remove ("favorite", this.selectedItem as ShortcutItem);
 				if (result != null) {
 					return;
 				}
@@ -1169,9 +1169,9 @@ internal class ค<TItem, TFolder> : ListControl
 					String.Format (
 						@"HKEY_LOCAL_MACHINE\ControlPanel{0}{1}",
 						Path.DirectorySeparatorChar,
-						(this.selectedItem.ง ().ToLower ().Contains ("mycpl") ?
-							this.selectedItem.ง ().Split (new Char [] { ',' }) [1] :
-							this.selectedItem.ฃ ())),
+						(this.selectedItem.GetArguments ().ToLower ().Contains ("mycpl") ?
+							this.selectedItem.GetArguments ().Split (new Char [] { ',' }) [1] :
+							this.selectedItem.GetName ())),
 					"Hide",
 					1,
 					RegistryValueKind.DWord);
@@ -1352,7 +1352,7 @@ internal class ค<TItem, TFolder> : ListControl
 				measureBitmap = new Bitmap (1, 1);
 				graphics = Graphics.FromImage (measureBitmap);
 				font = new Font ("Tahoma", 7f, FontStyle.Regular);
-				List<ณ> items = ((ก)data).ข ();
+				List<AppItem> items = ((ItemRow)data).GetItems ();
 
 				// Set panel's item position
 
@@ -1367,10 +1367,10 @@ internal class ค<TItem, TFolder> : ListControl
 					Int32 y = x / 2;
 					Int32 labelWidth = global::Globals.IconSize + spacing * 4;
 					Int32 step = global::Globals.IconSize + gap;
-					foreach (ณ item in items) {
+					foreach (AppItem item in items) {
 						ActionArea cell = new ActionArea ();
 						cell.Tag = item;
-						cell.Name = global::Globals.WrapText (item.ฃ (), font, labelWidth);
+						cell.Name = global::Globals.WrapText (item.GetName (), font, labelWidth);
 						cell.AreaSize = graphics.MeasureString (cell.Name, font).ToSize ();
 						cell.Bound = new Rectangle (
 							x,
@@ -1413,7 +1413,7 @@ internal class ค<TItem, TFolder> : ListControl
 					for (Int32 index = 0; index < cells.Count; index ++) {
 						ActionArea cell = cells [index];
 						Rectangle labelRect = labelBounds [index];
-						ณ item = (ณ)cell.Tag;
+						AppItem item = (AppItem)cell.Tag;
 						if (newImage || cell.IsActive) {
 							Rectangle cellRect = cell.Bound;
 							Rectangle iconRect = new Rectangle (
@@ -1434,7 +1434,7 @@ internal class ค<TItem, TFolder> : ListControl
 							graphics.FillRectangle (backBrush, cell.Bound);
 							IntPtr hdc = graphics.GetHdc ();
 							try {
-								item.ช ().บ (
+								item.GetIcon ().Draw (
 									hdc,
 									ref iconRect,
 									IntPtr.Zero);
@@ -1551,10 +1551,10 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 	}
 
-	public static ณ ขช (ณ item) {
-		ณ found = null;
-		foreach (ด panel in ค<TItem, TFolder>.panels) {
-			found = ค<TItem, TFolder>.FindItemInList (panel.ฆ (), item);
+	public static AppItem ขช (AppItem item) {
+		AppItem found = null;
+		foreach (PanelState panel in ค<TItem, TFolder>.panels) {
+			found = ค<TItem, TFolder>.FindItemInList (panel.GetItems (), item);
 			if (found != null) {
 				break;
 			}
@@ -1562,17 +1562,17 @@ internal class ค<TItem, TFolder> : ListControl
 		return found;
 	}
 
-	private static ณ FindItemInList (List<ณ> items, ณ target) {
-		ณ found = null;
-		foreach (ณ item in items) {
-			if (item is ขฃ) {
-				found = ค<TItem, TFolder>.FindItemInList ((item as ขฃ).ฒ (), target);
+	private static AppItem FindItemInList (List<AppItem> items, AppItem target) {
+		AppItem found = null;
+		foreach (AppItem item in items) {
+			if (item is FolderItem) {
+				found = ค<TItem, TFolder>.FindItemInList ((item as FolderItem).GetChildren (), target);
 				if (found != null) {
 					break;
 				}
 				continue;
 			}
-			if (item.ถ (target)) {
+			if (item.IsSameItem (target)) {
 				found = item;
 				break;
 			}

@@ -12,7 +12,7 @@ internal class น : Form
 
 	private MainMenu mainMenu;
 
-	private ค<ขฑ, ขฃ> launcher;
+	private ค<ShortcutItem, FolderItem> launcher;
 
 	private Boolean hideMenu;
 
@@ -59,7 +59,7 @@ internal class น : Form
 		}
 		this.KeyPreview = true;
 
-		this.launcher = new ค<ขฑ, ขฃ> (this, global::Globals.ThemeBackColor);
+		this.launcher = new ค<ShortcutItem, FolderItem> (this, global::Globals.ThemeBackColor);
 		this.Controls.Add (this.launcher);
 	}
 

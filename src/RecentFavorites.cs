@@ -10,14 +10,14 @@ internal static class RecentFavorites
 	private const String ListsKey = @"Software\MMAppLauncher\";
 
 	// Load a list: "recent" or "favorite"
-	public static void LoadList (String list, out List<ณ> items) {
-		items = new List<ณ> ();
+	public static void LoadList (String list, out List<AppItem> items) {
+		items = new List<AppItem> ();
 		using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
 			foreach (String name in key.GetValueNames ()) {
 				try {
 					// A panel that holds the item already hands it on: a rename or move changes that one
-					ขฑ item = RecentFavorites.Load (name);
-					items.Add (ค<ขฑ, ขฃ>.ขช (item) ?? item);
+					ShortcutItem item = RecentFavorites.Load (name);
+					items.Add (ค<ShortcutItem, FolderItem>.ขช (item) ?? item);
 				} catch {
 				}
 			}
@@ -25,7 +25,7 @@ internal static class RecentFavorites
 	}
 
 	// Add an item: "ADD NEW", "MODIFY OLD" (recent, launched again) or "NOT MODIFY" (favorite already there)
-	public static Exception Add (String list, ขฑ item) {
+	public static Exception Add (String list, ShortcutItem item) {
 		try {
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
 				Boolean exists = key.GetValue (RecentFavorites.Name (item)) != null;
@@ -41,7 +41,7 @@ internal static class RecentFavorites
 	}
 
 	// Remove an item; null when done
-	public static Exception Remove (String list, ขฑ item) {
+	public static Exception Remove (String list, ShortcutItem item) {
 		try {
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
 				key.DeleteValue (RecentFavorites.Name (item));
@@ -53,7 +53,7 @@ internal static class RecentFavorites
 	}
 
 	// Replace an item after it was renamed or moved
-	public static void Replace (String list, ขฑ oldItem, ขฑ newItem) {
+	public static void Replace (String list, ShortcutItem oldItem, ShortcutItem newItem) {
 		try {
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey (ListsKey + list)) {
 				Object time = key.GetValue (RecentFavorites.Name (oldItem));
@@ -67,20 +67,20 @@ internal static class RecentFavorites
 	}
 
 	// When the item was last launched; 0 when it is not in Recent
-	public static Int64 LaunchTime (ณ item) {
+	public static Int64 LaunchTime (AppItem item) {
 		Object time = Registry.GetValue (@"HKEY_CURRENT_USER\" + ListsKey + "recent", RecentFavorites.Name (item), null);
 		return (time is Int64) ? (Int64)time : 0;
 	}
 
-	private static String Name (ณ item) {
-		return item.ฅ () + "|" + item.ง ();
+	private static String Name (AppItem item) {
+		return item.GetPath () + "|" + item.GetArguments ();
 	}
 
-	private static ขฑ Load (String name) {
+	private static ShortcutItem Load (String name) {
 		String[] parts = name.Split ('|');
-		ขฑ item = new ขฑ ();
+		ShortcutItem item = new ShortcutItem ();
 		if (parts [1].Length == 0) {
-			item.ก (new Object[] {
+			item.Initialize (new Object[] {
 				parts [0] });
 			return item;
 		}
@@ -91,7 +91,7 @@ internal static class RecentFavorites
 		}
 		try {
 			global::ขญ.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero);
-			item.ก (new Object[] {
+			item.Initialize (new Object[] {
 				parts [1],
 				library });
 		} finally {

@@ -53,7 +53,7 @@ internal static class ขญ
 			return new IntPtr (applets.Length);
 		case NewInquire:
 			AppletInfo info = new AppletInfo ();
-			info.ค = param1;
+			info.lData = param1;
 			info.szName = applets [param1.ToInt32 ()].Trim ();
 			Marshal.StructureToPtr (info, param2, false);
 			return IntPtr.Zero;

@@ -21,7 +21,7 @@ internal sealed class Device : IDisposable
     public readonly string Root = Path.Combine(Path.GetTempPath(), "mmapplauncher-tests", Guid.NewGuid().ToString("N"));
     public string Programs => Globals.ProgramsFolder;
     public น Form;
-    public ค<ขฑ, ขฃ> Panel;
+    public ค<ShortcutItem, FolderItem> Panel;
 
     static Device() => Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
 
@@ -43,7 +43,7 @@ internal sealed class Device : IDisposable
     {
         Form = new น();
         Form.Show();
-        Panel = Form.Controls.OfType<ค<ขฑ, ขฃ>>().Single();
+        Panel = Form.Controls.OfType<ค<ShortcutItem, FolderItem>>().Single();
         return Shows("All Programs");
     }
 
@@ -92,10 +92,10 @@ internal sealed class Device : IDisposable
     }
 
     public string Title => Panel.GetItems()[0].GetItem() as string;
-    public List<ณ> Items => Panel.GetItems().Where(b => b.Tag is ก).SelectMany(b => ((ก)b.Tag).ข()).ToList();
-    public string[] Names => Items.Select(i => i.ฃ()).ToArray();
+    public List<AppItem> Items => Panel.GetItems().Where(b => b.Tag is ItemRow).SelectMany(b => ((ItemRow)b.Tag).GetItems()).ToList();
+    public string[] Names => Items.Select(i => i.GetName()).ToArray();
     public string LeftKey => Form.Menu.MenuItems[0].Text;
-    public ณ Item(string name) => Items.Single(i => i.ฃ() == name);
+    public AppItem Item(string name) => Items.Single(i => i.GetName() == name);
 
     public void Command(string text) =>
         Form.Menu.MenuItems[1].MenuItems.Cast<MenuItem>().Single(m => m.Text == text).PerformClick();
@@ -112,7 +112,7 @@ internal sealed class Device : IDisposable
     {
         Panel.Refresh();
         foreach (ListItem block in Panel.GetItems())
-            foreach (ActionArea area in Areas(block).Where(a => ((ณ)a.Tag).ฃ() == name))
+            foreach (ActionArea area in Areas(block).Where(a => ((AppItem)a.Tag).GetName() == name))
                 return new Point(block.GetBound().X + area.Bound.X + 2, block.GetBound().Y + area.Bound.Y + 2);
         throw new ArgumentException(name);
     }
@@ -243,8 +243,8 @@ internal sealed class Device : IDisposable
     // The colour in the middle of the item's icon
     public Color Icon(string name)
     {
-        ListItem block = Panel.GetItems().First(b => Areas(b).Any(a => ((ณ)a.Tag).ฃ() == name));
-        Rectangle icon = Areas(block).Single(a => ((ณ)a.Tag).ฃ() == name).Bound;
+        ListItem block = Panel.GetItems().First(b => Areas(b).Any(a => ((AppItem)a.Tag).GetName() == name));
+        Rectangle icon = Areas(block).Single(a => ((AppItem)a.Tag).GetName() == name).Bound;
         return block.GetBitmap().GetPixel(icon.X + icon.Width / 2, icon.Y + icon.Height / 2);
     }
 

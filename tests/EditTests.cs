@@ -59,7 +59,7 @@ public class EditTests
         using (Device device = new Device().Start())
         {
             string picture = device.Picture(Color.Blue);
-            System.Func<bool> redrawn = device.Redrawn(() => device.Item("Games").ฉ() == picture);
+            System.Func<bool> redrawn = device.Redrawn(() => device.Item("Games").GetIconPath() == picture);
             device.Pick(picture);
             device.Hold("Games", "Modify Icon");
             Assert.True(redrawn());

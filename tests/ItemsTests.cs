@@ -59,20 +59,20 @@ public class ItemsTests
     {
         using (Device device = new Device())
         {
-            List<ณ> items = new[] { "beta", "Alpha", "gamma" }.Select(name =>
+            List<AppItem> items = new[] { "beta", "Alpha", "gamma" }.Select(name =>
             {
-                ขฑ item = new ขฑ();
-                item.ก(new object[] { Path.Combine(device.Programs, name + ".lnk") });
-                return (ณ)item;
+                ShortcutItem item = new ShortcutItem();
+                item.Initialize(new object[] { Path.Combine(device.Programs, name + ".lnk") });
+                return (AppItem)item;
             }).ToList();
-            items.Sort(ขค.ก);
-            Assert.Equal(new[] { "Alpha", "beta", "gamma" }, items.Select(i => i.ฃ()));
-            RecentFavorites.Add("recent", (ขฑ)items[2]);
-            RecentFavorites.Add("recent", (ขฑ)items[1]);
-            ขค.ha = true;
-            items.Sort(new ขค());
-            ขค.ha = false;
-            Assert.Equal(new[] { "beta", "gamma", "Alpha" }, items.Select(i => i.ฃ()));
+            items.Sort(ItemComparer.CompareItems);
+            Assert.Equal(new[] { "Alpha", "beta", "gamma" }, items.Select(i => i.GetName()));
+            RecentFavorites.Add("recent", (ShortcutItem)items[2]);
+            RecentFavorites.Add("recent", (ShortcutItem)items[1]);
+            ItemComparer.RecentFirst = true;
+            items.Sort(new ItemComparer());
+            ItemComparer.RecentFirst = false;
+            Assert.Equal(new[] { "beta", "gamma", "Alpha" }, items.Select(i => i.GetName()));
         }
     }
 }

@@ -13,7 +13,7 @@ public class ListControlTests
             device.Start();
             Point games = device.At("Games");
             Device.Mouse(device.Panel, "Down", games);
-            Assert.True(device.Panel.GetItems().SelectMany(Device.Areas).Single(a => ((ณ)a.Tag).ฃ() == "Games").IsPressed);
+            Assert.True(device.Panel.GetItems().SelectMany(Device.Areas).Single(a => ((AppItem)a.Tag).GetName() == "Games").IsPressed);
             Device.Mouse(device.Panel, "Up", games);
             Assert.Equal(("Games", "Back"), (device.Title, device.LeftKey));
             Assert.Equal(new[] { "Bubble Breaker", "Cards", "Solitaire" }, device.Names);

@@ -18,8 +18,8 @@ public class RecentFavoritesTests
             Assert.Equal(new[] { "Notes", "Calendar" }, device.Open("Recent").Names);
             for (int i = 0; i < 19; i++)
             {
-                ขฑ item = new ขฑ();
-                item.ก(new object[] { device.Shortcut($"Tool {i:00}.lnk") });
+                ShortcutItem item = new ShortcutItem();
+                item.Initialize(new object[] { device.Shortcut($"Tool {i:00}.lnk") });
                 RecentFavorites.Add("recent", item);
             }
             device.Restart();
@@ -76,7 +76,7 @@ public class RecentFavoritesTests
             device.Launch("Memo");
             device.Restart();
             Assert.Equal(new[] { "Memo", "Calendar" }, device.Open("Recent").Names);
-            Assert.Equal(Path.Combine(device.Programs, "Games", "Calendar.lnk"), device.Item("Calendar").ฅ());
+            Assert.Equal(Path.Combine(device.Programs, "Games", "Calendar.lnk"), device.Item("Calendar").GetPath());
             Assert.Equal(new[] { "Memo" }, device.Open("Favorites").Names);
         }
     }

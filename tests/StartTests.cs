@@ -13,7 +13,7 @@ public class StartTests
         using (Device device = new Device().Start())
         {
             Assert.Equal(new[] { "Calculator", "Calendar", "Contacts", "File Explorer", "Games", "Internet Explorer", "Messaging", "Notes" }, device.Names);
-            Assert.Equal(new[] { 4, 4 }, device.Panel.GetItems().Skip(1).Select(b => ((ก)b.Tag).ข().Count));
+            Assert.Equal(new[] { 4, 4 }, device.Panel.GetItems().Skip(1).Select(b => ((ItemRow)b.Tag).GetItems().Count));
             Assert.Equal("Lock", device.LeftKey);
         }
     }
