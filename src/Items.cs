@@ -153,7 +153,7 @@ internal class ShortcutItem : AppItem
 		String index = applet.Split (',') [1];
 		IntPtr buffer = Marshal.AllocHGlobal (Marshal.SizeOf (typeof (AppletInfo)));
 		try {
-			global::ขญ.MMGetAppletInfo ((IntPtr)values [1], NewInquire, new IntPtr (Int32.Parse (index)), buffer);
+			global::NativeMethods.MMGetAppletInfo ((IntPtr)values [1], NewInquire, new IntPtr (Int32.Parse (index)), buffer);
 			this.appletInfo = (AppletInfo)Marshal.PtrToStructure (buffer, typeof (AppletInfo));
 		} finally {
 			Marshal.FreeHGlobal (buffer);

@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using Microsoft.WindowsMobile.Forms;
 using Microsoft.WindowsCE.Forms;
 
-internal class ค<TItem, TFolder> : ListControl
+internal class MMAppLauncher<TItem, TFolder> : ListControl
 	where TItem : AppItem, new ()
 	where TFolder : AppItem, new ()
 {
@@ -38,7 +38,7 @@ internal class ค<TItem, TFolder> : ListControl
 
 	private static List<PanelState> panels;
 
-	private น mainForm;
+	private MainForm mainForm;
 
 	private AppItem selectedItem;
 
@@ -75,7 +75,7 @@ internal class ค<TItem, TFolder> : ListControl
 			this.inputPanel.Dispose ();
 
 			// Dispose of the items
-			foreach (PanelState panel in ค<TItem, TFolder>.panels) {
+			foreach (PanelState panel in MMAppLauncher<TItem, TFolder>.panels) {
 				foreach (ListItem block in panel.GetBlocks ()) {
 					block.Dispose ();
 				}
@@ -85,7 +85,7 @@ internal class ค<TItem, TFolder> : ListControl
 				panel.GetBlocks ().Clear ();
 				panel.GetItems ().Clear ();
 			}
-			ค<TItem, TFolder>.panels.Clear ();
+			MMAppLauncher<TItem, TFolder>.panels.Clear ();
 
 			// Dispose of the TextBox
 			if (this.commandTextBox != null) {
@@ -107,8 +107,8 @@ internal class ค<TItem, TFolder> : ListControl
 	}
 
 	// Construct all objects and variables
-	public ค (
-		น mainForm
+	public MMAppLauncher (
+		MainForm mainForm
 		, Color backColor)
 		: base (backColor)
 	{
@@ -125,7 +125,7 @@ internal class ค<TItem, TFolder> : ListControl
 		this.folderPath = new StringBuilder ();
 
 		// All Panels
-		ค<TItem, TFolder>.panels = new List<PanelState> ();
+		MMAppLauncher<TItem, TFolder>.panels = new List<PanelState> ();
 
 		// Software keyboard
 		this.inputPanel = new InputPanel ();
@@ -137,19 +137,19 @@ internal class ค<TItem, TFolder> : ListControl
 	}
 
 	// 更新除了設定以外的項目
-	public void ก () {
+	public void RefreshHome () {
 		( new Thread(new ThreadStart(this.RefreshHomeWork)) {
 			IsBackground = true,
 		} ).Start ();
 	}
 
 	// 新增資料夾
-	public void ข () {
+	public void NewFolder () {
 		try {
 			if (this.currentPanelName != "All Programs") {
 				return;
 			}
-			this.mainForm.fw = true;
+			this.mainForm.IsDialogOpen = true;
 			using (InputDialog dialog = new InputDialog (
 				NewFolderText
 				, EnterFolderNameText
@@ -184,13 +184,13 @@ internal class ค<TItem, TFolder> : ListControl
 		} catch (System.Exception exception) {
 			global::Globals.ShowMessage (ErrorTitle, exception.Message, true, this.mainForm);
 		} finally {
-			this.mainForm.fw = false;
+			this.mainForm.IsDialogOpen = false;
 			System.GC.Collect ();
 		}
 	}
 
 	// 切換畫面
-	public void ฃ (String panelName) {
+	public void SwitchPanel (String panelName) {
 		if (this.currentPanelName != panelName) {
 			this.currentPanelName = panelName;
 
@@ -235,7 +235,7 @@ internal class ค<TItem, TFolder> : ListControl
 				}
 
 				// Search panel
-				PanelState panel = ค<TItem, TFolder>.panels.Find (p => p.GetName () == panelName);
+				PanelState panel = MMAppLauncher<TItem, TFolder>.panels.Find (p => p.GetName () == panelName);
 				if (panel != null) {
 					this.rootItems = panel.GetItems ();
 					this.currentItems = this.FindFolderItems (Path.Combine (global::Globals.ProgramsFolder, panel.GetFolderPath ())) ?? this.rootItems;
@@ -287,7 +287,7 @@ internal class ค<TItem, TFolder> : ListControl
 							AppItem item = this.rootItems [20];
 							this.rootItems.Remove (item);
 							global::RecentFavorites.Remove ("recent", item as ShortcutItem);
-							if (ค<TItem, TFolder>.ขช (item) == null) {
+							if (MMAppLauncher<TItem, TFolder>.FindItem (item) == null) {
 								item.Dispose ();
 							}
 						}
@@ -301,7 +301,7 @@ internal class ค<TItem, TFolder> : ListControl
 					panel.SetName (panelName);
 					panel.SetItems (this.rootItems);
 					panel.SetBlocks (base.GetItems ());
-					ค<TItem, TFolder>.panels.Add (panel);
+					MMAppLauncher<TItem, TFolder>.panels.Add (panel);
 					this.currentPanel = panel;
 					base.Invoke (new Action (this.Invalidate));
 				}
@@ -369,15 +369,15 @@ internal class ค<TItem, TFolder> : ListControl
 			IntPtr library = IntPtr.Zero;
 			try {
 				// Display the item as an icon
-				library = global::ขญ.MMLoadCplApplet (applet.FullName);
+				library = global::NativeMethods.MMLoadCplApplet (applet.FullName);
 				if (library == IntPtr.Zero) {
 					continue;
 				}
-				if (global::ขญ.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
+				if (global::NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
 					throw new System.Exception ();
 				}
 
-				Int32 count = global::ขญ.MMGetAppletInfo (library, 2, IntPtr.Zero, IntPtr.Zero).ToInt32 ();
+				Int32 count = global::NativeMethods.MMGetAppletInfo (library, 2, IntPtr.Zero, IntPtr.Zero).ToInt32 ();
 				for (Int32 index = 0; index < count; index ++) {
 					TItem item = new TItem ();
 					try {
@@ -390,13 +390,13 @@ internal class ค<TItem, TFolder> : ListControl
 						} else {
 							this.rootItems.Add (item);
 						}
-						global::ขญ.MMGetAppletInfo (library, 6, new IntPtr (index), item.GetAppletInfo ().lData);
+						global::NativeMethods.MMGetAppletInfo (library, 6, new IntPtr (index), item.GetAppletInfo ().lData);
 					} catch {
 					}
 				}
 			} catch {
 			} finally {
-				global::ขญ.FreeLibrary (library);
+				global::NativeMethods.FreeLibrary (library);
 			}
 		}
 	}
@@ -405,7 +405,7 @@ internal class ค<TItem, TFolder> : ListControl
 	private void RefreshHomeWork () {
 		try {
 			lock ("MMRefreshHomeWork()") {
-				PanelState panel = ค<TItem, TFolder>.panels.Find (p => "All Programs" == p.GetName ());
+				PanelState panel = MMAppLauncher<TItem, TFolder>.panels.Find (p => "All Programs" == p.GetName ());
 				if (panel != null) {
 					if (this.SyncFolder (new DirectoryInfo (global::Globals.ProgramsFolder), panel.GetItems ())) {
 						Int32 scrollY = panel.GetBlocks () [0].GetBound ().Y;
@@ -487,7 +487,7 @@ internal class ค<TItem, TFolder> : ListControl
 		// Process the removed files
 		foreach (AppItem removed in removedFiles) {
 			items.Remove (removed);
-			if (ค<TItem, TFolder>.ขช (removed) == null) {
+			if (MMAppLauncher<TItem, TFolder>.FindItem (removed) == null) {
 				removed.Dispose ();
 			}
 			changed = currentPath == directory.FullName;
@@ -510,11 +510,11 @@ internal class ค<TItem, TFolder> : ListControl
 		// Process the removed folders
 		foreach (AppItem removedFolder in removedFolders) {
 			items.Remove (removedFolder);
-			if (ค<TItem, TFolder>.ขช (removedFolder) == null) {
+			if (MMAppLauncher<TItem, TFolder>.FindItem (removedFolder) == null) {
 				removedFolder.Dispose ();
 			}
 			foreach (AppItem child in removedFolder.GetChildren ()) {
-				if (ค<TItem, TFolder>.ขช (child) == null) {
+				if (MMAppLauncher<TItem, TFolder>.FindItem (child) == null) {
 					child.Dispose ();
 				}
 			}
@@ -534,7 +534,7 @@ internal class ค<TItem, TFolder> : ListControl
 	}
 
 	// Go back to the parent folder
-	public void ช () {
+	public void GoBack () {
 		try {
 			String [] parts = this.folderPath.ToString ().Split (Path.DirectorySeparatorChar);
 			List<String> folders = parts.Where (p => ! string.IsNullOrEmpty (p)).ToList ();
@@ -722,7 +722,7 @@ internal class ค<TItem, TFolder> : ListControl
 			return;
 		}
 		try {
-			this.mainForm.fw = true;
+			this.mainForm.IsDialogOpen = true;
 			String path = Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ());
 			using (SelectFolderDialog dialog = new SelectFolderDialog (this.mainForm, path)) {
 				if (dialog.ShowDialog () == DialogResult.Cancel) {
@@ -777,7 +777,7 @@ internal class ค<TItem, TFolder> : ListControl
 		} finally {
 			this.selectedItem = null;
 			this.selectedBlock = null;
-			this.mainForm.fw = false;
+			this.mainForm.IsDialogOpen = false;
 		}
 	}
 
@@ -787,7 +787,7 @@ internal class ค<TItem, TFolder> : ListControl
 			return;
 		}
 		try {
-			this.mainForm.fw = true;
+			this.mainForm.IsDialogOpen = true;
 			using (InputDialog dialog = new InputDialog (
 				ModifyNameText
 				, EnterNewNameText
@@ -818,7 +818,7 @@ internal class ค<TItem, TFolder> : ListControl
 		} finally {
 			this.selectedItem = null;
 			this.selectedBlock = null;
-			this.mainForm.fw = false;
+			this.mainForm.IsDialogOpen = false;
 		}
 	}
 
@@ -923,7 +923,7 @@ internal class ค<TItem, TFolder> : ListControl
 			return;
 		}
 		try {
-			this.mainForm.fw = true;
+			this.mainForm.IsDialogOpen = true;
 			if (this.selectedItem.IsFolder () && this.selectedItem.GetChildren ().Count != 0) {
 				global::Globals.ShowMessage (ErrorTitle, FolderNotEmptyText, global::ต.ถ.ก, true, this.mainForm);
 				throw new System.Exception ();
@@ -947,7 +947,7 @@ internal class ค<TItem, TFolder> : ListControl
 				file.Delete ();
 			}
 			this.currentItems.Remove (this.selectedItem);
-			if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
+			if (MMAppLauncher<TItem, TFolder>.FindItem (this.selectedItem) == null) {
 				this.selectedItem.Dispose ();
 			}
 			Int32 scrollY = base.GetItems () [0].GetBound ().Y;
@@ -960,7 +960,7 @@ internal class ค<TItem, TFolder> : ListControl
 		} finally {
 			this.selectedItem = null;
 			this.selectedBlock = null;
-			this.mainForm.fw = false;
+			this.mainForm.IsDialogOpen = false;
 		}
 	}
 
@@ -970,7 +970,7 @@ internal class ค<TItem, TFolder> : ListControl
 			return;
 		}
 		try {
-			this.mainForm.fw = true;
+			this.mainForm.IsDialogOpen = true;
 			if (this.SelectIcon (this.selectedItem)) {
 				this.selectedBlock.Render (this.selectedBlock.GetBound ().Width, this.selectedBlock.IsSelected, true, true);
 				base.Invalidate ();
@@ -979,7 +979,7 @@ internal class ค<TItem, TFolder> : ListControl
 		} finally {
 			this.selectedItem = null;
 			this.selectedBlock = null;
-			this.mainForm.fw = false;
+			this.mainForm.IsDialogOpen = false;
 		}
 	}
 
@@ -994,7 +994,7 @@ internal class ค<TItem, TFolder> : ListControl
 				dialog.InitialDirectory = this.lastIconDirectory;
 			}
 			if (dialog.ShowDialog () == DialogResult.Cancel) {
-				this.mainForm.fw = false;
+				this.mainForm.IsDialogOpen = false;
 				return false;
 			}
 			item.SetIconPath (dialog.FileName);
@@ -1056,7 +1056,7 @@ internal class ค<TItem, TFolder> : ListControl
 			try {
 				// Returns the message "ADD NEW" or "MODIFY OLD"
 				Exception result = global::RecentFavorites.Add ("recent", this.selectedItem as ShortcutItem);
-				PanelState panel = ค<TItem, TFolder>.panels.Find (p => p.GetName () == "Recent");
+				PanelState panel = MMAppLauncher<TItem, TFolder>.panels.Find (p => p.GetName () == "Recent");
 				if (panel == null) {
 					return;
 				}
@@ -1082,7 +1082,7 @@ internal class ค<TItem, TFolder> : ListControl
 						AppItem item = panel.GetItems () [20];
 						panel.GetItems ().Remove (item);
 						global::RecentFavorites.Remove ("recent", item as ShortcutItem);
-						if (ค<TItem, TFolder>.ขช (item) == null) {
+						if (MMAppLauncher<TItem, TFolder>.FindItem (item) == null) {
 							item.Dispose ();
 						}
 					}
@@ -1110,7 +1110,7 @@ internal class ค<TItem, TFolder> : ListControl
 				if (result != null && result.Message == "NOT MODIFY") {
 					return;
 				}
-				PanelState panel = ค<TItem, TFolder>.panels.Find (p => p.GetName () == "Favorites");
+				PanelState panel = MMAppLauncher<TItem, TFolder>.panels.Find (p => p.GetName () == "Favorites");
 				if (panel == null) {
 					return;
 				}
@@ -1146,7 +1146,7 @@ internal class ค<TItem, TFolder> : ListControl
 				this.BuildBlocks (base.GetItems (), this.rootItems, "Favorites");
 				base.GetItems () [0].SetY (scrollY);
 				base.Invoke (new Action (this.Invalidate));
-				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
+				if (MMAppLauncher<TItem, TFolder>.FindItem (this.selectedItem) == null) {
 					this.selectedItem.Dispose ();
 				}
 			} catch {
@@ -1179,7 +1179,7 @@ internal class ค<TItem, TFolder> : ListControl
 				this.ClearBlocks (base.GetItems ());
 				this.BuildBlocks (base.GetItems (), this.rootItems, this.currentPanelName);
 				base.GetItems () [0].SetY (scrollY);
-				if (ค<TItem, TFolder>.ขช (this.selectedItem) == null) {
+				if (MMAppLauncher<TItem, TFolder>.FindItem (this.selectedItem) == null) {
 					this.selectedItem.Dispose ();
 				}
 				base.Invoke (new Action (this.Invalidate));
@@ -1551,10 +1551,10 @@ internal class ค<TItem, TFolder> : ListControl
 		}
 	}
 
-	public static AppItem ขช (AppItem item) {
+	public static AppItem FindItem (AppItem item) {
 		AppItem found = null;
-		foreach (PanelState panel in ค<TItem, TFolder>.panels) {
-			found = ค<TItem, TFolder>.FindItemInList (panel.GetItems (), item);
+		foreach (PanelState panel in MMAppLauncher<TItem, TFolder>.panels) {
+			found = MMAppLauncher<TItem, TFolder>.FindItemInList (panel.GetItems (), item);
 			if (found != null) {
 				break;
 			}
@@ -1566,7 +1566,7 @@ internal class ค<TItem, TFolder> : ListControl
 		AppItem found = null;
 		foreach (AppItem item in items) {
 			if (item is FolderItem) {
-				found = ค<TItem, TFolder>.FindItemInList ((item as FolderItem).GetChildren (), target);
+				found = MMAppLauncher<TItem, TFolder>.FindItemInList ((item as FolderItem).GetChildren (), target);
 				if (found != null) {
 					break;
 				}

@@ -3,25 +3,25 @@ using System.Drawing;
 using System.Windows.Forms;
 
 // The launcher's main window: the panel and its soft keys
-internal class น : Form
+internal class MainForm : Form
 {
 	private const string LeftKeyBackText = "Back";
 
 	// Set while a dialog of the launcher is open
-	public Boolean fw;
+	public Boolean IsDialogOpen;
 
 	private MainMenu mainMenu;
 
-	private ค<ShortcutItem, FolderItem> launcher;
+	private MMAppLauncher<ShortcutItem, FolderItem> launcher;
 
 	private Boolean hideMenu;
 
 	[STAThread]
 	public static void Main (String[] args) {
-		Application.Run (new น ());
+		Application.Run (new MainForm ());
 	}
 
-	public น () {
+	public MainForm () {
 		this.Text = "MMAppLauncher";
 		this.Size = new Size (ListControl.PaddingUnit * 120, ListControl.PaddingUnit * 160);
 		global::Globals.ThemeBackColor = PreferencesForm.IsDarkTheme () ? Color.Black : Color.White;
@@ -37,11 +37,11 @@ internal class น : Form
 		};
 		foreach (String panelName in new String [] { "All Programs", "Favorites", "Recent", "Settings", "Run" }) {
 			String name = panelName;
-			menu.MenuItems.Add (name, delegate { this.launcher.ฃ (name); });
+			menu.MenuItems.Add (name, delegate { this.launcher.SwitchPanel (name); });
 		}
 		menu.MenuItems.Add ("-");
-		menu.MenuItems.Add ("New Folder", delegate { this.launcher.ข (); });
-		menu.MenuItems.Add ("Refresh", delegate { this.launcher.ก (); });
+		menu.MenuItems.Add ("New Folder", delegate { this.launcher.NewFolder (); });
+		menu.MenuItems.Add ("Refresh", delegate { this.launcher.RefreshHome (); });
 		menu.MenuItems.Add ("Preferences", new EventHandler (this.OnPreferencesClick));
 		this.mainMenu = new MainMenu ();
 		this.mainMenu.MenuItems.Add (leftKey);
@@ -59,7 +59,7 @@ internal class น : Form
 		}
 		this.KeyPreview = true;
 
-		this.launcher = new ค<ShortcutItem, FolderItem> (this, global::Globals.ThemeBackColor);
+		this.launcher = new MMAppLauncher<ShortcutItem, FolderItem> (this, global::Globals.ThemeBackColor);
 		this.Controls.Add (this.launcher);
 	}
 
@@ -79,14 +79,14 @@ internal class น : Form
 
 	private void OnLeftKeyClick (object sender, EventArgs e) {
 		if (this.mainMenu.MenuItems [0].Text == LeftKeyBackText) {
-			this.launcher.ช ();
+			this.launcher.GoBack ();
 		} else {
-			global::ขญ.SHDeviceLockAndPrompt ();
+			global::NativeMethods.SHDeviceLockAndPrompt ();
 		}
 	}
 
 	private void OnPreferencesClick (object sender, EventArgs e) {
-		this.fw = true;
+		this.IsDialogOpen = true;
 		using (PreferencesForm preferences = new PreferencesForm (this)) {
 			// Full screen over the launcher, as on the device
 			preferences.FormBorderStyle = FormBorderStyle.None;
@@ -94,6 +94,6 @@ internal class น : Form
 			preferences.Bounds = this.Bounds;
 			preferences.ShowDialog ();
 		}
-		this.fw = false;
+		this.IsDialogOpen = false;
 	}
 }

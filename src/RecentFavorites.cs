@@ -17,7 +17,7 @@ internal static class RecentFavorites
 				try {
 					// A panel that holds the item already hands it on: a rename or move changes that one
 					ShortcutItem item = RecentFavorites.Load (name);
-					items.Add (ค<ShortcutItem, FolderItem>.ขช (item) ?? item);
+					items.Add (MMAppLauncher<ShortcutItem, FolderItem>.FindItem (item) ?? item);
 				} catch {
 				}
 			}
@@ -85,17 +85,17 @@ internal static class RecentFavorites
 			return item;
 		}
 		// A control-panel applet tells its name again
-		IntPtr library = global::ขญ.MMLoadCplApplet (Path.Combine (global::Globals.WindowsFolder, parts [1].Split (',') [0]));
+		IntPtr library = global::NativeMethods.MMLoadCplApplet (Path.Combine (global::Globals.WindowsFolder, parts [1].Split (',') [0]));
 		if (library == IntPtr.Zero) {
 			throw new FileNotFoundException (parts [1]);
 		}
 		try {
-			global::ขญ.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero);
+			global::NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero);
 			item.Initialize (new Object[] {
 				parts [1],
 				library });
 		} finally {
-			global::ขญ.FreeLibrary (library);
+			global::NativeMethods.FreeLibrary (library);
 		}
 		return item;
 	}

@@ -36,7 +36,7 @@ internal class PreferencesForm : Form
 
     #region Private Fields
 
-    private น mainForm;
+    private MainForm mainForm;
     private MainMenu mainMenu;
     private MenuItem saveMenuItem, cancelMenuItem;
     private string startupShortcutPath;
@@ -147,7 +147,7 @@ internal class PreferencesForm : Form
 
     #region Constructors + Destructor
 
-    public PreferencesForm(น mainForm)
+    public PreferencesForm(MainForm mainForm)
     {
         this.mainForm = mainForm;
         this.ControlBox = false;
@@ -391,7 +391,7 @@ internal class PreferencesForm : Form
                 shortcutTarget = new System.Text.StringBuilder(
                     string.Format("\"{0}\" startup", Path.Combine(Globals.AppFolder(), Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName))));
 
-                ขญ.SHCreateShortcut(shorcutLocation, shortcutTarget);
+                NativeMethods.SHCreateShortcut(shorcutLocation, shortcutTarget);
             }
         }
         else

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 
-internal static class ขญ
+internal static class NativeMethods
 {
 	// The CPlApplet messages answered here
 	private const Int32 Initialize = 1;
@@ -27,9 +27,9 @@ internal static class ขญ
 		} catch {
 			return IntPtr.Zero;
 		}
-		lock (ขญ.libraries) {
-			IntPtr library = new IntPtr (++ ขญ.lastLibrary);
-			ขญ.libraries [library] = applets;
+		lock (NativeMethods.libraries) {
+			IntPtr library = new IntPtr (++ NativeMethods.lastLibrary);
+			NativeMethods.libraries [library] = applets;
 			return library;
 		}
 	}
@@ -41,8 +41,8 @@ internal static class ขญ
 		, IntPtr param1
 		, IntPtr param2) {
 		String[] applets;
-		lock (ขญ.libraries) {
-			if (! ขญ.libraries.TryGetValue (library, out applets)) {
+		lock (NativeMethods.libraries) {
+			if (! NativeMethods.libraries.TryGetValue (library, out applets)) {
 				return IntPtr.Zero;
 			}
 		}
@@ -62,8 +62,8 @@ internal static class ขญ
 	}
 
 	public static Boolean FreeLibrary (IntPtr library) {
-		lock (ขญ.libraries) {
-			return ขญ.libraries.Remove (library);
+		lock (NativeMethods.libraries) {
+			return NativeMethods.libraries.Remove (library);
 		}
 	}
 

@@ -20,8 +20,8 @@ internal sealed class Device : IDisposable
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
     public readonly string Root = Path.Combine(Path.GetTempPath(), "mmapplauncher-tests", Guid.NewGuid().ToString("N"));
     public string Programs => Globals.ProgramsFolder;
-    public น Form;
-    public ค<ShortcutItem, FolderItem> Panel;
+    public MainForm Form;
+    public MMAppLauncher<ShortcutItem, FolderItem> Panel;
 
     static Device() => Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
 
@@ -41,9 +41,9 @@ internal sealed class Device : IDisposable
 
     public Device Start()
     {
-        Form = new น();
+        Form = new MainForm();
         Form.Show();
-        Panel = Form.Controls.OfType<ค<ShortcutItem, FolderItem>>().Single();
+        Panel = Form.Controls.OfType<MMAppLauncher<ShortcutItem, FolderItem>>().Single();
         return Shows("All Programs");
     }
 
