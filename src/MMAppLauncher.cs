@@ -581,7 +581,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 	private void OnItemClick (
 		ListItem block
 		, ActionArea cell) {
-		// If the underlying object is null or it's not a ณ object, do nothing
+		// If the underlying object is null or it's not an AppItem object, do nothing
 		if (cell.Tag == null || ! (cell.Tag is AppItem)) {
 			return;
 		}
@@ -607,7 +607,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 	// Context Menu
 	private void OnItemContextMenu (
 		ListItem block) {
-		// If the underlying object is null or it's not a ก object, do nothing
+		// If the underlying object is null or it's not an ItemRow object, do nothing
 		if (block.Tag == null || ! (block.Tag is global::ItemRow)) {
 			return;
 		}
