@@ -56,19 +56,19 @@ internal static class Globals
 	public static DialogResult ShowMessage (
 		String title
 		, String text
-		, ต.ถ buttons
+		, MessageBoxButtons buttons
 		, Boolean error
 		, Form owner) {
 		if (owner.InvokeRequired) {
 			return (DialogResult)owner.Invoke (
-				new Func<String, String, ต.ถ, Boolean, Form, DialogResult> (Globals.ShowMessage),
+				new Func<String, String, MessageBoxButtons, Boolean, Form, DialogResult> (Globals.ShowMessage),
 				new Object [] { title, text, buttons, error, owner });
 		}
 		return MessageBox.Show (
 			owner,
 			text,
 			title,
-			buttons == ต.ถ.ข ? MessageBoxButtons.OKCancel : MessageBoxButtons.OK,
+			buttons,
 			error ? MessageBoxIcon.Hand : MessageBoxIcon.Asterisk,
 			MessageBoxDefaultButton.Button1);
 	}
@@ -79,16 +79,6 @@ internal static class Globals
 		, String text
 		, Boolean error
 		, Form owner) {
-		Globals.ShowMessage (title, text, ต.ถ.ก, error, owner);
-	}
-}
-
-internal static class ต
-{
-	// The buttons of a message: ก OK alone, ข OK and Cancel
-	internal enum ถ
-	{
-		ก,
-		ข,
+		Globals.ShowMessage (title, text, MessageBoxButtons.OK, error, owner);
 	}
 }

@@ -309,7 +309,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				base.Invoke (new Action (this.UpdateMenuText));
 			}
 		} catch (System.Exception exception) {
-			global::Globals.ShowMessage (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
+			global::Globals.ShowMessage (ErrorTitle, exception.Message, MessageBoxButtons.OK, true, this.mainForm);
 		} finally {
 			System.GC.Collect ();
 		}
@@ -925,10 +925,10 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		try {
 			this.mainForm.IsDialogOpen = true;
 			if (this.selectedItem.IsFolder () && this.selectedItem.GetChildren ().Count != 0) {
-				global::Globals.ShowMessage (ErrorTitle, FolderNotEmptyText, global::ต.ถ.ก, true, this.mainForm);
+				global::Globals.ShowMessage (ErrorTitle, FolderNotEmptyText, MessageBoxButtons.OK, true, this.mainForm);
 				throw new System.Exception ();
 			}
-			DialogResult result = global::Globals.ShowMessage (RemoveItemText, ConfirmRemoveText, global::ต.ถ.ข, false, this.mainForm);
+			DialogResult result = global::Globals.ShowMessage (RemoveItemText, ConfirmRemoveText, MessageBoxButtons.OKCancel, false, this.mainForm);
 			if (result == DialogResult.Cancel) {
 				throw new System.Exception ();
 			}
@@ -1316,7 +1316,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 			Process.Start (((FileInfo)this.programListBox.SelectedItem).FullName, arguments);
 			Thread.Sleep (1000);
 		} catch (System.Exception exception) {
-			global::Globals.ShowMessage (ErrorTitle, exception.Message, global::ต.ถ.ก, true, this.mainForm);
+			global::Globals.ShowMessage (ErrorTitle, exception.Message, MessageBoxButtons.OK, true, this.mainForm);
 		}
 	}
 

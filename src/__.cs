@@ -405,7 +405,7 @@ internal class PreferencesForm : Form
             }
         }
 
-        Globals.ShowMessage("Preferences Saved", "Please restart your device for some changes to take effect.", ต.ถ.ก, false, this.mainForm);
+        Globals.ShowMessage("Preferences Saved", "Please restart your device for some changes to take effect.", MessageBoxButtons.OK, false, this.mainForm);
         this.DialogResult = DialogResult.OK;
     }
 
