@@ -44,12 +44,12 @@ internal static class DrawingHelper
 		, Rectangle rect
 		, Color from
 		, Color to
-		, ง direction) {
+		, LinearGradientMode mode) {
 		using (LinearGradientBrush brush = new LinearGradientBrush (
 			rect,
 			from,
 			to,
-			direction == ง.ข ? LinearGradientMode.Vertical : LinearGradientMode.Horizontal)) {
+			mode)) {
 			graphics.FillRectangle (brush, rect);
 		}
 	}
@@ -58,11 +58,4 @@ internal static class DrawingHelper
 	public static void DrawImage (Graphics graphics, Image image, Rectangle rect) {
 		graphics.DrawImage (image, rect);
 	}
-}
-
-// A gradient's direction: ก left to right, ข top to bottom
-internal enum ง
-{
-	ก,
-	ข,
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.IO;
 using System.Threading;
 using System.Diagnostics;
@@ -1526,7 +1527,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 							new Rectangle (0, 0, width, height / 2),
 							Color.LightGray,
 							Color.Black,
-							global::ง.ข);
+							LinearGradientMode.Vertical);
 						graphics.DrawString (title, font, textBrush, (Single)((width - textSize.Width) / 2), (Single)((height - textSize.Height) / 2));
 					}
 				}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.IO;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -635,7 +636,7 @@ internal class PreferencesForm : Form
                         g = Graphics.FromImage(bitmap);
                         g.Clear(Color.Black);
 
-                        DrawingHelper.FillGradient(g, new Rectangle(0, 0, width, height / 2), Color.LightGray, Color.Black, ง.ข);
+                        DrawingHelper.FillGradient(g, new Rectangle(0, 0, width, height / 2), Color.LightGray, Color.Black, LinearGradientMode.Vertical);
 
                         g.DrawString(
                             buttonText
