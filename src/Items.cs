@@ -116,6 +116,12 @@ internal abstract class AppItem : IDisposable
 		return this.children;
 	}
 
+	// Add a child to a folder, in order
+	public void AddChild (AppItem child) {
+		Int32 index = this.children.BinarySearch (child, new ItemComparer ());
+		this.children.Insert ((index < 0) ? ~index : index, child);
+	}
+
 	// A copy with the values it has now
 	public AppItem Copy () {
 		AppItem copy = (AppItem)this.MemberwiseClone ();
@@ -126,15 +132,6 @@ internal abstract class AppItem : IDisposable
 	// The same item
 	public Boolean IsSameItem (AppItem other) {
 		return other != null && this.path == other.path && this.arguments == other.arguments;
-	}
-}
-
-// C# names no member after its class: a folder adds a child, in order, through this extension
-internal static class FolderExtensions
-{
-	public static void AddChild (this AppItem folder, AppItem child) {
-		Int32 index = folder.GetChildren ().BinarySearch (child, new ItemComparer ());
-		folder.GetChildren ().Insert ((index < 0) ? ~index : index, child);
 	}
 }
 
