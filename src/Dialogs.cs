@@ -64,7 +64,7 @@ internal class SelectFolderDialog : Form
 			Dock = DockStyle.Fill,
 		};
 		this.folderPaths = new List<String> ();
-		this.AddFolder (new DirectoryInfo (global::Globals.ProgramsFolder), "All Programs");
+		this.AddFolder (new DirectoryInfo (Globals.ProgramsFolder), "All Programs");
 		this.folderList.SelectedIndex = this.folderPaths.IndexOf (currentPath.TrimEnd (Path.DirectorySeparatorChar));
 		this.Controls.Add (this.folderList);
 		this.Menu = InputDialog.SoftKeys (this);

@@ -37,7 +37,7 @@ internal abstract class AppItem : IDisposable
 		this.Locate (
 			path,
 			this.IsFolder () ? Path.GetFileName (path) : Path.GetFileNameWithoutExtension (path),
-			StartKey + path.Substring (global::Globals.ProgramsFolder.Length));
+			StartKey + path.Substring (Globals.ProgramsFolder.Length));
 	}
 
 	// Set where the item is, its name, its registry key and the icon kept under that key
@@ -150,14 +150,14 @@ internal class ShortcutItem : AppItem
 		String index = applet.Split (',') [1];
 		IntPtr buffer = Marshal.AllocHGlobal (Marshal.SizeOf (typeof (AppletInfo)));
 		try {
-			global::NativeMethods.MMGetAppletInfo ((IntPtr)values [1], NewInquire, new IntPtr (Int32.Parse (index)), buffer);
+			NativeMethods.MMGetAppletInfo ((IntPtr)values [1], NewInquire, new IntPtr (Int32.Parse (index)), buffer);
 			this.appletInfo = (AppletInfo)Marshal.PtrToStructure (buffer, typeof (AppletInfo));
 		} finally {
 			Marshal.FreeHGlobal (buffer);
 		}
 		this.arguments = applet;
 		this.Locate (
-			Path.Combine (global::Globals.WindowsFolder, "ctlpnl.exe"),
+			Path.Combine (Globals.WindowsFolder, "ctlpnl.exe"),
 			this.appletInfo.szName,
 			String.Format (
 				@"HKEY_LOCAL_MACHINE\ControlPanel{0}{1}",
@@ -296,7 +296,7 @@ internal class ItemComparer : IComparer<AppItem>
 
 	public static Int32 CompareItems (AppItem x, AppItem y) {
 		if (ItemComparer.RecentFirst) {
-			Int32 recent = global::RecentFavorites.LaunchTime (y).CompareTo (global::RecentFavorites.LaunchTime (x));
+			Int32 recent = RecentFavorites.LaunchTime (y).CompareTo (RecentFavorites.LaunchTime (x));
 			if (recent != 0) {
 				return recent;
 			}

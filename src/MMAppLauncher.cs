@@ -117,7 +117,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		this.mainForm = mainForm;
 
 		// The panel size
-		base.Size = new Size (mainForm.Width, mainForm.Height - global::Globals.FrameHeight);
+		base.Size = new Size (mainForm.Width, mainForm.Height - Globals.FrameHeight);
 
 		// Initialized the first panel's name
 		this.currentPanelName = "All Programs";
@@ -164,7 +164,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				if (string.IsNullOrEmpty (folderName)) {
 					throw new System.Exception ();
 				}
-				String path = Path.Combine (Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ()), folderName);
+				String path = Path.Combine (Path.Combine (Globals.ProgramsFolder, this.folderPath.ToString ()), folderName);
 				if (Directory.Exists (path)) {
 					throw new System.Exception ();
 				}
@@ -183,7 +183,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				}
 			}
 		} catch (System.Exception exception) {
-			global::Globals.ShowMessage (ErrorTitle, exception.Message, true, this.mainForm);
+			Globals.ShowMessage (ErrorTitle, exception.Message, true, this.mainForm);
 		} finally {
 			this.mainForm.IsDialogOpen = false;
 			System.GC.Collect ();
@@ -239,7 +239,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				PanelState panel = MMAppLauncher<TItem, TFolder>.panels.Find (p => p.GetName () == panelName);
 				if (panel != null) {
 					this.rootItems = panel.GetItems ();
-					this.currentItems = this.FindFolderItems (Path.Combine (global::Globals.ProgramsFolder, panel.GetFolderPath ())) ?? this.rootItems;
+					this.currentItems = this.FindFolderItems (Path.Combine (Globals.ProgramsFolder, panel.GetFolderPath ())) ?? this.rootItems;
 					this.ShowList (panel.GetBlocks (), false);
 					this.folderPath.Append (panel.GetFolderPath ());
 					this.currentPanel = panel;
@@ -259,16 +259,16 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 
 					switch (panelName) {
 					case "All Programs":
-						this.LoadAllPrograms (new DirectoryInfo (global::Globals.ProgramsFolder), new TFolder ());
+						this.LoadAllPrograms (new DirectoryInfo (Globals.ProgramsFolder), new TFolder ());
 						break;
 					case "Settings":
 						this.LoadSettings (@"Security\Shell\StartInfo\Start\Settings");
 						break;
 					case "Recent":
-						global::RecentFavorites.LoadList ("recent", out this.rootItems);
+						RecentFavorites.LoadList ("recent", out this.rootItems);
 						break;
 					case "Favorites":
-						global::RecentFavorites.LoadList ("favorite", out this.rootItems);
+						RecentFavorites.LoadList ("favorite", out this.rootItems);
 						break;
 					case "Run":
 						this.ShowRunPanel (false);
@@ -277,9 +277,9 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 
 					// Sort
 
-					global::ItemComparer.RecentFirst = (this.currentPanelName == "Recent");
-					this.rootItems.Sort (new Comparison<AppItem> (global::ItemComparer.CompareItems));
-					global::ItemComparer.RecentFirst = false;
+					ItemComparer.RecentFirst = (this.currentPanelName == "Recent");
+					this.rootItems.Sort (new Comparison<AppItem> (ItemComparer.CompareItems));
+					ItemComparer.RecentFirst = false;
 
 					// Delete any additional items
 
@@ -287,7 +287,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 						while (this.rootItems.Count > 20) {
 							AppItem item = this.rootItems [20];
 							this.rootItems.Remove (item);
-							global::RecentFavorites.Remove ("recent", item as ShortcutItem);
+							RecentFavorites.Remove ("recent", item as ShortcutItem);
 							if (MMAppLauncher<TItem, TFolder>.FindItem (item) == null) {
 								item.Dispose ();
 							}
@@ -310,7 +310,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				base.Invoke (new Action (this.UpdateMenuText));
 			}
 		} catch (System.Exception exception) {
-			global::Globals.ShowMessage (ErrorTitle, exception.Message, MessageBoxButtons.OK, true, this.mainForm);
+			Globals.ShowMessage (ErrorTitle, exception.Message, MessageBoxButtons.OK, true, this.mainForm);
 		} finally {
 			System.GC.Collect ();
 		}
@@ -358,7 +358,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 
 	// Display the control panel applets
 	private void LoadSettings (String registryPath) {
-		DirectoryInfo windowsDirectory = new DirectoryInfo (global::Globals.WindowsFolder);
+		DirectoryInfo windowsDirectory = new DirectoryInfo (Globals.WindowsFolder);
 		FileInfo[] applets = null;
 		try {
 			applets = windowsDirectory.GetFiles ("*" + ".cpl");
@@ -370,15 +370,15 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 			IntPtr library = IntPtr.Zero;
 			try {
 				// Display the item as an icon
-				library = global::NativeMethods.MMLoadCplApplet (applet.FullName);
+				library = NativeMethods.MMLoadCplApplet (applet.FullName);
 				if (library == IntPtr.Zero) {
 					continue;
 				}
-				if (global::NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
+				if (NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
 					throw new System.Exception ();
 				}
 
-				Int32 count = global::NativeMethods.MMGetAppletInfo (library, 2, IntPtr.Zero, IntPtr.Zero).ToInt32 ();
+				Int32 count = NativeMethods.MMGetAppletInfo (library, 2, IntPtr.Zero, IntPtr.Zero).ToInt32 ();
 				for (Int32 index = 0; index < count; index ++) {
 					TItem item = new TItem ();
 					try {
@@ -391,13 +391,13 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 						} else {
 							this.rootItems.Add (item);
 						}
-						global::NativeMethods.MMGetAppletInfo (library, 6, new IntPtr (index), item.GetAppletInfo ().lData);
+						NativeMethods.MMGetAppletInfo (library, 6, new IntPtr (index), item.GetAppletInfo ().lData);
 					} catch {
 					}
 				}
 			} catch {
 			} finally {
-				global::NativeMethods.FreeLibrary (library);
+				NativeMethods.FreeLibrary (library);
 			}
 		}
 	}
@@ -408,7 +408,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 			lock ("MMRefreshHomeWork()") {
 				PanelState panel = MMAppLauncher<TItem, TFolder>.panels.Find (p => "All Programs" == p.GetName ());
 				if (panel != null) {
-					if (this.SyncFolder (new DirectoryInfo (global::Globals.ProgramsFolder), panel.GetItems ())) {
+					if (this.SyncFolder (new DirectoryInfo (Globals.ProgramsFolder), panel.GetItems ())) {
 						Int32 scrollY = panel.GetBlocks () [0].GetBound ().Y;
 						String title = (String)panel.GetBlocks () [0].GetItem ();
 						this.ClearBlocks (panel.GetBlocks ());
@@ -465,7 +465,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				return i.IsFolder () && i.GetName () == d.Name;
 			}) == null;
 		});
-		String currentPath = Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ());
+		String currentPath = Path.Combine (Globals.ProgramsFolder, this.folderPath.ToString ());
 		if (currentPath [currentPath.Length - 1] == Path.DirectorySeparatorChar) {
 			currentPath = currentPath.Substring (0, currentPath.Length - 1);
 		}
@@ -609,7 +609,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 	private void OnItemContextMenu (
 		ListItem block) {
 		// If the underlying object is null or it's not an ItemRow object, do nothing
-		if (block.Tag == null || ! (block.Tag is global::ItemRow)) {
+		if (block.Tag == null || ! (block.Tag is ItemRow)) {
 			return;
 		}
 
@@ -700,7 +700,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 	private List<AppItem> FindFolderItems (String path) {
 		List<AppItem> items = this.rootItems;
 		try {
-			String[] parts = path.Substring (global::Globals.ProgramsFolder.Length).Split (Path.DirectorySeparatorChar);
+			String[] parts = path.Substring (Globals.ProgramsFolder.Length).Split (Path.DirectorySeparatorChar);
 			List<String> folders = parts.Where (p => ! string.IsNullOrEmpty (p)).ToList ();
 			AppItem folderItem = null;
 			for (Int32 index = 0; index < folders.Count; index ++) {
@@ -724,7 +724,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		}
 		try {
 			this.mainForm.IsDialogOpen = true;
-			String path = Path.Combine (global::Globals.ProgramsFolder, this.folderPath.ToString ());
+			String path = Path.Combine (Globals.ProgramsFolder, this.folderPath.ToString ());
 			using (SelectFolderDialog dialog = new SelectFolderDialog (this.mainForm, path)) {
 				if (dialog.ShowDialog () == DialogResult.Cancel) {
 					throw new System.Exception ();
@@ -745,7 +745,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				String title = String.Empty;
 				if (this.selectedItem is ShortcutItem) {
 					this.RenameShortcut (this.selectedItem, target.FullName, Path.GetFileNameWithoutExtension (this.selectedItem.GetPath ()));
-					if (source.DirectoryName == global::Globals.ProgramsFolder) {
+					if (source.DirectoryName == Globals.ProgramsFolder) {
 						title = "All Programs";
 					} else {
 						title = source.Directory.Name;
@@ -756,7 +756,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 						source.ToString (),
 						Path.Combine (target.FullName, source.Name),
 						source.Name);
-					if (source.DirectoryName == global::Globals.ProgramsFolder) {
+					if (source.DirectoryName == Globals.ProgramsFolder) {
 						title = "All Programs";
 					} else {
 						title = source.Directory.Name;
@@ -836,14 +836,14 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				@"{0}{1}{2}",
 				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
 				Path.DirectorySeparatorChar,
-				newFile.FullName.Substring (global::Globals.ProgramsFolder.Length + 1)));
+				newFile.FullName.Substring (Globals.ProgramsFolder.Length + 1)));
 		if (oldItem.GetIconPath () == oldFile.ToString ()) {
 			srcItem.SetIconPath (newFile.FullName);
 		}
 		// Update the recent and favorite lists and the registry value
 		( new Thread(new ThreadStart(() => {
-			global::RecentFavorites.Replace ("recent", oldItem as ShortcutItem, srcItem as ShortcutItem);
-			global::RecentFavorites.Replace ("favorite", oldItem as ShortcutItem, srcItem as ShortcutItem);
+			RecentFavorites.Replace ("recent", oldItem as ShortcutItem, srcItem as ShortcutItem);
+			RecentFavorites.Replace ("favorite", oldItem as ShortcutItem, srcItem as ShortcutItem);
 			try {
 				Registry.SetValue (srcItem.GetRegistryKey (), "Icon", srcItem.GetIconPath ());
 			} catch {
@@ -867,7 +867,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 			String.Format (
 				@"{0}{1}",
 				@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
-				oldDirectory.FullName.Substring (global::Globals.ProgramsFolder.Length)));
+				oldDirectory.FullName.Substring (Globals.ProgramsFolder.Length)));
 		FileInfo fileInfoIconPath = new FileInfo (srcItem.GetIconPath ());
 		if (String.IsNullOrEmpty (fileInfoIconPath.Extension)) {
 			srcItem.SetIconPath (oldDirectory.FullName);
@@ -902,14 +902,14 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 					Path.Combine (
 						String.Format (@"{0}{1}",
 							@"HKEY_LOCAL_MACHINE\Security\Shell\StartInfo\Start",
-							directory.FullName.Substring (global::Globals.ProgramsFolder.Length)),
+							directory.FullName.Substring (Globals.ProgramsFolder.Length)),
 						file.Name));
 				if (item.GetIconPath () == file.FullName) {
 					item.SetIconPath (Path.Combine (directory.FullName, file.Name));
 				}
 				// Change the registry value
-				global::RecentFavorites.Replace ("recent", oldItem as ShortcutItem, item as ShortcutItem);
-				global::RecentFavorites.Replace ("favorite", oldItem as ShortcutItem, item as ShortcutItem);
+				RecentFavorites.Replace ("recent", oldItem as ShortcutItem, item as ShortcutItem);
+				RecentFavorites.Replace ("favorite", oldItem as ShortcutItem, item as ShortcutItem);
 				try {
 					Registry.SetValue (item.GetRegistryKey (), "Icon", item.GetIconPath ());
 				} catch {
@@ -926,10 +926,10 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		try {
 			this.mainForm.IsDialogOpen = true;
 			if (this.selectedItem.IsFolder () && this.selectedItem.GetChildren ().Count != 0) {
-				global::Globals.ShowMessage (ErrorTitle, FolderNotEmptyText, MessageBoxButtons.OK, true, this.mainForm);
+				Globals.ShowMessage (ErrorTitle, FolderNotEmptyText, MessageBoxButtons.OK, true, this.mainForm);
 				throw new System.Exception ();
 			}
-			DialogResult result = global::Globals.ShowMessage (RemoveItemText, ConfirmRemoveText, MessageBoxButtons.OKCancel, false, this.mainForm);
+			DialogResult result = Globals.ShowMessage (RemoveItemText, ConfirmRemoveText, MessageBoxButtons.OKCancel, false, this.mainForm);
 			if (result == DialogResult.Cancel) {
 				throw new System.Exception ();
 			}
@@ -1056,25 +1056,25 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 			}
 			try {
 				// Returns the message "ADD NEW" or "MODIFY OLD"
-				Exception result = global::RecentFavorites.Add ("recent", this.selectedItem as ShortcutItem);
+				Exception result = RecentFavorites.Add ("recent", this.selectedItem as ShortcutItem);
 				PanelState panel = MMAppLauncher<TItem, TFolder>.panels.Find (p => p.GetName () == "Recent");
 				if (panel == null) {
 					return;
 				}
 				this.ClearBlocks (panel.GetBlocks ());
 				if (result.Message == "ADD NEW") {
-					global::ItemComparer.RecentFirst = true;
+					ItemComparer.RecentFirst = true;
 					Int32 index = panel.GetItems ().BinarySearch (
 						this.selectedItem,
 						new ItemComparer ());
-					global::ItemComparer.RecentFirst = false;
+					ItemComparer.RecentFirst = false;
 					if (index < 0) {
 						panel.GetItems ().Insert (~index, this.selectedItem);
 					}
 				} else if (result.Message == "MODIFY OLD") {
-					global::ItemComparer.RecentFirst = true;
-					panel.GetItems ().Sort (new Comparison<AppItem> (global::ItemComparer.CompareItems));
-					global::ItemComparer.RecentFirst = false;
+					ItemComparer.RecentFirst = true;
+					panel.GetItems ().Sort (new Comparison<AppItem> (ItemComparer.CompareItems));
+					ItemComparer.RecentFirst = false;
 				}
 
 				// Delete any additional items
@@ -1082,7 +1082,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 					while (panel.GetItems ().Count > 20) {
 						AppItem item = panel.GetItems () [20];
 						panel.GetItems ().Remove (item);
-						global::RecentFavorites.Remove ("recent", item as ShortcutItem);
+						RecentFavorites.Remove ("recent", item as ShortcutItem);
 						if (MMAppLauncher<TItem, TFolder>.FindItem (item) == null) {
 							item.Dispose ();
 						}
@@ -1107,7 +1107,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 			}
 			try {
 				// Returns the message "NOT MODIFY" if the item is already a favorite
-				Exception result = global::RecentFavorites.Add ("favorite", this.selectedItem as ShortcutItem);
+				Exception result = RecentFavorites.Add ("favorite", this.selectedItem as ShortcutItem);
 				if (result != null && result.Message == "NOT MODIFY") {
 					return;
 				}
@@ -1137,7 +1137,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				return;
 			}
 			try {
-				Exception result = global::RecentFavorites.Remove ("favorite", this.selectedItem as ShortcutItem);
+				Exception result = RecentFavorites.Remove ("favorite", this.selectedItem as ShortcutItem);
 				if (result != null) {
 					return;
 				}
@@ -1223,7 +1223,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 
 		if (loadPrograms) {
 			List<FileInfo> files = new List<FileInfo> ();
-			this.CollectExecutables (new DirectoryInfo (global::Globals.DeviceRoot), files);
+			this.CollectExecutables (new DirectoryInfo (Globals.DeviceRoot), files);
 			IOrderedEnumerable<FileInfo> sortedFiles = files.OrderBy (file => file.Name);
 			List<FileInfo> listedFiles = this.programListBox.Items.Cast<FileInfo> ().ToList ();
 			foreach (FileInfo program in sortedFiles) {
@@ -1317,7 +1317,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 			Process.Start (((FileInfo)this.programListBox.SelectedItem).FullName, arguments);
 			Thread.Sleep (1000);
 		} catch (System.Exception exception) {
-			global::Globals.ShowMessage (ErrorTitle, exception.Message, MessageBoxButtons.OK, true, this.mainForm);
+			Globals.ShowMessage (ErrorTitle, exception.Message, MessageBoxButtons.OK, true, this.mainForm);
 		}
 	}
 
@@ -1347,7 +1347,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		Font font = null;
 		SolidBrush textBrush = null;
 		SolidBrush backBrush = null;
-		Int32 spacing = global::ListControl.PaddingUnit;
+		Int32 spacing = ListControl.PaddingUnit;
 		try {
 			if (relayout || redraw) {
 				measureBitmap = new Bitmap (1, 1);
@@ -1363,24 +1363,24 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				if (relayout) {
 					labelBounds.Clear ();
 					cells.Clear ();
-					Int32 gap = (width - global::Globals.IconSize * 4) / 5;
+					Int32 gap = (width - Globals.IconSize * 4) / 5;
 					Int32 x = gap;
 					Int32 y = x / 2;
-					Int32 labelWidth = global::Globals.IconSize + spacing * 4;
-					Int32 step = global::Globals.IconSize + gap;
+					Int32 labelWidth = Globals.IconSize + spacing * 4;
+					Int32 step = Globals.IconSize + gap;
 					foreach (AppItem item in items) {
 						ActionArea cell = new ActionArea ();
 						cell.Tag = item;
-						cell.Name = global::Globals.WrapText (item.GetName (), font, labelWidth);
+						cell.Name = Globals.WrapText (item.GetName (), font, labelWidth);
 						cell.AreaSize = graphics.MeasureString (cell.Name, font).ToSize ();
 						cell.Bound = new Rectangle (
 							x,
 							y,
-							global::Globals.IconSize,
-							global::Globals.IconSize);
+							Globals.IconSize,
+							Globals.IconSize);
 						cells.Add (cell);
 						Rectangle labelRect = new Rectangle (
-							((global::Globals.IconSize - cell.AreaSize.Width) / 2) + cell.Bound.X,
+							((Globals.IconSize - cell.AreaSize.Width) / 2) + cell.Bound.X,
 							cell.Bound.Y + cell.Bound.Height + spacing,
 							labelWidth,
 							textHeight);
@@ -1391,13 +1391,13 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 						bounds.X,
 						bounds.Y,
 						width,
-						global::Globals.IconSize + textHeight + gap + spacing);
+						Globals.IconSize + textHeight + gap + spacing);
 				}
 
 				// Draw
 				if (redraw) {
-					textBrush = new SolidBrush (global::Globals.ThemeBackColor == Color.White ? Color.Black : Color.WhiteSmoke);
-					backBrush = new SolidBrush (global::Globals.ThemeBackColor);
+					textBrush = new SolidBrush (Globals.ThemeBackColor == Color.White ? Color.Black : Color.WhiteSmoke);
+					backBrush = new SolidBrush (Globals.ThemeBackColor);
 					Boolean newImage = false;
 					if (relayout || image == null) {
 						if (image != null) {
@@ -1409,7 +1409,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 					graphics.Dispose ();
 					graphics = Graphics.FromImage (image);
 					if (newImage) {
-						graphics.Clear (global::Globals.ThemeBackColor);
+						graphics.Clear (Globals.ThemeBackColor);
 					}
 					for (Int32 index = 0; index < cells.Count; index ++) {
 						ActionArea cell = cells [index];
@@ -1489,7 +1489,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		Graphics graphics = null;
 		Font font = null;
 		SolidBrush textBrush = null;
-		Int32 spacing = global::ListControl.PaddingUnit;
+		Int32 spacing = ListControl.PaddingUnit;
 		try {
 			if (relayout || redraw) {
 				measureBitmap = new Bitmap (1, 1);
@@ -1522,7 +1522,7 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 						graphics.Dispose ();
 						graphics = Graphics.FromImage (image);
 						graphics.Clear (Color.Black);
-						global::DrawingHelper.FillGradient (
+						DrawingHelper.FillGradient (
 							graphics,
 							new Rectangle (0, 0, width, height / 2),
 							Color.LightGray,

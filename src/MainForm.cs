@@ -24,8 +24,8 @@ internal class MainForm : Form
 	public MainForm () {
 		this.Text = "MMAppLauncher";
 		this.Size = new Size (ListControl.PaddingUnit * 120, ListControl.PaddingUnit * 160);
-		global::Globals.ThemeBackColor = PreferencesForm.IsDarkTheme () ? Color.Black : Color.White;
-		this.BackColor = global::Globals.ThemeBackColor;
+		Globals.ThemeBackColor = PreferencesForm.IsDarkTheme () ? Color.Black : Color.White;
+		this.BackColor = Globals.ThemeBackColor;
 
 		// Left soft key: Lock at a panel's top, Back inside a folder
 		MenuItem leftKey = new MenuItem {
@@ -50,7 +50,7 @@ internal class MainForm : Form
 
 		// The menu bar's height is known once the window exists
 		this.CreateHandle ();
-		global::Globals.FrameHeight = this.Height - this.ClientSize.Height;
+		Globals.FrameHeight = this.Height - this.ClientSize.Height;
 
 		// A hidden menu bar comes back with the Alt key
 		this.hideMenu = PreferencesForm.IsHideMenu ();
@@ -59,7 +59,7 @@ internal class MainForm : Form
 		}
 		this.KeyPreview = true;
 
-		this.launcher = new MMAppLauncher<ShortcutItem, FolderItem> (this, global::Globals.ThemeBackColor);
+		this.launcher = new MMAppLauncher<ShortcutItem, FolderItem> (this, Globals.ThemeBackColor);
 		this.Controls.Add (this.launcher);
 	}
 
@@ -81,7 +81,7 @@ internal class MainForm : Form
 		if (this.mainMenu.MenuItems [0].Text == LeftKeyBackText) {
 			this.launcher.GoBack ();
 		} else {
-			global::NativeMethods.SHDeviceLockAndPrompt ();
+			NativeMethods.SHDeviceLockAndPrompt ();
 		}
 	}
 

@@ -85,17 +85,17 @@ internal static class RecentFavorites
 			return item;
 		}
 		// A control-panel applet tells its name again
-		IntPtr library = global::NativeMethods.MMLoadCplApplet (Path.Combine (global::Globals.WindowsFolder, parts [1].Split (',') [0]));
+		IntPtr library = NativeMethods.MMLoadCplApplet (Path.Combine (Globals.WindowsFolder, parts [1].Split (',') [0]));
 		if (library == IntPtr.Zero) {
 			throw new FileNotFoundException (parts [1]);
 		}
 		try {
-			global::NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero);
+			NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero);
 			item.Initialize (new Object[] {
 				parts [1],
 				library });
 		} finally {
-			global::NativeMethods.FreeLibrary (library);
+			NativeMethods.FreeLibrary (library);
 		}
 		return item;
 	}
