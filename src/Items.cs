@@ -138,8 +138,6 @@ internal abstract class AppItem : IDisposable
 // A shortcut, or a control-panel applet
 internal class ShortcutItem : AppItem
 {
-	private const Int32 NewInquire = 8;
-
 	// Fill from { path } of a shortcut, or { "file.cpl,N", library } of an applet
 	public override void Initialize (Object[] values) {
 		if (values.Length < 2) {
@@ -150,7 +148,7 @@ internal class ShortcutItem : AppItem
 		String index = applet.Split (',') [1];
 		IntPtr buffer = Marshal.AllocHGlobal (Marshal.SizeOf (typeof (AppletInfo)));
 		try {
-			NativeMethods.MMGetAppletInfo ((IntPtr)values [1], NewInquire, new IntPtr (Int32.Parse (index)), buffer);
+			NativeMethods.MMGetAppletInfo ((IntPtr)values [1], NativeMethods.NewInquire, new IntPtr (Int32.Parse (index)), buffer);
 			this.appletInfo = (AppletInfo)Marshal.PtrToStructure (buffer, typeof (AppletInfo));
 		} finally {
 			Marshal.FreeHGlobal (buffer);

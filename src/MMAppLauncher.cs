@@ -374,11 +374,11 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 				if (library == IntPtr.Zero) {
 					continue;
 				}
-				if (NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
+				if (NativeMethods.MMGetAppletInfo (library, NativeMethods.Initialize, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero) {
 					throw new System.Exception ();
 				}
 
-				Int32 count = NativeMethods.MMGetAppletInfo (library, 2, IntPtr.Zero, IntPtr.Zero).ToInt32 ();
+				Int32 count = NativeMethods.MMGetAppletInfo (library, NativeMethods.GetCount, IntPtr.Zero, IntPtr.Zero).ToInt32 ();
 				for (Int32 index = 0; index < count; index ++) {
 					TItem item = new TItem ();
 					try {

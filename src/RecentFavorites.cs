@@ -90,7 +90,7 @@ internal static class RecentFavorites
 			throw new FileNotFoundException (parts [1]);
 		}
 		try {
-			NativeMethods.MMGetAppletInfo (library, 1, IntPtr.Zero, IntPtr.Zero);
+			NativeMethods.MMGetAppletInfo (library, NativeMethods.Initialize, IntPtr.Zero, IntPtr.Zero);
 			item.Initialize (new Object[] {
 				parts [1],
 				library });

@@ -11,9 +11,9 @@ using System.Text;
 internal static class NativeMethods
 {
 	// The CPlApplet messages answered here
-	private const Int32 Initialize = 1;
-	private const Int32 GetCount = 2;
-	private const Int32 NewInquire = 8;
+	public const Int32 Initialize = 1;
+	public const Int32 GetCount = 2;
+	public const Int32 NewInquire = 8;
 
 	private static Dictionary<IntPtr, String[]> libraries = new Dictionary<IntPtr, String[]> ();
 
