@@ -1334,12 +1334,12 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		Int32 width
 		, Boolean redraw
 		, Boolean relayout
-		, Boolean unusedFlag
+		, Boolean selected
 		, List<ActionArea> cells
 		, List<Rectangle> labelBounds
 		, ref Bitmap image
 		, Object data
-		, Boolean unusedOption
+		, Boolean selectionChanged
 		, ref Rectangle bounds
 		, ref Control owner) {
 		Bitmap measureBitmap = null;
@@ -1477,12 +1477,12 @@ internal class MMAppLauncher<TItem, TFolder> : ListControl
 		Int32 width
 		, Boolean redraw
 		, Boolean relayout
-		, Boolean unusedFlag
+		, Boolean selected
 		, List<ActionArea> cells
 		, List<Rectangle> labelBounds
 		, ref Bitmap image
 		, Object data
-		, Boolean unusedOption
+		, Boolean selectionChanged
 		, ref Rectangle bounds
 		, ref Control owner) {
 		Bitmap measureBitmap = null;
