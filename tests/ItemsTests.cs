@@ -55,7 +55,7 @@ public class ItemsTests
     }
 
     [Fact]
-    public void OrderIsByNameAndWhileHaMostRecentlyLaunchedFirst()
+    public void OrderIsByNameAndWhileRecentFirstMostRecentlyLaunchedFirst()
     {
         using (Device device = new Device())
         {
