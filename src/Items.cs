@@ -283,7 +283,7 @@ internal class PanelState
 	}
 }
 
-// Order of the items: by name; while ha is set, most recently launched first
+// Order of the items: by name; while RecentFirst is set, most recently launched first
 internal class ItemComparer : IComparer<AppItem>
 {
 	public static Boolean RecentFirst;
